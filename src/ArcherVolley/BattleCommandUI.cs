@@ -14,7 +14,6 @@ using System.Globalization;
 using System.Reflection;
 using HarmonyLib;
 using Landfall.TABS;
-using Landfall.TABS.Services;
 using TFBGames;
 using UnityEngine;
 using UnityEngine.SceneManagement;

@@ -3,7 +3,6 @@
  * can be assigned.
  */
 using Landfall.TABS;
-using Landfall.TABS.AI.Components;
 using UnityEngine;
 
 namespace ArcherVolley

@@ -17,7 +17,6 @@ using UnityEngine;
 using BepInEx.Logging;
 using HarmonyLib;
 using System.Reflection;
-using ArcherTargeting;
 
 namespace ArcherVolley
 {
@@ -458,7 +457,7 @@ namespace ArcherVolley
         {
             GameStateManager gameState = ServiceLocator.GetService<GameStateManager>();
             GameModeService gameMode = ServiceLocator.GetService<GameModeService>();
-            return gameState != null && gameState.GameState == Landfall.TABS.GameState.GameState.Battle
+            return gameState != null && gameState.GameState == Landfall.TABS.GameState.GameState.BattleState
                 && gameMode != null && gameMode.CurrentGameMode != null &&
                 (gameMode.CurrentGameMode.GetType() == typeof(SandboxGameMode) ||
                  gameMode.CurrentGameMode is CampaignGameMode);

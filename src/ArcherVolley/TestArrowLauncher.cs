@@ -14,7 +14,6 @@ using Landfall.TABS.GameState;
 using UnityEngine;
 using HarmonyLib;
 using BepInEx.Logging;
-using ArcherTargeting;
 
 namespace ArcherVolley
 {
@@ -71,7 +70,7 @@ namespace ArcherVolley
         {
             GameStateManager gameState = ServiceLocator.GetService<GameStateManager>();
             GameModeService gameMode = ServiceLocator.GetService<GameModeService>();
-            return gameState != null && gameState.GameState == Landfall.TABS.GameState.GameState.Battle
+            return gameState != null && gameState.GameState == Landfall.TABS.GameState.GameState.BattleState
                 && gameMode != null && gameMode.CurrentGameMode != null &&
                    gameMode.CurrentGameMode.GetType() == typeof(SandboxGameMode);
         }

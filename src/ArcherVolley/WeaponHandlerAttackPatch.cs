@@ -7,7 +7,6 @@
  */
 using HarmonyLib;
 using Landfall.TABS;
-using Landfall.TABS.AI.Components;
 using System.Reflection;
 using UnityEngine;
 

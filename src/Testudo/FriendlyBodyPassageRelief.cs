@@ -234,6 +234,9 @@ namespace Testudo
         internal static int ScopedGroupId(int scope, int runtimeGroupId) =>
             FriendlyBodyPassageRules.ScopedGroupId(scope, runtimeGroupId);
 
+        // Scope of generic battle-order groups, beside phalanx (1) and testudo (2).
+        internal static class GroupKind { internal const int GenericCab = 3; }
+
         /// <summary>
         /// Processes one group for the current step. It samples the members, handles up to 8 yield
         /// pairs, scans neighbours for up to 4 stalled-blocker pairs, optionally tries up to 4
@@ -535,7 +538,7 @@ namespace Testudo
                     if (Leases.TryGetValue(pair, out lease))
                     {
                         if (lease.GroupId == groupId
-                            && FriendlyBodyPassageRules.ShouldRefreshLease(stalled, requireContact: true))
+                            && FriendlyBodyPassageRules.ShouldRefreshLease(stalled, touching: true))
                         {
                             lease.LastSeenAt = now;
                             lease.LastError = FlatDistance(mover.Position, mover.Home);
@@ -560,12 +563,12 @@ namespace Testudo
                         (int)mover.Unit.Team,
                         (int)blocker.Unit.Team,
                         stalled,
-                        requireContact: true,
+                        bothLive: true,
                         IsPossessed(mover.Unit) || IsPossessed(blocker.Unit),
                         mover.Engaged || blocker.Engaged,
                         true,
                         alreadySystemIgnored,
-                        alreadyActiveThisPair: alreadyIgnoredPair))
+                        pairIgnored: alreadyIgnoredPair))
                         continue;
 
                     // The lease is recorded only when the IgnoreCollision call returns normally.

@@ -2139,7 +2139,7 @@ namespace Testudo {
         private static bool IsSupportedBattle() {
             GameStateManager gameState = ServiceLocator.GetService<Landfall.TABS.GameState.GameStateManager>();
             GameModeService gameMode = ServiceLocator.GetService<Landfall.TABS.GameMode.GameModeService>();
-            return gameState != null && gameState.GameState == Landfall.TABS.GameState.GameState.Gameplay &&
+            return gameState != null && gameState.GameState == Landfall.TABS.GameState.GameState.BattleState &&
                    gameMode != null && gameMode.CurrentGameMode != null &&
                    (gameMode.CurrentGameMode.GetType() == typeof(Landfall.TABS.GameMode.SandboxGameMode) ||
                     gameMode.CurrentGameMode is Landfall.TABS.GameMode.CampaignGameMode);

@@ -18,6 +18,7 @@ using HarmonyLib;
 using Landfall.TABS;
 using Landfall.TABS.AI;
 using UnityEngine;
+using File = Testudo.PhalanxRanks;
 
 namespace Testudo {
 	internal sealed partial class PhalanxController : MonoBehaviour {

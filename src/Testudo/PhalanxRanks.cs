@@ -41,6 +41,7 @@ namespace Testudo
         internal enum WrapPhase
         {
             None,
+            Idle = None,
             Outward,
             Rearward,
             Return

@@ -6,8 +6,6 @@
  */
 using Landfall.TABS;
 using Landfall.TABS.AI;
-using Landfall.TABS.AI.Components;
-using Landfall.TABS.Formations;
 using System;
 using System.Reflection;
 using UnityEngine;

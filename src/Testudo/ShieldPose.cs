@@ -1,14 +1,7 @@
 using UnityEngine;
 using Landfall.TABS;
 using Landfall.TABS.AI;
-using Landfall.TABS.AI.Components;
-using Landfall.TABS.Formations;
-using BaseGame;
-using BaseGame.Data;
-using BaseGame.GUI;
-using Landfall.Modding;
 using Landfall.TABS.GameState;
-using BepInEx.Bootstrap;
 using HarmonyLib;
 
 namespace Testudo

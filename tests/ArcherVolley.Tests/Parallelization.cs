@@ -1,0 +1,2 @@
+// The plug-in and the stand-ins keep static state, so the tests run one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
