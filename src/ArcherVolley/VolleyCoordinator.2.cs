@@ -43,16 +43,16 @@ namespace ArcherVolley
                 {
                     target = state.EngagementTarget;
                 }
+                if (!IsValidTarget(target, formation.Team))
+                {
+                    continue;
+                }
                 bool lowClear;
                 bool highClear;
                 bool lowLegal;
                 bool highLegal;
                 Vector3 lowDirection;
                 Vector3 highDirection;
-                if (!IsValidTarget(target, formation.Team))
-                {
-                    continue;
-                }
                 // Only the clear counts are used. Bows outside the managed aim evaluate nothing
                 // and still join the volley.
                 ArcherBowAim.TryEvaluateRoots(weapon, target, out lowClear, out lowDirection,

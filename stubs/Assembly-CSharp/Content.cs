@@ -66,7 +66,7 @@ namespace Landfall.TABS
         public Mesh PlacementMesh;
         public float sizeMultiplier = 1f;
         internal GameObject[] objectsToSpawnAsChildren = new GameObject[0];
-        internal bool holdinigWithTwoHands;
+        internal bool holdinigWithTwoHands = false;
 
         public string Name { get { return Entity == null ? null : Entity.Name; } }
 
@@ -83,18 +83,12 @@ namespace Landfall.TABS
             GameObject spawned = UnityEngine.Object.Instantiate(weaponPrefab, hand.position,
                 unit.transform.rotation * rotation, unit.transform);
             spawned.name = weaponPrefab.name;
-            spawned.SetActive(true);
             if (spawnedObjects != null) spawnedObjects.Add(spawned);
             Weapon weapon = spawned.GetComponent<Weapon>();
             if (weapon == null) return null;
             weapon.connectedData = unit.data;
             foreach (CollisionWeapon collisionWeapon in spawned.GetComponentsInChildren<CollisionWeapon>(true))
                 collisionWeapon.ownUnit = unit;
-            foreach (TeamHolder holder in spawned.GetComponentsInChildren<TeamHolder>(true))
-            {
-                holder.team = team;
-                holder.spawner = unit.gameObject;
-            }
             if (unit.WeaponHandler != null) unit.WeaponHandler.SetWeapon(weapon, handType);
             Holdable holdable = spawned.GetComponent<Holdable>();
             if (holding != null && holdable != null)
@@ -114,7 +108,6 @@ namespace Landfall.TABS
                 GameObject spawned = UnityEngine.Object.Instantiate(prefab, unit.transform.position,
                     unit.transform.rotation, unit.transform);
                 spawned.name = prefab.name;
-                spawned.SetActive(true);
             }
         }
     }

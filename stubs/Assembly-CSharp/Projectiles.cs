@@ -18,7 +18,7 @@ namespace Landfall.TABS
         public float gravity = 15f;
         public float drag;
         private float velMultiplier = 1f;
-        private bool useYDrag;
+        private bool useYDrag = false;
         private bool UseCappedDeltaTime = true;
         private bool velocityInitialized;
 

@@ -23,7 +23,7 @@ namespace Landfall.TABS
         private static readonly Dictionary<string, UnitBlueprint> Blueprints = new Dictionary<string, UnitBlueprint>();
         private static readonly List<Unit> LiveUnits = new List<Unit>();
         private static GameObject _arrow;
-        private static GameObject _ground;
+        private static BoxCollider _ground;
         private static int _runtimeIndex;
 
         /// <summary>The placement brush of the current scene (null before Boot).</summary>
@@ -52,6 +52,7 @@ namespace Landfall.TABS
                 ServiceLocator.Register(new InputService());
                 ServiceLocator.Register<ITimeService>(new TimeService());
                 ServiceLocator.Register(new FixedTimeStepService());
+                Time.fixedDeltaTime = 1f / 60f;
             }
             if (_arrow == null) BuildContent();
             if (_ground == null) BuildScene();
@@ -181,6 +182,13 @@ namespace Landfall.TABS
             return unit;
         }
 
+        /// <summary>The ground straight below a point (the units' grounding test; the ground is the battlefield's only terrain).</summary>
+        internal static bool RaycastGround(Vector3 from, float distance, out RaycastHit hit)
+        {
+            hit = default(RaycastHit);
+            return _ground != null && _ground.Raycast(new Ray(from, Vector3.down), out hit, distance);
+        }
+
         /// <summary>Destroys every unit at once.</summary>
         public static void Clear()
         {
@@ -208,33 +216,33 @@ namespace Landfall.TABS
         /// </summary>
         public static void AttackNearestEnemies()
         {
-            foreach (Unit unit in Units)
+            List<Unit> units = LiveUnits.FindAll(unit => unit != null && !unit.dead && unit.data.mainRig != null);
+            Vector3[] positions = units.ConvertAll(unit => unit.data.mainRig.position).ToArray();
+            for (int i = 0; i < units.Count; i++)
             {
-                if (unit.dead || unit.data.mainRig == null) continue;
-                Vector3 from = unit.data.mainRig.position;
-                Unit enemy = null;
+                int enemy = -1;
                 float best = float.PositiveInfinity;
-                foreach (Unit other in LiveUnits)
+                for (int j = 0; j < units.Count; j++)
                 {
-                    if (other == null || other.dead || other.Team == unit.Team || other.data.mainRig == null) continue;
-                    float distance = (other.data.mainRig.position - from).sqrMagnitude;
-                    if (distance < best)
+                    float distance = (positions[j] - positions[i]).sqrMagnitude;
+                    if (units[j].Team != units[i].Team && distance < best)
                     {
                         best = distance;
-                        enemy = other;
+                        enemy = j;
                     }
                 }
-                if (enemy == null) continue;
-                Rigidbody target = enemy.data.mainRig;
-                unit.data.targetData = enemy.data;
+                if (enemy < 0) continue;
+                Unit unit = units[i];
+                Rigidbody target = units[enemy].data.mainRig;
+                unit.data.targetData = units[enemy].data;
                 unit.data.targetMainRig = target;
-                Vector3 toward = target.position - from;
+                Vector3 toward = positions[enemy] - positions[i];
                 unit.api.SetLookDirection(toward);
                 WeaponHandler weapons = unit.WeaponHandler;
                 bool ready = (weapons.rightWeapon != null && weapons.rightWeapon.Ready) ||
                     (weapons.leftWeapon != null && weapons.leftWeapon.Ready);
                 if (toward.magnitude <= unit.api.AttackDistance && ready)
-                    weapons.Attack(target.position, target, toward.normalized, WeaponHandler.ForceWeapon.both);
+                    weapons.Attack(positions[enemy], target, toward.normalized, WeaponHandler.ForceWeapon.both);
             }
         }
 
@@ -294,11 +302,11 @@ namespace Landfall.TABS
 
         private static void BuildScene()
         {
-            _ground = new GameObject("Ground");
-            _ground.layer = GroundLayer;
-            BoxCollider ground = _ground.AddComponent<BoxCollider>();
-            ground.size = new Vector3(1000f, 1f, 1000f);
-            ground.center = new Vector3(0f, -0.5f, 0f);
+            GameObject ground = new GameObject("Ground");
+            ground.layer = GroundLayer;
+            _ground = ground.AddComponent<BoxCollider>();
+            _ground.size = new Vector3(1000f, 1f, 1000f);
+            _ground.center = new Vector3(0f, -0.5f, 0f);
 
             GameObject cameraObject = new GameObject("Main Camera");
             cameraObject.tag = "MainCamera";

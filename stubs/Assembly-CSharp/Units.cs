@@ -3,7 +3,7 @@
 // bodies for the methods it patches or calls.
 // Patched methods whose names the plug-in does not give (stand-in choices): UnitAPI.Initialize,
 // UnitAPI.SetLookDirection, UnitAPI.SetMovementSpeed, MovementHandler.Move,
-// RotationHandler.BatchedFixedUpdate.
+// RotationHandler.BatchedFixedUpdate, Parry.DoParry.
 using System;
 using System.Collections.Generic;
 using Landfall.TABS;
@@ -44,8 +44,8 @@ public class DataHandler : MonoBehaviour
     /// <summary>Grounded while a short ray down from the hip meets the ground.</summary>
     private void FixedUpdate()
     {
-        isGrounded = !Dead && hip != null &&
-            Physics.Raycast(hip.position, Vector3.down, 1.5f, StandInGame.GroundMask);
+        RaycastHit ground;
+        isGrounded = !Dead && hip != null && StandInGame.RaycastGround(hip.position, 1.5f, out ground);
         sinceGrounded = isGrounded ? 0f : sinceGrounded + Time.fixedDeltaTime;
         sinceSwitchedStep += Time.fixedDeltaTime;
         if (targetData != null && (targetData.Dead || !targetData))
@@ -224,13 +224,13 @@ namespace Landfall.TABS
         {
             if (data == null || data.Dead || !data.isGrounded || data.hip == null) return;
             RaycastHit hit;
-            if (!Physics.Raycast(data.hip.position, Vector3.down, out hit, 2f, StandInGame.GroundMask)) return;
+            if (!StandInGame.RaycastGround(data.hip.position, 2f, out hit)) return;
             float error = standingHeight - selfOffset - hit.distance;
             data.hip.MovePosition(data.hip.position + Vector3.up * error * Mathf.Clamp01(10f * Time.fixedDeltaTime));
         }
     }
 
-    /// <summary>Alternates the stepping leg.</summary>
+    /// <summary>Alternates the stepping leg: at once when the unit starts moving, then every stepTime.</summary>
     public class StepHandler : MonoBehaviour
     {
         public AnimationHandler anim;
@@ -246,7 +246,7 @@ namespace Landfall.TABS
             if (data == null || data.Dead) return;
             sinceSwitched += Time.deltaTime;
             bool idle = anim == null || anim.currentState == 0;
-            if (!idle && sinceSwitched > stepTime)
+            if (!idle && (lastWasIdle || sinceSwitched > stepTime))
             {
                 data.isRight = !data.isRight;
                 data.sinceSwitchedStep = 0f;
@@ -348,8 +348,6 @@ namespace Landfall.TABS
         public bool IsReallyEquipped = true;
         public event Action EOnEquip;
         public event Action EOnRemove;
-
-        internal void SetObjects(GameObject[] objects) { m_gameObjects = objects; }
 
         public void Equip()
         {

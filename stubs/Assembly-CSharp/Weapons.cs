@@ -45,7 +45,7 @@ namespace Landfall.TABS
     public class MeleeWeapon : Weapon
     {
         public Vector3 swingDirection;
-        public float swingForce = 10f;
+        public float swingSpeed = 5f;
         private Rigidbody rig;
         private Transform forcePoint;
 
@@ -56,16 +56,23 @@ namespace Landfall.TABS
             forcePoint = transform;
         }
 
-        /// <summary>Pushes the weapon toward the target, tells the target and plays the weapon's force animations.</summary>
+        /// <summary>
+        /// Swings at the target: tells the target, plays the weapon's force animations and, as the
+        /// stand-in has no physics engine, reports the weapon's contact with the target body.
+        /// </summary>
         public override void Attack(Vector3 position, Rigidbody targetRig, Vector3 forcedDirection, bool useForcedDirection)
         {
             Vector3 direction = useForcedDirection ? forcedDirection : position - forcePoint.position;
             swingDirection = direction.sqrMagnitude > 0.0001f ? direction.normalized : transform.forward;
-            if (rig != null) rig.AddForce(swingDirection * swingForce, ForceMode.VelocityChange);
             Unit target = targetRig == null ? null : targetRig.GetComponentInParent<Unit>();
             if (target != null) target.WasAttacked(targetRig, rig);
             foreach (WeaponForceAnimation animation in GetComponentsInChildren<WeaponForceAnimation>())
                 animation.Play(position, targetRig);
+            Collider own = GetComponent<Collider>();
+            Collider struck = targetRig == null ? null : targetRig.GetComponent<Collider>();
+            if (own != null && struck != null)
+                StandInPlayerLoop.Collide(own, struck, swingDirection * swingSpeed,
+                    struck.ClosestPoint(forcePoint.position), -swingDirection);
         }
     }
 
@@ -126,7 +133,6 @@ namespace Landfall.TABS
                 if (shooter != null) holder.team = shooter.Team;
                 holder.spawner = shooter == null ? gameObject : shooter.gameObject;
             }
-            projectile.SetActive(true);
         }
 
         /// <summary>The low arc that reaches the target at the projectile's launch speed, or 45 degrees when out of reach.</summary>

@@ -99,6 +99,7 @@ namespace ArcherVolley.Tests
 
             // Launch (20, 10, 0) for 2 s under gravity 15 arrives moving (20, -20, 0).
             Vector3 direction = BallisticArcSolver.EstimateArrivalDirection(projectile, new Vector3(20f, 10f, 0f), 2f);
+            Object.DestroyImmediate(projectile.gameObject);
 
             Assert.Equal(0.7071f, direction.x, 3);
             Assert.Equal(-0.7071f, direction.y, 3);
