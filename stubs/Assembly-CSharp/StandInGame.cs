@@ -211,8 +211,8 @@ namespace Landfall.TABS
 
         /// <summary>
         /// The game's targeting, run once a frame in battle: each live unit takes its nearest live
-        /// enemy as target, looks at it and, when it is within the AI's attack distance and a
-        /// weapon is ready, attacks it.
+        /// enemy as target, looks at it, walks toward it while it is beyond the AI's attack
+        /// distance and, when it is within it and a weapon is ready, attacks it.
         /// </summary>
         public static void AttackNearestEnemies()
         {
@@ -231,6 +231,8 @@ namespace Landfall.TABS
                         enemy = j;
                     }
                 }
+                MovementHandler movement = units[i].GetComponent<MovementHandler>();
+                if (movement != null) movement.force = Vector3.zero;
                 if (enemy < 0) continue;
                 Unit unit = units[i];
                 Rigidbody target = units[enemy].data.mainRig;
@@ -238,6 +240,8 @@ namespace Landfall.TABS
                 unit.data.targetMainRig = target;
                 Vector3 toward = positions[enemy] - positions[i];
                 unit.api.SetLookDirection(toward);
+                if (movement != null && toward.magnitude > unit.api.AttackDistance)
+                    movement.force = new Vector3(toward.x, 0f, toward.z).normalized;
                 WeaponHandler weapons = unit.WeaponHandler;
                 bool ready = (weapons.rightWeapon != null && weapons.rightWeapon.Ready) ||
                     (weapons.leftWeapon != null && weapons.leftWeapon.Ready);

@@ -41,18 +41,32 @@ public class DataHandler : MonoBehaviour
     public bool isRight;
     public float sinceSwitchedStep;
 
-    /// <summary>Grounded while a short ray down from the hip meets the ground.</summary>
+    /// <summary>How fast contact with the ground takes a body's velocity away (per second).</summary>
+    internal const float GroundFriction = 8f;
+
+    /// <summary>
+    /// The stand-in has no physics engine: the body moves as one with its main rigidbody (the
+    /// hip, which the joints would make the rest follow) by its horizontal velocity, and ground
+    /// friction takes every body's velocity away. The unit is grounded while a short ray down from
+    /// the hip meets the ground.
+    /// </summary>
     private void FixedUpdate()
     {
+        if (mainRig != null && allRigs != null)
+        {
+            Vector3 velocity = mainRig.velocity;
+            transform.position += new Vector3(velocity.x, 0f, velocity.z) * Time.fixedDeltaTime;
+            float keep = Mathf.Clamp01(1f - GroundFriction * Time.fixedDeltaTime);
+            foreach (Rigidbody rig in allRigs.AllRigs)
+            {
+                rig.velocity *= keep;
+                rig.angularVelocity *= keep;
+            }
+        }
         RaycastHit ground;
         isGrounded = !Dead && hip != null && StandInGame.RaycastGround(hip.position, 1.5f, out ground);
         sinceGrounded = isGrounded ? 0f : sinceGrounded + Time.fixedDeltaTime;
         sinceSwitchedStep += Time.fixedDeltaTime;
-        if (targetData != null && (targetData.Dead || !targetData))
-        {
-            targetData = null;
-            targetMainRig = null;
-        }
     }
 }
 
@@ -162,7 +176,7 @@ namespace Landfall.TABS
         }
     }
 
-    /// <summary>Lowers a corpse into the ground.</summary>
+    /// <summary>Sinks a corpse out of the battle: removes it after a delay.</summary>
     public class SinkOnDeath : MonoBehaviour
     {
         public float sinkDelay = 5f;
@@ -284,14 +298,15 @@ namespace Landfall.TABS
         }
 
         /// <summary>
-        /// The stand-in has no physics solver: the horizontal force, scaled by the movement's force
-        /// and the unit's speed, is the walking velocity, and the whole unit is moved by it.
+        /// Pushes every body of the unit: the horizontal force, scaled by the movement's force and
+        /// the unit's speed, is the walking speed the body reaches against ground friction.
         /// </summary>
         public void Move(Vector3 direction, MovementInstance movement)
         {
-            if (movement == null) return;
-            Vector3 velocity = new Vector3(force.x, 0f, force.z) * movement.force * speed;
-            transform.position += velocity * Time.fixedDeltaTime;
+            if (data == null || data.allRigs == null || movement == null) return;
+            Vector3 walk = new Vector3(force.x, 0f, force.z) * movement.force * speed;
+            foreach (Rigidbody rig in data.allRigs.AllRigs)
+                if (rig != null) rig.AddForce(walk * DataHandler.GroundFriction, ForceMode.Acceleration);
         }
     }
 

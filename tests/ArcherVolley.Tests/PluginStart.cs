@@ -68,5 +68,14 @@ namespace ArcherVolley.Tests
                 StandInPlayerLoop.Step();
             }
         }
+
+        /// <summary>A key pressed in one frame and let go in the next.</summary>
+        internal static void PressKey(KeyCode key)
+        {
+            StandInPlayerLoop.SetKey(key, true);
+            StandInPlayerLoop.Step();
+            StandInPlayerLoop.SetKey(key, false);
+            StandInPlayerLoop.Step();
+        }
     }
 }
