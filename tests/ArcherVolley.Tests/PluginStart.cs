@@ -19,7 +19,7 @@ namespace ArcherVolley.Tests
         /// <summary>What the loader and the plug-in printed while the plug-in started.</summary>
         internal static string StartLog { get; private set; }
 
-        internal static string ConfigFolder { get; } = Path.Combine(Path.GetTempPath(), "archervolley-tests-" + Guid.NewGuid().ToString("N"));
+        internal static string ConfigFolder { get; } = Path.Combine(AppContext.BaseDirectory, "BepInEx", "config");
 
         internal static ArcherVolleyPlugin Plugin
         {
@@ -27,6 +27,8 @@ namespace ArcherVolley.Tests
             {
                 if (_plugin == null)
                 {
+                    // Each run starts from the defaults.
+                    if (Directory.Exists(ConfigFolder)) Directory.Delete(ConfigFolder, true);
                     Paths.ConfigPath = ConfigFolder;
                     TextWriter console = Console.Out;
                     var log = new StringWriter();
