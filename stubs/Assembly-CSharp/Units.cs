@@ -42,7 +42,7 @@ public class DataHandler : MonoBehaviour
     public float sinceSwitchedStep;
 
     /// <summary>How fast contact with the ground takes a body's velocity away (per second).</summary>
-    internal const float GroundFriction = 8f;
+    internal const float GroundFriction = 2f;
 
     /// <summary>
     /// The stand-in has no physics engine: the body moves as one with its main rigidbody (the
