@@ -62,10 +62,11 @@ namespace ArcherVolley
             Patch(typeof(SandboxPlacementCamera), "Update", typeof(LaunchSpeedDebugUI), prefix: nameof(LaunchSpeedDebugUI.SandboxPlacementCameraPrefix));
             Patch(typeof(UnitPlacementBrush), "Update", typeof(PlacementDragController), prefix: nameof(PlacementDragController.UpdatePrefix));
             // Only the two supported brushes are patched, each on the override it declares.
-            foreach (MethodInfo action in new[] { typeof(BrushBehaviourSandbox), typeof(BrushBehaviourCampaign) }
-                .SelectMany(brush => new[] { AccessTools.Method(brush, "PrimaryActionOnObject"), AccessTools.Method(brush, "SecondaryActionOnObject") }).Distinct())
-                Patch(action, action == null ? "BrushBehaviour action" : action.DeclaringType.Name + "." + action.Name, typeof(PlacementDragController),
-                    prefix: action != null && action.Name == "PrimaryActionOnObject" ? nameof(PlacementDragController.PrimaryActionPrefix) : nameof(PlacementDragController.SecondaryActionPrefix));
+            foreach (Type brush in new[] { typeof(BrushBehaviourSandbox), typeof(BrushBehaviourCampaign) })
+            {
+                Patch(brush, "PrimaryActionOnObject", typeof(PlacementDragController), prefix: nameof(PlacementDragController.PrimaryActionPrefix));
+                Patch(brush, "SecondaryActionOnObject", typeof(PlacementDragController), prefix: nameof(PlacementDragController.SecondaryActionPrefix));
+            }
 
             Patch(typeof(UnitAPI), "Initialize", typeof(ArcherRangePatch), prefix: nameof(ArcherRangePatch.Prefix));
             Patch(typeof(RotationHandler), "BatchedFixedUpdate", typeof(ArcherTorsoPose), postfix: nameof(ArcherTorsoPose.RotationPostfix));
