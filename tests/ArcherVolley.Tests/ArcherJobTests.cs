@@ -157,9 +157,12 @@ namespace ArcherVolley.Tests
                 var shots = new List<Shot>();
                 Shot shot = Fight(3f, shots, () => shots.Count > 0).Single();
 
-                // The ally steps into the arrow's path, its torso 1.5 m or 10 m along it.
+                // The ally steps into the arrow's path, its torso 1.5 m or 10 m along it, and stands
+                // there: the game no longer walks it toward the enemy.
                 Vector3 onPath = OnPath(shot, (near ? 1.5f : 10f) / shot.Velocity.magnitude);
                 ally.transform.position = onPath - (ally.data.torso.position - ally.transform.position);
+                ally.GetComponent<MovementHandler>().force = Vector3.zero;
+                foreach (Rigidbody body in ally.data.allRigs.AllRigs) body.velocity = Vector3.zero;
                 StandInPlayerLoop.Run(0.4f);
 
                 Assert.Equal(near, ally.data.health == ally.data.maxHealth);
