@@ -182,9 +182,10 @@ namespace Testudo
             // Build always gives the greatest depth row 0, so every later row is a rear row.
             int frontRow = System.Linq.Enumerable.Min(cells, cell => cell.Row);
             // The grid width spans the smallest to the largest column over all rows. Empty seats
-            // are looked for in columns 0 to width-1.
+            // are looked for in columns minColumn to minColumn+width-1.
+            int minColumn = System.Linq.Enumerable.Min(cells, cell => cell.Column);
             int width = System.Linq.Enumerable.Max(cells, cell => cell.Column) -
-                System.Linq.Enumerable.Min(cells, cell => cell.Column) + 1;
+                minColumn + 1;
             var rowById = System.Linq.Enumerable.ToDictionary(cells, cell => cell.Id, cell => cell.Row);
             var rowMetrics = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(
                 System.Linq.Enumerable.Range(0, depths.Count),
@@ -205,7 +206,7 @@ namespace Testudo
                 // A filled seat takes the average depth of the soldiers already in that row.
                 float depth = System.Linq.Enumerable.Average(existing, item => item.Depth);
                 var occupied = new System.Collections.Generic.HashSet<int>(row.Select(cell => cell.Column));
-                for (int column = 0; column < width; column++)
+                for (int column = minColumn; column < minColumn + width; column++)
                 {
                     if (occupied.Contains(column)) continue;
                     float lateral = left + column * Math.Max(0.7f, lateralPitch);
