@@ -280,9 +280,9 @@ namespace Testudo {
     float reach=GetDynamicEdgeReach(_dynamicSlots);if(reach<=0f)continue;
     if(!DynamicFormationSlots.TryPlan(_dynamicActors,_dynamicSlots,reach,out var plan))continue;
     var changed=new HashSet<int>(plan.SlotByActorKey.Values);
-    // Every seat that receives someone is cleared first. This way a swap inside the plan cannot
-    // leave two owners on one seat.
-    foreach(var slot in _dynamicSlots)if(changed.Contains(slot.Id))_slotById[slot.Id].MemberKey=-1;
+    // Every seat that receives someone, or whose owner is moved by the plan, is cleared first. This
+    // way a swap inside the plan cannot leave two owners on one seat, nor one owner on two seats.
+    foreach(var slot in _dynamicSlots)if(changed.Contains(slot.Id)||plan.SlotByActorKey.ContainsKey(slot.OwnerKey))_slotById[slot.Id].MemberKey=-1;
     foreach(var pairA in plan.SlotByActorKey)
      if(_slotById.TryGetValue(pairA.Value,out var s)&&_byKey.TryGetValue(pairA.Key,out var m)){
        s.MemberKey=m.Key;m.Slot=s;m.SlotId=s.Id;m.LastSlotId=s.Id;
