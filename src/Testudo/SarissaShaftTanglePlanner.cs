@@ -902,6 +902,13 @@ namespace Testudo
                     // Every lift that ends puts its cause pair on cooldown, so the same contact
                     // cannot start a new lift right away.
                     state.Cooldowns[activeLift.Cause] = now + RetriggerCooldownSeconds;
+                    if (state.Contacts.TryGetValue(activeLift.Cause, out Contact causeContact))
+                    {
+                        causeContact.CooldownUntil = System.Math.Max(
+                            causeContact.CooldownUntil,
+                            now + RetriggerCooldownSeconds);
+                    }
+
                     state.RemoveLifts.Add(lift.Key);
                     continue;
                 }
