@@ -4869,7 +4869,7 @@ public sealed class ShieldRig : IDisposable
         {
             _cachedHeadPlaneClearanceOffset = ShieldGeometryMath.RequiredPlaneClearanceOffset(
                 minimumSignedOverlap,
-                OverheadRowForeAftOffset,
+                RaisedGuardHeadClearance,
                 RaisedGuardMaxTrackingLift);
         }
         return _cachedHeadPlaneClearanceOffset;
