@@ -2668,7 +2668,7 @@ namespace Testudo
                 }
 
                 if (IsTestudoRefillMember(member) &&
-                    CasualtyRefillCatchup.IsActive(member.Unit.GetInstanceID(), Time.time) &&
+                    !CasualtyRefillCatchup.IsActive(member.Unit.GetInstanceID(), Time.time) &&
                     OwnsStartupAssemblyMotor(member.Unit))
                 {
                     // The startup motor owns this body; no opposing feedback force.
