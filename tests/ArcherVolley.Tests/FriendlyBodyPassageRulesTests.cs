@@ -1,3 +1,4 @@
+using System.Linq;
 using Testudo;
 using Xunit;
 
@@ -60,6 +61,18 @@ namespace ArcherVolley.Tests
 
             Assert.Equal(3000045, generic);
             Assert.NotEqual(FriendlyBodyPassageRelief.ScopedGroupId(2, 45), generic);
+        }
+
+        [Fact]
+        public void ExpandRearSeats_FillsTheGapsOfARearRowShiftedLeftAndNoSeatPastTheFormation()
+        {
+            // Front row at laterals 0, 1, 2; the rear row stands at -1 and 1, so its columns are
+            // -1 and 1 and the formation spans columns -1 to 2.
+            var seats = GenericCasualtySlotGrid.ExpandRearSeats(
+                new[] { 2f, 2f, 2f, 1f, 1f }, new[] { 0f, 1f, 2f, -1f, 1f }, 1f, 1f);
+
+            Assert.Equal(new[] { 0f, 2f }, seats.Select(seat => seat.Lateral).ToArray());
+            Assert.All(seats, seat => Assert.Equal(1f, seat.Depth));
         }
     }
 }
