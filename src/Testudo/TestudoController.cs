@@ -61,7 +61,7 @@ namespace Testudo
         private const float ReattachRadius = 1.55f;
         /// <summary>
         /// Tolerances handed to FormationLayout.Update. DepthTolerance is also the lag below which
-        /// a marcher counts as near home when pace is measured, and a force limit in side cohesion.
+        /// a marcher counts as near home when pace is measured.
         /// </summary>
         private const float LateralTolerance = 0.45f;
         private const float DepthTolerance = 1.1f;
@@ -76,8 +76,7 @@ namespace Testudo
         private const float StartupAssemblyDwell = 0.18f;
         /// <summary>
         /// Fraction of supportable shields that must measure ready, held for 0.15 s, before the
-        /// roof counts. The same 0.72 is also the minimum cosine between heading and enemy
-        /// direction for the group to travel.
+        /// roof counts.
         /// </summary>
         private const float StartupRoofReadyFraction = 0.72f;
         private const float StartupRoofStableSeconds = 0.15f;
@@ -102,8 +101,7 @@ namespace Testudo
         // Limits planar yaw only; body pitch/roll collisions remain fully native.
         private const float TurnDegreesPerSecond = 38f;
         /// <summary>
-        /// Gain used for yielding bodies and for the rear-rank lateral correction. It is also the
-        /// speed cap on that corrected request.
+        /// Gain used for yielding bodies and for the rear-rank lateral correction.
         /// </summary>
         private const float CatchupGain = 2.2f;
         /// <summary>
@@ -138,7 +136,7 @@ namespace Testudo
         private const float BreakawayGraceSeconds = 0.65f;
         /// <summary>
         /// A fall or knockdown lasting 0.55 s releases the member and removes it from combat and
-        /// reattach candidacy; the value is also reused as a force limit in side cohesion.
+        /// reattach candidacy.
         /// </summary>
         private const float FallGrace = 0.55f;
         /// <summary>
@@ -705,7 +703,7 @@ namespace Testudo
                     }
 
                     // Stock control remains until a native rig is available.
-                    bool rigLess = IsAlive(unit);
+                    bool rigLessAlive = IsAlive(unit);
                     // A rig-less member is eligible when alive, of the tower-shield kind or of
                     // neither one-handed kind, and in an orders formation.
                     FormationLayout.Member snapshotEntry = AcquireMemberState();
@@ -714,9 +712,9 @@ namespace Testudo
                     snapshotEntry.DeploymentGroup = LayoutDeploymentGroup(unit);
                     snapshotEntry.Position = UnitPosition(unit);
                     snapshotEntry.Forward = CharacterFacing(unit);
-                    snapshotEntry.Eligible = rigLess && (member.AncientTowerShield || (!member.Hoplite && !member.VikingBrawler)) &&
+                    snapshotEntry.Eligible = rigLessAlive && (member.AncientTowerShield || (!member.Hoplite && !member.VikingBrawler)) &&
                         HasCanonicalMembership(unit);
-                    snapshotEntry.Alive = rigLess;
+                    snapshotEntry.Alive = rigLessAlive;
                     memberSnapshot.Add(snapshotEntry);
                     continue;
                 }
@@ -1033,10 +1031,10 @@ namespace Testudo
                 _groupTargets.TryGetValue(groupId, out GroupTarget casualtyTarget);
                 // While some rear seat (row above 0) still holds a live body, only rear owners may
                 // move. Once none do and live seats remain, front-row owners may also be moved.
-                bool frontlineAlreadyRefilled = slots.Any(slot => slot.Row > 0 &&
-                    slot.MemberKey >= 0 && _byKey.TryGetValue(slot.MemberKey, out TestudoMember frontMember) &&
-                    frontMember != null && IsAlive(frontMember.Unit));
-                bool deathFallbackPending = liveSeatCount > 0 && !frontlineAlreadyRefilled;
+                bool rearSeatHoldsLiveBody = slots.Any(slot => slot.Row > 0 &&
+                    slot.MemberKey >= 0 && _byKey.TryGetValue(slot.MemberKey, out TestudoMember rearMember) &&
+                    rearMember != null && IsAlive(rearMember.Unit));
+                bool deathFallbackPending = liveSeatCount > 0 && !rearSeatHoldsLiveBody;
                 // Melee advance can leave a depleted frontage while the engaged bodies remain
                 // anchored. Promote an already committed rear companion into the vacated rank-0
                 // seat before the slot planner runs.
@@ -1400,14 +1398,14 @@ namespace Testudo
             SyncRoster();
             // Layout members use each member's deployment position and facing captured at binding,
             // not the current pose.
-            List<FormationLayout.Member> launcherMembers = _members
+            List<FormationLayout.Member> layoutMembers = _members
                 .Where(IsUsableCandidate)
                 .Select(ToLayoutMember)
                 .ToList();
-            if (launcherMembers.Count(member => member.Eligible && member.Alive) >= 2)
+            if (layoutMembers.Count(member => member.Eligible && member.Alive) >= 2)
             {
                 _layout = FormationLayout.CreateDeploymentWithFrontPairSpacing(
-                    launcherMembers, ColumnSpacing, FrontPairSpacing, RankSpacing,
+                    layoutMembers, ColumnSpacing, FrontPairSpacing, RankSpacing,
                     RecruitmentRadius, GroupingBand, DefaultOneHandedMarchPaceFloor);
                 InvalidateSlotColumnPitchCache();
                 // After the build, every derived index is rebuilt from the new layout: original
@@ -1418,7 +1416,7 @@ namespace Testudo
                 CacheMultiSlotGroups();
                 // Example: keys 5, 1 and 3 give "1,3,5". Sorting makes the signature independent
                 // of member order.
-                _rosterSignature = string.Join(",", launcherMembers.Select(member => member.Key).OrderBy(key => key).Select(key => key.ToString()).ToArray());
+                _rosterSignature = string.Join(",", layoutMembers.Select(member => member.Key).OrderBy(key => key).Select(key => key.ToString()).ToArray());
                 IndexHopliteGroups();
                 if (_log != null)
                 {
@@ -1901,10 +1899,10 @@ namespace Testudo
             _preparedGroups.Clear();
             // Keep live trackers across partial snapshots. A cohesion grace expiry must not reset
             // its member-centroid frame while another rank still has live bodies in the group.
-            foreach (PreparedGroup target in _preparedGroupsById.Values)
+            foreach (PreparedGroup group in _preparedGroupsById.Values)
             {
-                target.Slots.Clear();
-                target.OrderedSlots.Clear();
+                group.Slots.Clear();
+                group.OrderedSlots.Clear();
             }
 
             // A group joins the working list when it gets its first slot this step, so groups
@@ -1941,8 +1939,7 @@ namespace Testudo
                 bool defaultOneHandedMarch = IsDefaultOneHandedMarchGroup(slots);
                 _groupTargets.TryGetValue(group.GroupId, out GroupTarget target);
                 // A new group records its creation time, which starts the 4 s roof-hold limit.
-                GroupTarget nextTarget = target ?? new GroupTarget { CreatedAt = Time.time };
-                GroupTarget state = nextTarget;
+                GroupTarget state = target ?? new GroupTarget { CreatedAt = Time.time };
                 if (state.AssemblyStartedAt < 0f)
                 {
                     // Tracks even one-body holdovers, whose pre-transfer rank-1 bodies must
@@ -2030,7 +2027,7 @@ namespace Testudo
                             // angle the block keeps turning in place.
                             Vector3 alignedEnemy = toEnemy.sqrMagnitude > 0.01f ? toEnemy.normalized : Vector3.zero;
                             state.Travel = !state.MeleeLatched &&
-                                Vector3.Dot(state.Heading, alignedEnemy) >= StartupRoofReadyFraction
+                                Vector3.Dot(state.Heading, alignedEnemy) >= 0.72f
                                 ? state.Heading
                                 : Vector3.zero;
 
@@ -2158,10 +2155,10 @@ namespace Testudo
                         bool outerTestudo = slots.Any(slot => slot.Row > 0 && IsCombatSlotCandidate(slot));
                         // A group qualifies through at least 72% of its supportable measured
                         // members, or after the 4-second roof-hold deadline.
-                        bool roofTimedOut = !outerTestudo || roofSettled || Time.time - state.CreatedAt >= StartupRoofHoldSeconds;
+                        bool roofHoldEnded = !outerTestudo || roofSettled || Time.time - state.CreatedAt >= StartupRoofHoldSeconds;
                         // The message fires on the step when marching first turns on, because
                         // MarchEnabled is only ever OR-ed true just below.
-                        if (roofTimedOut && !state.MarchEnabled && _log != null)
+                        if (roofHoldEnded && !state.MarchEnabled && _log != null)
                         {
                             _log.LogInfo("Testudo group " + group.GroupId +
                                 (roofSettled
@@ -2171,7 +2168,7 @@ namespace Testudo
                                         state.RoofSupportableMembers + " measured shields); native pace continues " +
                                         "while links retain physical coverage checks."));
                         }
-                        state.MarchEnabled |= roofTimedOut;
+                        state.MarchEnabled |= roofHoldEnded;
                         if (defaultOneHandedMarch)
                         {
                             // Default staggered walls march without waiting for a roof.
@@ -2707,7 +2704,7 @@ namespace Testudo
                     : oneHandedChase ? 1.7f
                     : depthBrakeActive
                         ? Mathf.Lerp(1.35f,
-                            CohesionMaximumDepthAcceleration, depthAlignment)
+                            1.8f, depthAlignment)
                     : 1.1f;
                 float depthSlack = yieldActive ? 0.85f
                     : oneHandedChase && target.MeleeLatched ? 0.45f
@@ -2770,7 +2767,7 @@ namespace Testudo
                         float lateralDelta = Mathf.Clamp(
                             (wantedLateral - actualLateral) * CatchupGain, -1.5f, 1.5f);
                         requestedVelocity = Vector3.ClampMagnitude(
-                            requestedVelocity + lateral * lateralDelta, CatchupGain);
+                            requestedVelocity + lateral * lateralDelta, 2.2f);
                     }
                 }
                 // Requests below about 0.14 m/s² are skipped, and a sleeping body is woken so the
@@ -2939,7 +2936,7 @@ namespace Testudo
                     // The staggered rear rank shifts half a column pitch sideways and slightly back.
                     wallSeamOffset = 0.5f * GetSlotColumnPitch(slot);
                     slotPosition += seamLateral * (wallSeamOffset * member.WallStaggerBlend) -
-                        marchForward * (VacancyPlanInterval * member.WallStaggerBlend);
+                        marchForward * (0.08f * member.WallStaggerBlend);
                 }
                 // The achieved blend is how far the body's lateral offset from its front body
                 // exceeds the seats' offset, as a fraction of the seam offset, eased at 8 per
@@ -3148,7 +3145,7 @@ namespace Testudo
                 FormationLayout.Slot leftSlot = _sideSlotScratch[i];
                 FormationLayout.Slot rightSlot = _sideSlotScratch[i + 1];
                 if (leftSlot.GroupId != rightSlot.GroupId || leftSlot.Row != rightSlot.Row || leftSlot.Team != rightSlot.Team ||
-                    Math.Abs(rightSlot.LocalPosition.x - leftSlot.LocalPosition.x) > 2.5f)
+                    Math.Abs(rightSlot.LocalPosition.x - leftSlot.LocalPosition.x) > CohesionMaximumSlotGap)
                 {
                     continue;
                 }
@@ -3388,21 +3385,20 @@ namespace Testudo
                         0.12f,
                         aimTarget.MeleeLatched ? 1f : 2f,
                         aimTarget.MeleeLatched ? 0.8f : 1.45f,
-                        aimTarget.MeleeLatched ? FallGrace : 1.4f);
-                    // Depth along the heading uses the same helper. Its last arguments reuse
-                    // FallGrace (0.55) and LostShieldGrace (0.4) as limits when latched, and
-                    // DepthTolerance (1.1) before contact.
+                        aimTarget.MeleeLatched ? 0.55f : 1.4f);
+                    // Depth along the heading uses the same helper, limited to 0.4 when latched
+                    // and 1.1 before contact.
                     float alongAccel = ShieldCohesionMath.LateralAcceleration(
                         Vector3.Dot(error, forward.normalized),
                         Vector3.Dot(reactiveVelocity, forward.normalized),
                         0.22f,
                         aimTarget.MeleeLatched ? 0.9f : 1.8f,
                         aimTarget.MeleeLatched ? 0.7f : 1.35f,
-                        aimTarget.MeleeLatched ? LostShieldGrace : DepthTolerance);
-                    Vector3 laterAssist = lateral * lateralAccel + forward.normalized * alongAccel;
-                    if (laterAssist.sqrMagnitude > 0.0001f)
+                        aimTarget.MeleeLatched ? 0.4f : 1.1f);
+                    Vector3 cohesionAssist = lateral * lateralAccel + forward.normalized * alongAccel;
+                    if (cohesionAssist.sqrMagnitude > 0.0001f)
                     {
-                        member.HipBody.AddForce(laterAssist, ForceMode.Acceleration);
+                        member.HipBody.AddForce(cohesionAssist, ForceMode.Acceleration);
                     }
                     continue;
                 }
@@ -3815,7 +3811,7 @@ namespace Testudo
             groupId = row = column = -1;
             columnPitch = 0f;
             bodyStaggerBlend = 0f;
-            Vector3 zero = Vector3.zero; slotPosition = heading = zero;
+            slotPosition = heading = Vector3.zero;
             TestudoController c = _instance;
             if (ArcherVolley.ArcherConfig.HopliteTestudoEnabled || c == null || !c._battleActive ||
                 unit == null || !ShieldRig.IsHoplite(unit) || c._layout == null)
@@ -4162,8 +4158,7 @@ namespace Testudo
                 ? Vector3.zero
                 : ShieldCohesionMath.BuildMarchSlotCorrection(
                     error - relativeVelocity * 0.32f / Math.Max(0.0001f, spring), spring, slack);
-            Vector3 cohesionVelocity = slotError;
-            Vector3 desired = target.Travel * (MarchSpeed * target.Pace) + cohesionVelocity;
+            Vector3 desired = target.Travel * (MarchSpeed * target.Pace) + slotError;
             Vector3 requestedVelocity = desired;
             const float stopSpeed = 0.05f;
             // A request under 0.05 m/s zeroes the horizontal force so the body stands still.
