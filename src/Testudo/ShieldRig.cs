@@ -333,13 +333,13 @@ public sealed class ShieldRig : IDisposable
     /// Neck drive, limits and target rotation saved when the raised neck override starts and
     /// restored when it ends.
     /// </summary>
-    private JointDrive _raisedNeckXDrive;
-    private JointDrive _raisedNeckSlerpDrive;
+    private JointDrive _nativeNeckXDrive;
+    private JointDrive _nativeNeckSlerpDrive;
     private SoftJointLimit _nativeNeckLowXLimit;
     private SoftJointLimit _nativeNeckHighXLimit;
     private SoftJointLimit _nativeNeckAngularZLimit;
-    private RotationDriveMode _raisedNeckDriveMode;
-    private Quaternion _raisedNeckTargetRotation;
+    private RotationDriveMode _nativeNeckDriveMode;
+    private Quaternion _nativeNeckTargetRotation;
     /// <summary>
     /// True only when the neck joint was connected to the torso at construction; otherwise the
     /// raised neck override does nothing.
@@ -1448,8 +1448,8 @@ public sealed class ShieldRig : IDisposable
         }
 
         var colliders = holdable.GetComponentsInChildren<Collider>(true);
-        Collider? fallback = null;
-        var fallbackScore = 0f;
+        Collider? best = null;
+        var bestScore = 0f;
         for (var index = 0; index < colliders.Length; index++)
         {
             var collider = colliders[index];
@@ -1461,14 +1461,14 @@ public sealed class ShieldRig : IDisposable
 
             var size = collider.bounds.size;
             var score = Mathf.Max(size.x * size.y, Mathf.Max(size.x * size.z, size.y * size.z));
-            if (score > fallbackScore)
+            if (score > bestScore)
             {
-                fallback = collider;
-                fallbackScore = score;
+                best = collider;
+                bestScore = score;
             }
         }
 
-        return fallback != null ? fallback : null;
+        return best != null ? best : null;
     }
 
     /// <summary>
@@ -2393,7 +2393,7 @@ public sealed class ShieldRig : IDisposable
         }
         // The time since the last pivot update scales the maximum rotation step. A changed input
         // or a first run uses one fixed step, so the first move is not oversized.
-        var elapsedFixedSteps = activationChanged || float.IsNegativeInfinity(_lastNotchPivotFixedTime)
+        var elapsedSeconds = activationChanged || float.IsNegativeInfinity(_lastNotchPivotFixedTime)
             ? Time.fixedDeltaTime
             : Mathf.Max(Time.fixedDeltaTime, Time.fixedTime - _lastNotchPivotFixedTime);
         _lastNotchPivotFixedTime = Time.fixedTime;
@@ -2409,7 +2409,7 @@ public sealed class ShieldRig : IDisposable
         var notchNormal = (parent == null
             ? _hopliteShieldPlateLocalNormal
             : parent.TransformDirection(_hopliteShieldPlateLocalNormal)).normalized;
-        var localRight = (parent == null
+        var baseRight = (parent == null
             ? _hopliteShieldPlateBaseLocalRotation * Vector3.right
             : parent.TransformDirection(_hopliteShieldPlateBaseLocalRotation * Vector3.right));
         var referenceCenter = _body.transform.TransformPoint(_localShieldArrayCenter);
@@ -2419,11 +2419,11 @@ public sealed class ShieldRig : IDisposable
         // centre to the right hand for other active guards, and the native plate right otherwise.
         var rightReference = humanWall
             ? (_data == null || _data.characterForwardObject == null
-                ? (_unit == null ? localRight : _unit.transform.right)
+                ? (_unit == null ? baseRight : _unit.transform.right)
                 : _data.characterForwardObject.right)
             : activeGuard && _data != null && _data.rightHand != null
                 ? _data.rightHand.position - referenceCenter
-                : localRight;
+                : baseRight;
         var headingReference = _data == null || _data.characterForwardObject == null
             ? (_unit == null ? Vector3.right : _unit.transform.right)
             : _data.characterForwardObject.right;
@@ -2437,7 +2437,7 @@ public sealed class ShieldRig : IDisposable
                 : _data.characterForwardObject.forward;
         }
         if (!ShieldGeometryMath.TryCalculateNotchRollDegrees(
-            localRight,
+            baseRight,
             notchNormal,
             rightReference,
             headingReference,
@@ -2450,7 +2450,7 @@ public sealed class ShieldRig : IDisposable
 
         // The roll moves at most 540 degrees per second, which is 10.8 degrees at a 0.02 s step,
         // and the total is kept within ±179.
-        var maximumStep = 540f * elapsedFixedSteps;
+        var maximumStep = 540f * elapsedSeconds;
         var rollStep = Mathf.Clamp(
             Mathf.DeltaAngle(_currentHopliteNotchRollDegrees, requestedRoll),
             -maximumStep,
@@ -2529,7 +2529,7 @@ public sealed class ShieldRig : IDisposable
             _currentHopliteWallPivotWorldRotation = Quaternion.RotateTowards(
                 _currentHopliteWallPivotWorldRotation,
                 targetWorldRotation,
-                540f * elapsedFixedSteps);
+                540f * elapsedSeconds);
         }
         else if (_hopliteWallAlignInitialized)
         {
@@ -2537,7 +2537,7 @@ public sealed class ShieldRig : IDisposable
             _currentHopliteWallPivotWorldRotation = Quaternion.RotateTowards(
                 _currentHopliteWallPivotWorldRotation,
                 nativeParentRotation,
-                540f * elapsedFixedSteps);
+                540f * elapsedSeconds);
             // Wall alignment stays on until the rotation is within 0.1 degrees of native, so the
             // plate never snaps back.
             if (Quaternion.Angle(_currentHopliteWallPivotWorldRotation, nativeParentRotation)
@@ -2568,17 +2568,17 @@ public sealed class ShieldRig : IDisposable
         // cross product of world up and the heading, which is the heading's right.
         if (humanWall && _formationRow == 0 && _hasFormationFrame)
         {
-            var laterAxis = Vector3.Cross(Vector3.up, Vector3.ProjectOnPlane(
+            var lateralAxis = Vector3.Cross(Vector3.up, Vector3.ProjectOnPlane(
                 _formationHeading, Vector3.up)).normalized;
-            if (laterAxis.sqrMagnitude > 0.5f)
+            if (lateralAxis.sqrMagnitude > 0.5f)
             {
-                var desiredLateral = Vector3.Dot(_formationSlotPosition - _body.position, laterAxis);
-                var actualLateral = Vector3.Dot(notchCenterWorld - _body.position, laterAxis);
+                var desiredLateral = Vector3.Dot(_formationSlotPosition - _body.position, lateralAxis);
+                var actualLateral = Vector3.Dot(notchCenterWorld - _body.position, lateralAxis);
                 var wallLateralError = Mathf.Clamp(
                     desiredLateral - actualLateral,
                     -0.15f,
                     0.15f);
-                notchCenterWorld += laterAxis * wallLateralError;
+                notchCenterWorld += lateralAxis * wallLateralError;
             }
         }
         // The pivot-to-centre offset, multiplied by the pivot's local scale and rotated by the new
@@ -2626,8 +2626,8 @@ public sealed class ShieldRig : IDisposable
     {
         // This value is the pivot's world position that puts the plate centre at centerWorld. It
         // is converted to parent space only to compare against the pivot's current local position.
-        var localPosition = centerWorld - offsetWorld;
-        var desiredPosition = parent == null ? localPosition : parent.InverseTransformPoint(localPosition);
+        var worldPosition = centerWorld - offsetWorld;
+        var desiredPosition = parent == null ? worldPosition : parent.InverseTransformPoint(worldPosition);
         var pivot = _hopliteShieldPlatePivot!;
         if (!force)
         {
@@ -2650,7 +2650,7 @@ public sealed class ShieldRig : IDisposable
         var worldRotation = parent == null
             ? localRotation
             : parent.rotation * localRotation;
-        pivot.SetPositionAndRotation(localPosition, worldRotation);
+        pivot.SetPositionAndRotation(worldPosition, worldRotation);
         _lastHopliteWallPivotWriteFixedTime = Time.fixedTime;
     }
 
@@ -2845,38 +2845,38 @@ public sealed class ShieldRig : IDisposable
         }
         if (!active)
         {
-            _headNeckJoint.rotationDriveMode = _raisedNeckDriveMode;
-            if (_raisedNeckDriveMode == RotationDriveMode.Slerp)
+            _headNeckJoint.rotationDriveMode = _nativeNeckDriveMode;
+            if (_nativeNeckDriveMode == RotationDriveMode.Slerp)
             {
-                _headNeckJoint.slerpDrive = _raisedNeckSlerpDrive;
+                _headNeckJoint.slerpDrive = _nativeNeckSlerpDrive;
             }
             else
             {
-                _headNeckJoint.angularXDrive = _raisedNeckXDrive;
+                _headNeckJoint.angularXDrive = _nativeNeckXDrive;
             }
             _headNeckJoint.lowAngularXLimit = _nativeNeckLowXLimit;
             _headNeckJoint.highAngularXLimit = _nativeNeckHighXLimit;
-            _headNeckJoint.targetRotation = _raisedNeckTargetRotation;
+            _headNeckJoint.targetRotation = _nativeNeckTargetRotation;
             _raisedNeckJointOverride = false;
             return;
         }
         // Native drive, limits and target are saved fresh on each entry, so later native changes
         // are picked up.
-        _raisedNeckDriveMode = _headNeckJoint.rotationDriveMode;
-        _raisedNeckXDrive = _headNeckJoint.angularXDrive;
-        _raisedNeckSlerpDrive = _headNeckJoint.slerpDrive;
+        _nativeNeckDriveMode = _headNeckJoint.rotationDriveMode;
+        _nativeNeckXDrive = _headNeckJoint.angularXDrive;
+        _nativeNeckSlerpDrive = _headNeckJoint.slerpDrive;
         _nativeNeckLowXLimit = _headNeckJoint.lowAngularXLimit;
         _nativeNeckHighXLimit = _headNeckJoint.highAngularXLimit;
-        _raisedNeckTargetRotation = _headNeckJoint.targetRotation;
-        var spring = _raisedNeckDriveMode == RotationDriveMode.Slerp
-            ? _raisedNeckSlerpDrive
-            : _raisedNeckXDrive;
+        _nativeNeckTargetRotation = _headNeckJoint.targetRotation;
+        var spring = _nativeNeckDriveMode == RotationDriveMode.Slerp
+            ? _nativeNeckSlerpDrive
+            : _nativeNeckXDrive;
         // Each drive parameter is raised to at least its minimum, and stronger native values are
         // kept.
         spring.positionSpring = Mathf.Max(spring.positionSpring, RaisedNeckDriveSpring);
         spring.positionDamper = Mathf.Max(spring.positionDamper, RaisedNeckDriveDamping);
         spring.maximumForce = Mathf.Max(spring.maximumForce, RaisedNeckDriveMaximum);
-        if (_raisedNeckDriveMode == RotationDriveMode.Slerp)
+        if (_nativeNeckDriveMode == RotationDriveMode.Slerp)
         {
             _headNeckJoint.slerpDrive = spring;
         }
@@ -2895,7 +2895,7 @@ public sealed class ShieldRig : IDisposable
     }
 
     /// <summary>
-    /// Widens the neck's z limit for the front-row wall through ShieldWallPose.ScopedRollLimit,
+    /// Caps the neck's z limit for the front-row wall through ShieldWallPose.ScopedRollLimit,
     /// saving the native limit on entry and restoring it on exit.
     /// </summary>
     private void SetNeckRollLimitOverride(bool active)
@@ -2919,12 +2919,13 @@ public sealed class ShieldRig : IDisposable
             return;
         }
         _nativeNeckAngularZLimit = _headNeckJoint.angularZLimit;
-        var widened = _nativeNeckAngularZLimit;
-        widened.limit = ShieldWallPose.ScopedRollLimit(
-            widened.limit,
+        const float wallNeckRollLimitDegrees = 18f;
+        var narrowed = _nativeNeckAngularZLimit;
+        narrowed.limit = ShieldWallPose.ScopedRollLimit(
+            narrowed.limit,
             true,
-            RaisedHandAssistDamping);
-        _headNeckJoint.angularZLimit = widened;
+            wallNeckRollLimitDegrees);
+        _headNeckJoint.angularZLimit = narrowed;
         _neckRollLimitOverride = true;
     }
 
@@ -3231,8 +3232,8 @@ public sealed class ShieldRig : IDisposable
         }
         // The cross product of torso up and forward is the torso's side axis. Projecting the
         // head's up onto the plane normal to it keeps forward tilt and removes side tilt.
-        var bodyUp = Vector3.Cross(torsoUp, bodyForward).normalized;
-        var desiredUp = Vector3.ProjectOnPlane(_headBody.rotation * Vector3.up, bodyUp);
+        var bodyRight = Vector3.Cross(torsoUp, bodyForward).normalized;
+        var desiredUp = Vector3.ProjectOnPlane(_headBody.rotation * Vector3.up, bodyRight);
         if (desiredUp.sqrMagnitude < 0.001f)
         {
             desiredUp = torsoUp;
@@ -3318,8 +3319,8 @@ public sealed class ShieldRig : IDisposable
 
         FindNativeArmBones(_unit, left: true, out var elbow, out var wrist);
         var shoulderJoint = arm.GetComponent<ConfigurableJoint>();
-        var armBody = torso.GetComponent<Rigidbody>();
-        if (shoulderJoint == null || elbow == null || wrist == null || armBody == null)
+        var torsoBody = torso.GetComponent<Rigidbody>();
+        if (shoulderJoint == null || elbow == null || wrist == null || torsoBody == null)
         {
             return false;
         }
@@ -3446,10 +3447,10 @@ public sealed class ShieldRig : IDisposable
         var assistMaximum = requestRaisedExtension
             ? RaisedElbowAssistMaximum : HumanElbowAssistMaximum;
         var armBody = _nativeSupportArmBody;
-        var elbowBody = GetNativeSupportElbowJointPosition();
-        var currentShoulderElbow = elbowBody - shoulder;
+        var elbow = GetNativeSupportElbowJointPosition();
+        var currentShoulderElbow = elbow - shoulder;
         var targetShoulderElbow = targetElbow - shoulder;
-        var currentElbowHand = _nativeSupportHand!.position - elbowBody;
+        var currentElbowHand = _nativeSupportHand!.position - elbow;
         var targetElbowHand = targetHand - targetElbow;
         if (currentShoulderElbow.sqrMagnitude > 0.0001f
             && targetShoulderElbow.sqrMagnitude > 0.0001f)
@@ -3459,7 +3460,7 @@ public sealed class ShieldRig : IDisposable
             var rotationAxis = Vector3.Cross(currentShoulderElbow, targetShoulderElbow);
             var rotationSine = rotationAxis.magnitude;
             var acceleration = Vector3.zero;
-            var previousAngularVelocity = _torsoBody == null
+            var torsoAngularVelocity = _torsoBody == null
                 ? Vector3.zero
                 : _torsoBody.angularVelocity;
             // Swing: the angle between the current and target upper-arm directions, from atan2 of
@@ -3471,7 +3472,7 @@ public sealed class ShieldRig : IDisposable
                     rotationSine,
                     Mathf.Clamp(Vector3.Dot(currentShoulderElbow, targetShoulderElbow), -1f, 1f));
                 var relativeVelocity = Vector3.Dot(
-                    armBody.angularVelocity - previousAngularVelocity, rotationAxis);
+                    armBody.angularVelocity - torsoAngularVelocity, rotationAxis);
                 acceleration += rotationAxis * Mathf.Clamp(
                     angle * assistSpring - relativeVelocity * assistDamping,
                     -assistMaximum,
@@ -3500,7 +3501,7 @@ public sealed class ShieldRig : IDisposable
                 var twistError = Vector3.SignedAngle(
                     currentElbowDirection, targetElbowDirection, targetShoulderElbow) * Mathf.Deg2Rad;
                 var relativeTwistVelocity = Vector3.Dot(
-                    armBody.angularVelocity - previousAngularVelocity,
+                    armBody.angularVelocity - torsoAngularVelocity,
                     targetShoulderElbow);
                 acceleration += targetShoulderElbow * Mathf.Clamp(
                     twistError * assistSpring * 0.55f - relativeTwistVelocity * assistDamping,
@@ -4350,8 +4351,8 @@ public sealed class ShieldRig : IDisposable
             // Ranked rear rows outside the Hoplite roof use the variant-staggered roof, with
             // rank-two overhang for row 1. Others use the individual target, with extra reserve
             // for the Hoplite roof.
-            var usesSwarmedRowPosition = rankedRow && !hopliteRoof;
-            var individualLift = usesSwarmedRowPosition
+            var usesRankedRowPosition = rankedRow && !hopliteRoof;
+            var individualLift = usesRankedRowPosition
                 ? CalculateOverheadRootPosition(
                     headTop,
                     facing,
@@ -4612,8 +4613,7 @@ public sealed class ShieldRig : IDisposable
         }
 
         horizontalFacing.Normalize();
-        var rightAxis = Vector3.Cross(Vector3.up, horizontalFacing);
-        var normal = rightAxis.normalized;
+        var right = Vector3.Cross(Vector3.up, horizontalFacing).normalized;
         var scale = Mathf.Clamp(_nativeSupportArmReach / HumanReferenceArmReach, 0.85f, 1.15f);
         // Bind-pose shoulder the calibration points were measured relative to.
         var measuredShoulder = new Vector3(-0.148f, 1.615f, -0.02f);
@@ -4621,12 +4621,12 @@ public sealed class ShieldRig : IDisposable
         // Map the bind-pose calibration onto the live shoulder in the character's
         // horizontal frame with world up, scaled by the measured arm reach.
         handWorld = ShieldGeometryMath.MapBindPosePointToLiveShoulder(
-            handWorld, measuredShoulder, shoulder, normal, Vector3.up, horizontalFacing, scale);
+            handWorld, measuredShoulder, shoulder, right, Vector3.up, horizontalFacing, scale);
         elbowWorld = ShieldGeometryMath.MapBindPosePointToLiveShoulder(
-            elbowWorld, measuredShoulder, shoulder, normal, Vector3.up, horizontalFacing, scale);
-        var worldNormal = normal * normalWorld.x + Vector3.up * normalWorld.y
+            elbowWorld, measuredShoulder, shoulder, right, Vector3.up, horizontalFacing, scale);
+        var worldNormal = right * normalWorld.x + Vector3.up * normalWorld.y
             + horizontalFacing * normalWorld.z;
-        var worldUp = normal * upWorld.x + Vector3.up * upWorld.y
+        var worldUp = right * upWorld.x + Vector3.up * upWorld.y
             + horizontalFacing * upWorld.z;
         normalWorld = worldNormal.normalized;
         upWorld = worldUp.normalized;
@@ -4821,7 +4821,7 @@ public sealed class ShieldRig : IDisposable
         }
         right.Normalize();
         var up = Vector3.Cross(normal, right).normalized;
-        var minimumSignedOverlap = float.PositiveInfinity;
+        var minimumSignedGap = float.PositiveInfinity;
         for (var headIndex = 0; headIndex < _headColliders.Length; headIndex++)
         {
             var headCollider = _headColliders[headIndex];
@@ -4855,20 +4855,20 @@ public sealed class ShieldRig : IDisposable
                 }
                 var plateSupport = ShieldGeometryMath.BoundsSupportRadius(
                     plateBounds.extents, normal);
-                var signedOverlap = ShieldGeometryMath.SignedPlaneSupportGap(
+                var signedGap = ShieldGeometryMath.SignedPlaneSupportGap(
                     plateBounds.center,
                     plateSupport,
                     headBounds.center,
                     headSupport,
                     normal);
-                minimumSignedOverlap = Mathf.Min(
-                    minimumSignedOverlap, signedOverlap);
+                minimumSignedGap = Mathf.Min(
+                    minimumSignedGap, signedGap);
             }
         }
-        if (!float.IsInfinity(minimumSignedOverlap))
+        if (!float.IsInfinity(minimumSignedGap))
         {
             _cachedHeadPlaneClearanceOffset = ShieldGeometryMath.RequiredPlaneClearanceOffset(
-                minimumSignedOverlap,
+                minimumSignedGap,
                 RaisedGuardHeadClearance,
                 RaisedGuardMaxTrackingLift);
         }
@@ -5176,7 +5176,7 @@ public sealed class ShieldRig : IDisposable
 
         if (pose == ShieldPose.Upright)
         {
-            var wideColumn = (variant & 1) == 0 ? -0.13f : ColumnForeAftOffset;
+            var wideColumn = (variant & 1) == 0 ? -ColumnForeAftOffset : ColumnForeAftOffset;
             return Vector3.up * UprightLift + horizontalFacing * wideColumn;
         }
 
