@@ -70,8 +70,8 @@ namespace Testudo {
     float instabilityElapsed=removedFromFormation?(m.KnockedSince<0f?0f:Time.time-m.KnockedSince)
       :(m.DisplacementSince<0f?0f:Time.time-m.DisplacementSince);
     bool instabilityLatched=PhalanxRanks.ShouldReleaseUnstableSlot(removedFromFormation,displacementCandidate,
-      displacementProgress,instabilityElapsed,0.55f,0.90f,
-      hardBreakaway,m.HardBreakawaySince<0f?0f:Time.time-m.HardBreakawaySince,0.45f);
+      displacementProgress,instabilityElapsed,KnockdownGraceSeconds,DisplacementGraceSeconds,
+      hardBreakaway,m.HardBreakawaySince<0f?0f:Time.time-m.HardBreakawaySince,HardBreakawayGraceSeconds);
     // Startup recovery and an ongoing wrap manoeuvre both override the latch. A wrap does not
     // override it if the soldier has broken away hard.
     if(startupRecovery)instabilityLatched=false;
@@ -172,12 +172,12 @@ namespace Testudo {
     var plannerSeats=new List<SarissaRearBalancePlanner.Seat>();
     // True when any seat with Row above 0 is held by a member of this group who is not confirmed
     // dead.
-    bool hasFrontRank=slots.Any(slot=>slot.Row>0&&slot.MemberKey>=0
-      &&_byKey.TryGetValue(slot.MemberKey,out var ownerr)
-      &&ownerr!=null&&ownerr.DeploymentGroupId==groupId&&ownerr.Unit!=null&&!ConfirmedDead(ownerr.Unit));
+    bool hasRearRank=slots.Any(slot=>slot.Row>0&&slot.MemberKey>=0
+      &&_byKey.TryGetValue(slot.MemberKey,out var owner)
+      &&owner!=null&&owner.DeploymentGroupId==groupId&&owner.Unit!=null&&!ConfirmedDead(owner.Unit));
     // Occupants of row 0 become movable only when no such member remains and the group is not
     // engaged.
-    bool canCloseCorpseCoverGap=survivors>0&&!hasFrontRank;
+    bool canCloseCorpseCoverGap=survivors>0&&!hasRearRank;
     foreach(var slot in slots){
      bool movable=slot.MemberKey>=0&&_byKey.TryGetValue(slot.MemberKey,out var owner)
       &&owner!=null&&owner.DeploymentGroupId==groupId
@@ -224,7 +224,7 @@ namespace Testudo {
      &&!member.ForwardCombatPriority&&!Live(member.FlankTarget)&&member.WrapPhase==PhalanxRanks.WrapPhase.None
      &&!member.TangleLiftActive&&!HasNativeWeaponReachTarget(member.Unit)
      &&Time.time>=member.StartupSlotReservedUntil
-     &&Time.time-member.AssignmentReassignedAt>=FrontThreatConeCosine;
+     &&Time.time-member.AssignmentReassignedAt>=.6f;
   }
   /// <summary>
   /// A null unit counts as not confirmed dead. Either death flag is enough.
@@ -236,7 +236,7 @@ namespace Testudo {
   /// </summary>
   void TryPlanDynamicAssignments(){
    if(_layout==null||Time.time<_nextDynamicAssignmentAt)return;
-   _nextDynamicAssignmentAt=Time.time+.16f;
+   _nextDynamicAssignmentAt=Time.time+DynamicAssignmentInterval;
    foreach(var pair in _layout.Slots.GroupBy(slot=>slot.GroupId)){
     if(!_motion.TryGetValue(pair.Key,out var motion)||motion==null)continue;
     if(motion.Engaged)continue;bool authorityActive=false,hasEmpty=false;
@@ -258,7 +258,7 @@ namespace Testudo {
       if(FlatDistance(Position(m.Unit),SlotWorld(slot))>=.45f)hasEmpty=true;
       _dynamicActors.Add(new DynamicFormationSlots.Actor{Key=m.Key,Team=(int)m.Unit.Team,GroupId=slot.GroupId,SlotId=m.SlotId,PreferredSlotId=m.DeploymentSlotId,
        Position=Position(m.Unit),Eligible=dynamicEligible,CanMove=dynamicEligible,
-       CanReassign=dynamicEligible&&Time.time-m.AssignmentReassignedAt>=FrontThreatConeCosine});}}
+       CanReassign=dynamicEligible&&Time.time-m.AssignmentReassignedAt>=.6f});}}
     // Unseated live members whose deployment seat is in this group join as actors with SlotId -1,
     // and they always count as a gap.
     foreach(var m in _members){
@@ -272,7 +272,7 @@ namespace Testudo {
        &&!BattleOrders.IsBroken(m.Unit)&&!KnockedDown(m.Unit)&&!hasUnknownLocomotionLease;
      _dynamicActors.Add(new DynamicFormationSlots.Actor{Key=m.Key,Team=(int)m.Unit.Team,GroupId=pair.Key,SlotId=-1,PreferredSlotId=m.DeploymentSlotId,
       Position=Position(m.Unit),Eligible=restorable,CanMove=restorable,
-      CanReassign=restorable&&Time.time-m.AssignmentReassignedAt>=FrontThreatConeCosine});
+      CanReassign=restorable&&Time.time-m.AssignmentReassignedAt>=.6f});
      hasEmpty=true;
     }
     // Planning needs a gap, no blocking activity and at least two seats.
@@ -326,17 +326,17 @@ namespace Testudo {
    foreach(var m in _members.ToArray()) if(m.Unit==null||!liveSet.Contains(m.Unit))Remove(m);
    // A fixed order (team, x, z, instance id) means new keys are handed out the same way for the
    // same spawn.
-   foreach(var untyped in sarissa.OrderBy(u=>(int)u.Team).ThenBy(u=>Position(u).x).ThenBy(u=>Position(u).z).ThenBy(u=>u.GetInstanceID()))
-    if(_keys.ContainsKey(untyped)){
-      var m=System.Linq.Enumerable.First(_members,x=>x.Unit==untyped);
+   foreach(var unit in sarissa.OrderBy(u=>(int)u.Team).ThenBy(u=>Position(u).x).ThenBy(u=>Position(u).z).ThenBy(u=>u.GetInstanceID()))
+    if(_keys.ContainsKey(unit)){
+      var m=System.Linq.Enumerable.First(_members,x=>x.Unit==unit);
       // Existing members only have their rig rebuilt when it is invalid. The old rig is disposed
       // first.
-      if(m.Rig==null||!m.Rig.IsValid){if(m.Rig!=null)m.Rig.Dispose();SarissaRig.TryCreate(untyped,out m.Rig);
+      if(m.Rig==null||!m.Rig.IsValid){if(m.Rig!=null)m.Rig.Dispose();SarissaRig.TryCreate(unit,out m.Rig);
       }
-    }else{int id=_nextKey++;SarissaRig.TryCreate(untyped,out var rig);
+    }else{int id=_nextKey++;SarissaRig.TryCreate(unit,out var rig);
       // Deployment position and facing are recorded only when the unit is first seen.
-      var m=new Member{Key=id,Unit=untyped,Rig=rig,DeploymentPosition=Position(untyped),DeploymentForward=Facing(untyped)};
-      _members.Add(m);_keys[untyped]=id;_byKey[id]=m;ByUnit[untyped]=m;if(untyped.api!=null)ByApi[untyped.api]=m;}
+      var m=new Member{Key=id,Unit=unit,Rig=rig,DeploymentPosition=Position(unit),DeploymentForward=Facing(unit)};
+      _members.Add(m);_keys[unit]=id;_byKey[id]=m;ByUnit[unit]=m;if(unit.api!=null)ByApi[unit.api]=m;}
   }
   /// <summary>
   /// Builds the layout only once and needs at least two live, unpossessed members. Without an
@@ -359,13 +359,13 @@ namespace Testudo {
    var rec=live.Select(m=>new FormationLayout.Member{Key=m.Key,Team=(int)m.Unit.Team,DeploymentGroup=BattleOrders.FormationId(m.Unit),
      Position=m.DeploymentPosition,Forward=m.DeploymentForward,Eligible=true,Alive=true}).ToList();
    if(rec.Count<2)return;
-   _layout=FormationLayout.CreateDeployment(rec,.72f,RankSpacing,RecruitmentRadius,GroupingBand,.72f);
+   _layout=FormationLayout.CreateDeployment(rec,ColumnSpacing,RankSpacing,RecruitmentRadius,GroupingBand,FacingCosine);
    ApplyLongFrontLayout(_layout);CacheSlots();
    // Register each slot at its computed startup seat.
    foreach(var slot in _layout.Slots){
     // Seated members get an 8-second startup reservation, which ReconcileLiveAssignments and
     // RearBalanceMovable both read.
-    if(_byKey.TryGetValue(slot.MemberKey,out var m)){m.SlotId=slot.Id;m.DeploymentSlotId=slot.Id;m.DeploymentGroupId=slot.GroupId;m.DeploymentColumn=slot.Column;m.Slot=slot;m.StartupSlotReservedUntil=Time.time+8f;}
+    if(_byKey.TryGetValue(slot.MemberKey,out var m)){m.SlotId=slot.Id;m.DeploymentSlotId=slot.Id;m.DeploymentGroupId=slot.GroupId;m.DeploymentColumn=slot.Column;m.Slot=slot;m.StartupSlotReservedUntil=Time.time+StartupSlotReservationSeconds;}
     string ck=ColumnKey(slot.GroupId,slot.Column);
     var col=_columns.TryGetValue(ck,out var gotColumn)?gotColumn:_columns[ck]=new List<FormationLayout.Slot>();col.Add(slot);
     var grp=_groups.TryGetValue(slot.GroupId,out var gotGroup)?gotGroup:_groups[slot.GroupId]=new List<FormationLayout.Slot>();grp.Add(slot);}

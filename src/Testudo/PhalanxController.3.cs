@@ -62,7 +62,7 @@ namespace Testudo
                     // RankSpacingForGroup and CacheSlots report for long fronts. A slot that
                     // cannot be mapped keeps its old row, column and position.
                     if (!LongFrontFormationMath.TryMapCell(slot.Row, slot.Column, top, left,
-                        width, depth, tailCount, tailLeft, 0.68f, 0.90f, out cell)) continue;
+                        width, depth, tailCount, tailLeft, LongFrontColumnSpacing, LongFrontRankSpacing, out cell)) continue;
                     slot.Row = cell.Row;
                     slot.Column = cell.Column;
                     slot.LocalPosition = new Vector3(cell.LocalX, 0f, cell.LocalZ);
@@ -108,7 +108,7 @@ namespace Testudo
 
         private float RankSpacingForGroup(int groupId)
         {
-            return _longFrontGroups.Contains(groupId) ? 0.90f : RankSpacing;
+            return _longFrontGroups.Contains(groupId) ? LongFrontRankSpacing : RankSpacing;
         }
 
         private bool HasAuthoritativeBattleRoster()
@@ -269,7 +269,7 @@ namespace Testudo
                 _autoDimensionsByDeployment[group.Key] = new LongFrontDimensions
                 {
                     Width = width,
-                    LateralSpacing = 0.68f, RankSpacing = 0.90f
+                    LateralSpacing = LongFrontColumnSpacing, RankSpacing = LongFrontRankSpacing
                 };
             }
         }
@@ -342,7 +342,7 @@ namespace Testudo
             {
                 Key = m.Key, Team = (int)m.Unit.Team, DeploymentGroup = ArcherVolley.BattleOrders.FormationId(m.Unit),
                 Position = m.DeploymentPosition, Forward = m.DeploymentForward, Eligible = true, Alive = true
-            }).ToList(), 0.72f, RankSpacing, RecruitmentRadius, GroupingBand, 0.72f);
+            }).ToList(), ColumnSpacing, RankSpacing, RecruitmentRadius, GroupingBand, FacingCosine);
             // New ids start one past the current highest. For example, if the largest group id is
             // 4, late groups 0 and 1 become 5 and 6. Slot ids are shifted the same way, so they
             // never collide.
@@ -422,7 +422,7 @@ namespace Testudo
                 var groupSlots = pair.ToList();
                 FormationLayout.GroupFrame frame;
                 if (!_layout.GroupFrames.TryGetValue(pair.Key, out frame)) continue;
-                float lateral = _longFrontGroups.Contains(pair.Key) ? 0.68f : 0.72f;
+                float lateral = _longFrontGroups.Contains(pair.Key) ? LongFrontColumnSpacing : ColumnSpacing;
                 float rankSpacing = RankSpacingForGroup(pair.Key);
                 int maxRow = groupSlots.Max(slot => slot.Row);
                 int columns = (groupSlots.Max(slot => slot.Column)

@@ -26,7 +26,7 @@ namespace Testudo
         /// flattened distance to the current anchor, floored at 0.001 so a point on the anchor
         /// cannot divide by zero. Example on x: 0, 2 and 10 give a mean of 4; the weights are 1/4,
         /// 1/2 and 1/6, so the next anchor is about 2.91, moving toward the middle value 2. The
-        /// iteration cap is LargeShaftRefreshMemberThreshold.
+        /// iteration cap is 32.
         /// </summary>
         private static Vector3 GeometricMedianXZ(IList<Vector3> points)
         {
@@ -34,7 +34,7 @@ namespace Testudo
             foreach (Vector3 p in points)
                 anchor += p;
             anchor /= points.Count;
-            for (int iteration = 0; iteration < LargeShaftRefreshMemberThreshold; iteration++)
+            for (int iteration = 0; iteration < 32; iteration++)
             {
                 Vector3 weighted = Vector3.zero;
                 float total = 0f;
@@ -464,7 +464,7 @@ namespace Testudo
                 motion.Engaged,
                 motion.AssemblyComplete,
                 Time.time - motion.AssemblyStartedAt,
-                8f);
+                StartupAssemblyWindow);
             if (!manualOrder)
                 motion.Heading = PhalanxRanks.TurnHeading(
                     motion.Heading,
@@ -494,8 +494,8 @@ namespace Testudo
                             homeDistance,
                             FlatDistance(Position(member.Unit), baseTarget + offset));
                     measured++;
-                    // homeRecent counts members whose lag is within the WrapCooldownSeconds value.
-                    if (homeDistance <= WrapCooldownSeconds)
+                    // homeRecent counts members whose lag is within 1.1.
+                    if (homeDistance <= 1.1f)
                         homeRecent++;
                     radius = Mathf.Max(radius, homeDistance);
                 }
@@ -598,10 +598,9 @@ namespace Testudo
                     && member.Slot != null
                     && member.Slot.Row <= 1)
                 {
-                    Vector3 up = Vector3.up;
                     // In Unity's coordinates, Cross(up, forward) points to the right: forward
                     // (0,0,1) gives (1,0,0).
-                    Vector3 right = Vector3.Cross(up, Flat(motion.Heading).normalized)
+                    Vector3 right = Vector3.Cross(Vector3.up, Flat(motion.Heading).normalized)
                         .normalized;
                     Vector3 toTarget = Flat(Position(closeTarget) - Position(member.Unit));
                     float side = Mathf.Clamp(
@@ -625,8 +624,8 @@ namespace Testudo
                         if (enemyDistance <= member.Unit.m_AttackDistance + 1f)
                             offset += Flat(motion.Heading) * Mathf.Clamp(
                                 enemyDistance - desired,
-                                -0.3f,
-                                0.3f);
+                                -FrontFootworkOffset,
+                                FrontFootworkOffset);
                     }
                     member.LocalSlotOffset = PhalanxRanks.ClampSlotOffset(
                         offset,
@@ -773,7 +772,7 @@ namespace Testudo
                     : Flat(hip.GetPointVelocity(Position(member.Unit)) - targetVelocity);
                 // Settled means within 0.5 of the slot and moving no faster than 0.3 relative to
                 // the slot's own motion, so a block drifting with its anchor can still settle.
-                if (toHome.magnitude > 0.5f
+                if (toHome.magnitude > StartupAssemblyRadius
                     || relativeVelocity.magnitude > 0.3f)
                     eligible = false;
             }
@@ -792,7 +791,7 @@ namespace Testudo
             {
                 motion.AssemblySettledSince = Time.time;
             }
-            else if (Time.time - motion.AssemblySettledSince >= 2f)
+            else if (Time.time - motion.AssemblySettledSince >= StartupAssemblyDwell)
             {
                 motion.AssemblyComplete = true;
             }
@@ -882,7 +881,7 @@ namespace Testudo
 
         /// <summary>
         /// Starts a wrap only when the member is rearmed, meaning near its slot (within
-        /// FineCenterGaitPositionGain) and past WrapRearmAt. PhalanxRanks must also allow the start
+        /// 0.8) and past WrapRearmAt. PhalanxRanks must also allow the start
         /// and produce offsets no larger than WrapMaximumOffset. The slot, group and heading stored
         /// here are what UpdateWrapState later checks to abandon the wrap.
         /// </summary>
@@ -897,7 +896,7 @@ namespace Testudo
                 return false;
             bool rearmed = PhalanxRanks.IsWrapRearmed(
                 FlatDistance(Position(member.Unit), SlotWorld(member.Slot))
-                    <= FineCenterGaitPositionGain,
+                    <= 0.8f,
                 Time.time >= member.WrapRearmAt);
             if (!PhalanxRanks.ShouldBeginWrap(
                 true,
@@ -962,7 +961,7 @@ namespace Testudo
                     Position(member.WrapTarget)) <= 6.2f;
             bool invalid = PhalanxRanks.ShouldReturnFromWrap(
                 Time.time - member.WrapStartedAt,
-                7f,
+                WrapTimeoutSeconds,
                 targetCurrent,
                 headingCurrent,
                 sameContext,
@@ -986,8 +985,8 @@ namespace Testudo
                 FlatDistance(Position(member.Unit), home),
                 invalid,
                 Time.time - member.WrapStartedAt,
-                7f,
-                0.55f);
+                WrapTimeoutSeconds,
+                WrapHomeTolerance);
             // On reaching Idle, the target is cleared and WrapRearmAt is set WrapCooldownSeconds
             // ahead, which BeginWrap checks.
             if (previous != PhalanxRanks.WrapPhase.Idle

@@ -18,7 +18,6 @@ using HarmonyLib;
 using Landfall.TABS;
 using Landfall.TABS.AI;
 using UnityEngine;
-using File = Testudo.PhalanxRanks;
 
 namespace Testudo {
 	internal sealed partial class PhalanxController : MonoBehaviour {
@@ -31,7 +30,7 @@ namespace Testudo {
 		private Vector3 SlotMotionTarget(Member member, FormationLayout.Slot slot) {
 			if (member != null && member.MovementTargetSlotId == slot.Id) return member.MovementTarget;
 			Vector3 basic = IsYielding(member) ? GetHandoffTarget(member, SlotWorld(slot)) : SlotWorld(slot);
-			if (member != null && member.FlankTarget == null && slot.Row <= 1) basic += PhalanxRanks.ClampSlotOffset(member.LocalSlotOffset, 0.45f);
+			if (member != null && member.FlankTarget == null && slot.Row <= 1) basic += PhalanxRanks.ClampSlotOffset(member.LocalSlotOffset, LocalSlotOffset);
 			return basic;
 		}
 		/// <summary>
@@ -78,7 +77,7 @@ namespace Testudo {
 			FormationLayout.Slot slot = member.Slot;
 			// A returning member that is not wrapping heads straight for its slot's world position
 			// and bypasses GetMovementTarget.
-			Vector3 slotTarget = ((member.ReturningToFormation && slot != null && member.WrapPhase == File.WrapPhase.None) ? SlotWorld(slot) : _instance.GetMovementTarget(member, slot));
+			Vector3 slotTarget = ((member.ReturningToFormation && slot != null && member.WrapPhase == PhalanxRanks.WrapPhase.None) ? SlotWorld(slot) : _instance.GetMovementTarget(member, slot));
 			Vector3 target = _instance.GetHandoffTarget(member, slotTarget);
 			Vector3 error = target - Position(unit); error.y = 0f;
 			int fastDeploymentGroup = slot == null ? member.DeploymentGroupId : slot.GroupId;
@@ -131,7 +130,7 @@ namespace Testudo {
 		/// set to -1 so the next active call reseeds the speed filter.
 		/// </summary>
 		private static void ApplyFineCenterGaitPulse(ref Vector3 force, Member member, Rigidbody body, FormationLayout.Slot slot, GroupMotion motion, bool yielding) {
-			if (member == null || !member.FineCenteringActive || slot == null || motion == null || motion.Engaged || motion.Travel.sqrMagnitude < 0.1f || member.ReturningToFormation || member.WrapPhase != File.WrapPhase.None || member.ForwardCombatPriority || member.TangleLiftActive || yielding || (_instance != null && _instance.IsYielding(member)) || IsNearbyFlankTarget(member, member.FlankTarget) || HasNativeWeaponReachTarget(member.Unit) || !OwnsFineCentering(member.Unit, member.FineCenteringTarget)) {
+			if (member == null || !member.FineCenteringActive || slot == null || motion == null || motion.Engaged || motion.Travel.sqrMagnitude < 0.1f || member.ReturningToFormation || member.WrapPhase != PhalanxRanks.WrapPhase.None || member.ForwardCombatPriority || member.TangleLiftActive || yielding || (_instance != null && _instance.IsYielding(member)) || IsNearbyFlankTarget(member, member.FlankTarget) || HasNativeWeaponReachTarget(member.Unit) || !OwnsFineCentering(member.Unit, member.FineCenteringTarget)) {
 				if (member != null) member.FineCenterGaitSampleAt = -1f;
 				return;
 			}
@@ -145,23 +144,23 @@ namespace Testudo {
 			Vector3 bodyHorizontal = body.GetPointVelocity(Position(member.Unit)); bodyHorizontal.y = 0f;
 			// Velocity relative to the slot frame (FineCenterFrameVelocity), projected on the
 			// heading, is the raw sample for the filter below.
-			float smoothedForward = Vector3.Dot(bodyHorizontal - member.FineCenterFrameVelocity, heading);
+			float sampledForward = Vector3.Dot(bodyHorizontal - member.FineCenterFrameVelocity, heading);
 			float instant = Time.fixedTime;
 			if (member.FineCenterGaitSampleAt < 0f) {
-				member.FineCenterGaitRelativeSpeed = smoothedForward;
+				member.FineCenterGaitRelativeSpeed = sampledForward;
 				member.FineCenterGaitSampleAt = instant;
 			} else if (instant > member.FineCenterGaitSampleAt) {
 				// Blends exponentially by elapsed time over FineCenterGaitVelocitySmoothSeconds.
 				// Half that window moves the stored speed halfway toward the sample. Calls within
 				// the same fixed step do not update it.
 				float smoothing = Mathf.Clamp01((instant - member.FineCenterGaitSampleAt) / FineCenterGaitVelocitySmoothSeconds);
-				member.FineCenterGaitRelativeSpeed += (smoothedForward - member.FineCenterGaitRelativeSpeed) * smoothing;
+				member.FineCenterGaitRelativeSpeed += (sampledForward - member.FineCenterGaitRelativeSpeed) * smoothing;
 				member.FineCenterGaitSampleAt = instant;
 			}
 			float impact = bodyHorizontal.magnitude;
 			// A body moving faster than FineCenterImpactSpeedLimit gets no pulse.
 			if (impact > FineCenterImpactSpeedLimit) return;
-			float multiplier = SarissaReturnMath.MovingGaitPulseMultiplier(forward, member.FineCenterGaitRelativeSpeed, FineCenterGaitPositionGain, 0.18f, FineCenterGaitMaximumBoost, 0.3f);
+			float multiplier = SarissaReturnMath.MovingGaitPulseMultiplier(forward, member.FineCenterGaitRelativeSpeed, FineCenterGaitPositionGain, FineCenterGaitDamping, FineCenterGaitMaximumBoost, FineCenterGaitMaximumBrake);
 			// A multiplier of 1 leaves the force unchanged. For example, a forward component of 2
 			// with a multiplier of 1.3 adds 0.6 along the heading.
 			force += heading * (forwardCommand * (multiplier - 1f));
@@ -185,13 +184,13 @@ namespace Testudo {
 				Vector3 travel = motion == null || motion.Engaged ? Vector3.zero : motion.Travel * MarchSpeed;
 				// The catch-up shares FormationCatchupSpeed as both its own cap and the cap on
 				// travel plus catch-up.
-				Vector3 catchup = Vector3.ClampMagnitude(error * 1.8f, FormationCatchupSpeed);
+				Vector3 catchup = Vector3.ClampMagnitude(error * FormationCatchupPositionGain, FormationCatchupSpeed);
 				return Vector3.ClampMagnitude(travel + catchup, FormationCatchupSpeed);
 			}
 			if (member.ReturningToFormation) {
 				return SarissaReturnMath.BuildCommand(error, requestedSpeed, motion.Travel * MarchSpeed, 1.8f);
 			}
-			if (slot != null && member.WrapPhase == File.WrapPhase.None)
+			if (slot != null && member.WrapPhase == PhalanxRanks.WrapPhase.None)
 				return motion.Travel * MarchSpeed + Vector3.ClampMagnitude(PhalanxRanks.ClampSlotOffset(error, 1.25f) * 1.25f, 0.55f);
 			// Moves toward the target at min(MarchSpeed, distance), so the unit slows once it is
 			// within MarchSpeed units. A zero error gives a zero vector.
@@ -204,7 +203,7 @@ namespace Testudo {
 		/// reach targets, possession, manual orders, broken or knocked-down states all exclude it.
 		/// </summary>
 		private static bool ShouldUseCasualtyRefillFixedMotor(Member member, GroupMotion motion) {
-			if (member == null || member.Unit == null || motion == null || motion.Engaged || !IsControlled(member) || member.Unit.data == null || !member.Unit.data.isGrounded || member.Unit.Hip == null || IsPossessed(member.Unit) || BattleOrders.HasManualOrder(member.Unit) || BattleOrders.IsBroken(member.Unit) || KnockedDown(member.Unit) || member.ForwardCombatPriority || Live(member.FlankTarget) || member.WrapPhase != File.WrapPhase.None || member.TangleLiftActive || HasNativeWeaponReachTarget(member.Unit) || member.Slot == null) return false;
+			if (member == null || member.Unit == null || motion == null || motion.Engaged || !IsControlled(member) || member.Unit.data == null || !member.Unit.data.isGrounded || member.Unit.Hip == null || IsPossessed(member.Unit) || BattleOrders.HasManualOrder(member.Unit) || BattleOrders.IsBroken(member.Unit) || KnockedDown(member.Unit) || member.ForwardCombatPriority || Live(member.FlankTarget) || member.WrapPhase != PhalanxRanks.WrapPhase.None || member.TangleLiftActive || HasNativeWeaponReachTarget(member.Unit) || member.Slot == null) return false;
 			int unitId = member.Unit.GetInstanceID();
 			bool impactReady = CasualtyRefillCatchup.IsImpactReady(unitId, Time.time, member.Unit.data.isGrounded && !KnockedDown(member.Unit));
 			if (!impactReady && !CasualtyRefillCatchup.IsActive(unitId, Time.time)) return false;
@@ -221,7 +220,7 @@ namespace Testudo {
 			bool casualtyOwns = CasualtyRefillCatchup.IsActive(member.Unit.GetInstanceID(), Time.time);
 			bool impactReady = casualtyOwns || CasualtyRefillCatchup.IsImpactReady(member.Unit.GetInstanceID(), Time.time, member.Unit.data.isGrounded && !KnockedDown(member.Unit));
 			if (!casualtyOwns && !impactReady) return true;
-			Vector3 motionTarget = member.ReturningToFormation && member.Slot != null && member.WrapPhase == File.WrapPhase.None ?
+			Vector3 motionTarget = member.ReturningToFormation && member.Slot != null && member.WrapPhase == PhalanxRanks.WrapPhase.None ?
 				SlotWorld(member.Slot) : _instance.GetMovementTarget(member, member.Slot);
 			Vector3 target = _instance.GetHandoffTarget(member, motionTarget);
 			Vector3 commandedTravel = motion.Engaged ? Vector3.zero : motion.Travel * MarchSpeed;
@@ -246,17 +245,16 @@ namespace Testudo {
 		/// <summary>
 		/// Decides whether travel direction governs facing. Returning members always own it.
 		/// Otherwise the member must be unwrapped, have no flank target, belong to a marching
-		/// group, and its command direction's dot with travel must reach the value of
-		/// FineCenterGaitPositionGain.
+		/// group, and its command direction's dot with travel must reach 0.8.
 		/// </summary>
 		private static bool OwnsTravelLook(Member member, GroupMotion motion, Vector3 command) {
 			if (member == null || command.sqrMagnitude < 0.001f) return false;
 			if (member.ReturningToFormation) return true;
-			return member.WrapPhase == File.WrapPhase.None &&
+			return member.WrapPhase == PhalanxRanks.WrapPhase.None &&
 				member.FlankTarget == null &&
 				motion != null && !motion.Engaged && motion.Travel.sqrMagnitude > 0.1f &&
 				Vector3.Dot(command.normalized, motion.Travel.normalized) >=
-					FineCenterGaitPositionGain;
+					0.8f;
 		}
 		/// <summary>
 		/// Checks in order: tangle lift suppresses, returning suppresses, forward combat priority
@@ -335,7 +333,7 @@ namespace Testudo {
 			GroupMotion motion;
 			if (_instance == null || !_instance._motion.TryGetValue(group, out motion)) return false;
 			Vector3 towardTarget = Flat(targetPosition - Position(unit)).normalized;
-			if (member.WrapPhase == File.WrapPhase.None)
+			if (member.WrapPhase == PhalanxRanks.WrapPhase.None)
 				return Vector3.Dot(towardTarget, Flat(motion.Heading).normalized) < 0.55f;
 			return true;
 		}
@@ -478,7 +476,7 @@ namespace Testudo {
 		/// </summary>
 		private bool TryFineCenterControlled(Member member, FormationLayout.Slot slot, Rigidbody body) {
 			bool tangleLift = member != null && member.TangleLiftActive && IsTangleManaged(member);
-			if (member == null || slot == null || !IsControlled(member) || member.Unit.data == null || !member.Unit.data.isGrounded || member.WrapPhase != File.WrapPhase.None || member.ReturningToFormation || (!tangleLift && !(!IsYielding(member) && !member.ForwardCombatPriority && member.LocalSlotOffset.sqrMagnitude < 0.01f && !IsNearbyFlankTarget(member, member.FlankTarget) && GetKnownWeaponReachThreat(member, slot.GroupId, Mathf.Max(0f, member.Unit.m_AttackDistance)) == null))) {
+			if (member == null || slot == null || !IsControlled(member) || member.Unit.data == null || !member.Unit.data.isGrounded || member.WrapPhase != PhalanxRanks.WrapPhase.None || member.ReturningToFormation || (!tangleLift && !(!IsYielding(member) && !member.ForwardCombatPriority && member.LocalSlotOffset.sqrMagnitude < 0.01f && !IsNearbyFlankTarget(member, member.FlankTarget) && GetKnownWeaponReachThreat(member, slot.GroupId, Mathf.Max(0f, member.Unit.m_AttackDistance)) == null))) {
 				if (member != null) { member.FineCenteringActive = false; member.FineCenterSampleAt = -1f; }
 				return false;
 			}

@@ -260,7 +260,7 @@ internal sealed partial class PhalanxController : MonoBehaviour
         }
         PhalanxHeadingMath.UpdateTarget(motion.Heading, candidate, ref motion.TargetHeading,
             ref motion.PendingHeading, ref motion.PendingHeadingSince, ref motion.HasHeadingTarget,
-            ref motion.LastHeadingEvidence, Time.time, 1.25f, HeadingDeadband, 8f);
+            ref motion.LastHeadingEvidence, Time.time, NewFrontStableSeconds, HeadingDeadband, 8f);
     }
 
     /// <summary>

@@ -615,7 +615,7 @@ namespace Testudo
                 // An airborne member may still resume if it is not knocked down and sinceGrounded
                 // is within 0.15 s, so brief hops do not drop it from planning.
                 bool resumable_early = movable && !grounded && !KnockedDown(member.Unit)
-                    && member.Unit.data.sinceGrounded <= InitialRosterStableSeconds;
+                    && member.Unit.data.sinceGrounded <= 0.15f;
                 // A slotless member's home is its movement target.
                 Vector3 home_position = member.Slot == null ? member.MovementTarget : SlotWorld(member.Slot);
                 plan.Members.Add(new FormationVacancyHandoff.Member

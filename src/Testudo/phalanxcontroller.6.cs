@@ -40,7 +40,7 @@ internal sealed partial class PhalanxController : MonoBehaviour
         var distance = Mathf.Sqrt(error.sqrMagnitude);
         // Hysteresis: a member engages at 0.72 m or less but stays held until it passes 0.95 m.
         // This keeps a unit hovering near 0.8 m from toggling every step.
-        var releaseDistance = member.FineCenteringActive ? .95f : .72f;
+        var releaseDistance = member.FineCenteringActive ? FineCenterExitDistance : FineCenterEnterDistance;
         if (distance > releaseDistance)
         {
             member.FineCenteringActive = false;
@@ -61,9 +61,9 @@ internal sealed partial class PhalanxController : MonoBehaviour
         // velocity, and is bounded using MarchSpeed. The acceleration step then limits it by
         // FineCenterImpactSpeedLimit.
         var command = SarissaReturnMath.CenterVelocity(error, actual,
-            frameVelocity, MarchSpeed, 1.8f, 1.8f);
+            frameVelocity, MarchSpeed, FineCenterPositionGain, FineCenterDamping);
         var acceleration = SarissaReturnMath.CenterAcceleration(command,
-            actual, 1.5f, FineCenterImpactSpeedLimit);
+            actual, FineCenterAcceleration, FineCenterImpactSpeedLimit);
         // Accelerations below 1e-7 squared are skipped so a settled body is not woken every step.
         // The method still returns true, because centering keeps ownership.
         if (acceleration.sqrMagnitude > .0000001f)
@@ -205,8 +205,9 @@ internal sealed partial class PhalanxController : MonoBehaviour
             var assignedTarget = SlotWorld(slot);
             var targetVelocity = SampleAssemblyTargetVelocity(member, slot.Id, assignedTarget);
             if (FormationAssemblyMotor.TryGetAcceleration(position, body.GetPointVelocity(position),
-                assignedTarget, targetVelocity, StartupAssemblyMotorRadius, 2.75f, 8f,
-                DisplacementDistance, HardBreakawayDistance, out var assemblyAcceleration))
+                assignedTarget, targetVelocity, StartupAssemblyMotorRadius, FormationAssemblyMotor.MaxVelocityCorrection,
+                FormationAssemblyMotor.MaxAcceleration, FormationAssemblyMotor.PositionGain,
+                FormationAssemblyMotor.VelocityDamping, out var assemblyAcceleration))
             {
                 assemblyAcceleration *= UpdateStartupMotorPostureScale(member);
                 if (assemblyAcceleration.sqrMagnitude > .0001f)
@@ -228,9 +229,9 @@ internal sealed partial class PhalanxController : MonoBehaviour
         var destinationChange = target - member.SteeringTarget;
         destinationChange.y = 0f;
         // Progress tracking restarts when there is no sample yet, or when the destination's
-        // squared horizontal change exceeds RankPoseLagRefreshInterval. The infinite distance
+        // squared horizontal change exceeds 0.25. The infinite distance
         // keeps any earlier measurement from carrying over.
-        if (member.SteeringSampleAt < 0f || destinationChange.sqrMagnitude > RankPoseLagRefreshInterval)
+        if (member.SteeringSampleAt < 0f || destinationChange.sqrMagnitude > .25f)
         {
             member.SteeringTarget = target;
             member.SteeringSampleAt = Time.time;
@@ -248,7 +249,7 @@ internal sealed partial class PhalanxController : MonoBehaviour
             member.SteeringProgressAt = Time.time;
             member.SteeringDistance = remaining.magnitude;
         }
-        else if (Time.time - member.SteeringSampleAt >= MovementFacingMinimumDistance)
+        else if (Time.time - member.SteeringSampleAt >= .12f)
         {
             if (PhalanxRanks.HasMadeDisplacementProgress(
                 member.SteeringDistance, remaining.magnitude, .05f))
@@ -274,7 +275,7 @@ internal sealed partial class PhalanxController : MonoBehaviour
             var command = member.ReturningToFormation
                 ? SarissaReturnMath.BuildCommand(remaining,
                     GetFormationCommandSpeed(member, remaining), motion.Travel * MarchSpeed, 1.8f)
-                : FormationGridMath.BuildMarchCommand(remaining, motion.Travel, MarchSpeed, 1.25f, .68f,
+                : FormationGridMath.BuildMarchCommand(remaining, motion.Travel, MarchSpeed, SlotCorrectionLimit, FallbackSlotCorrectionSpeed,
                     slot != null && member.WrapPhase == PhalanxRanks.WrapPhase.None);
             var yielding = !member.ForwardCombatPriority && IsYielding(member);
             var combatPressure = member.ForwardCombatPriority;
@@ -290,7 +291,7 @@ internal sealed partial class PhalanxController : MonoBehaviour
             if (yielding)
             {
                 var trailing = motion.Engaged ? Vector3.zero : motion.Travel * MarchSpeed;
-                var catchUp = Vector3.ClampMagnitude(remaining * 1.8f,
+                var catchUp = Vector3.ClampMagnitude(remaining * FormationCatchupPositionGain,
                     FormationCatchupSpeed);
                 command = Vector3.ClampMagnitude(trailing + catchUp,
                     FormationCatchupSpeed);
@@ -316,7 +317,7 @@ internal sealed partial class PhalanxController : MonoBehaviour
             var maxForce = member.ReturningToFormation || yielding
                 ? FineCenterImpactSpeedLimit : 1.83f;
             var force = FormationGridMath.BoundedMarchFeedback(command, actual,
-                1.5f, maxForce, 2.5f);
+                FallbackSteeringAcceleration, maxForce, 2.5f);
             // Forces with a squared size of 0.02 or less are skipped, so sleeping bodies are not
             // woken for negligible pushes.
             if (force.sqrMagnitude > .02f)
@@ -375,7 +376,7 @@ internal sealed partial class PhalanxController : MonoBehaviour
         var rawTarget = SarissaFormUpMath.PostureScale(hipUp, bodyUp,
             headHeight, headDistance);
         member.StartupMotorPostureScale = SarissaFormUpMath.MoveTowards(
-            member.StartupMotorPostureScale, rawTarget, 4f,
+            member.StartupMotorPostureScale, rawTarget, StartupMotorPostureResponse,
             Time.fixedDeltaTime);
         return member.StartupMotorPostureScale;
     }
@@ -392,11 +393,11 @@ internal sealed partial class PhalanxController : MonoBehaviour
         return member != null && slot != null && motion != null &&
             motion.GroupActive && !motion.AssemblyComplete &&
             !motion.Engaged && Time.time >= motion.AssemblyStartedAt &&
-            Time.time - motion.AssemblyStartedAt < 8f &&
+            Time.time - motion.AssemblyStartedAt < StartupAssemblyMotorWindow &&
             IsMemberActive(member) && member.Unit.data != null &&
             member.Unit.data.isGrounded && !KnockedDown(member.Unit) &&
             !ArcherVolley.BattleOrders.HasManualOrder(member.Unit) && !IsPossessed(member.Unit) &&
-            Time.time - motion.AssemblyStartedAt < 8f &&
+            Time.time - motion.AssemblyStartedAt < StartupAssemblyMotorWindow &&
             member.WrapPhase == PhalanxRanks.WrapPhase.None &&
             !member.ForwardCombatPriority && !Live(member.FlankTarget) &&
             !member.TangleLiftActive && !member.TangleManualLowering &&
@@ -576,7 +577,7 @@ internal sealed partial class PhalanxController : MonoBehaviour
                     (member.HasSettledSlot || member.AssignmentReassigned) &&
                     (distance > FormationCatchupEnterDistance || frontOfLine) &&
                     (member.AssignmentReassigned || member.DisplacementSince >= 0f &&
-                     Time.time - member.DisplacementSince >= .18f);
+                     Time.time - member.DisplacementSince >= FormationCatchupDisplacementSeconds);
         var returning = member.ReturningToFormation || rerank;
         // The member is left to its own combat when it has a nearby flank target, a slot offset
         // over 0.1 m, or a native close target. Returning or re-ranking overrides this.
@@ -600,12 +601,12 @@ internal sealed partial class PhalanxController : MonoBehaviour
         if (returnlessFrontApproach && commandDistance <= InitialAssemblyReachedDistance)
             member.HasReachedAssignedSlot = true;
         var initialReturn = SarissaReturnMath.ShouldEnterInitialAssembly(true,
-            returnlessFrontApproach, member.HasReachedAssignedSlot, commandDistance, .9f);
+            returnlessFrontApproach, member.HasReachedAssignedSlot, commandDistance, InitialAssemblyEnterDistance);
         // A minor approach applies after the slot was reached, while not engaged, and when the
         // member is more than 0.95 m from the slot.
         var minorApproach = member.Slot != null && member.HasReachedAssignedSlot &&
             member.WrapPhase == PhalanxRanks.WrapPhase.None &&
-            !nativeCloseTarget && !motion.Engaged && commandDistance > .95f;
+            !nativeCloseTarget && !motion.Engaged && commandDistance > MinorSlotReturnDistance;
         // The error is taken along the heading. When the row has a median lag, the error is made
         // relative to that rank, so a whole rank lagging evenly does not send every member back.
         // Slotless members look up key -1.
@@ -617,7 +618,7 @@ internal sealed partial class PhalanxController : MonoBehaviour
             homeError = SarissaReturnMath.RankRelativeLongitudinalError(homeError, rankLag);
         }
         var minorCorrection = SarissaReturnMath.ShouldEnterMinorCorrection(
-            minorApproach, homeError, .95f);
+            minorApproach, homeError, MinorSlotReturnDistance);
         // A minor correction must persist for 0.3 s before it starts a return. The start time is
         // stamped once and cleared as soon as the condition lapses.
         if (minorCorrection)
@@ -630,7 +631,7 @@ internal sealed partial class PhalanxController : MonoBehaviour
             member.MinorSlotDisplacementSince = -1f;
         }
         var minorEntry = minorCorrection &&
-            Time.time - member.MinorSlotDisplacementSince >= .3f;
+            Time.time - member.MinorSlotDisplacementSince >= MinorSlotReturnDelay;
         var wasSettled = member.HasSettledSlot || member.AssignmentReassigned;
         var returnEntry = member.Slot != null && wasSettled &&
             distance > FormationCatchupEnterDistance &&
@@ -645,7 +646,7 @@ internal sealed partial class PhalanxController : MonoBehaviour
             : Time.time - member.DisplacementSince;
         if (!member.ReturningToFormation &&
             (SarissaReturnMath.ShouldEnter(true, wrapReturn, entirePath, wasSettled,
-                                           returnEntry, authoritativeSince, .18f) ||
+                                           returnEntry, authoritativeSince, FormationCatchupDisplacementSeconds) ||
              initialReturn || minorEntry))
         {
             member.ReturningToFormation = true;
@@ -739,7 +740,7 @@ internal sealed partial class PhalanxController : MonoBehaviour
         }
         // The cache is cleared before the checks, so any failed lookup keeps returning null until
         // the next refresh.
-        member.NativeTargetSampleAt = Time.time + .1f;
+        member.NativeTargetSampleAt = Time.time + NativeTargetSampleInterval;
         member.NativeCloseTarget = null;
         if (member == null || member.Unit == null || member.Unit.data == null ||
             TargetMainRigField == null || TargetDataField == null) return null;
