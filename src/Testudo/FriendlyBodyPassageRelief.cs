@@ -325,9 +325,9 @@ namespace Testudo
             // the end of the scan.
             cursor = members.Count == 0 ? 0 : ((cursor % members.Count) + members.Count) % members.Count;
             int examined = 0;
-            int collidersExamined = 0;
+            int blockersVisited = 0;
             // Stops after 4 considered pairs or 64 visited blocker samples, whichever comes first.
-            for (int step = 0; step < members.Count && examined < 4 && collidersExamined < MaxCorpseCandidateColliders; step++)
+            for (int step = 0; step < members.Count && examined < 4 && blockersVisited < MaxCorpseCandidateColliders; step++)
             {
                 MemberSample mover = members[(cursor + step) % members.Count];
                 if (mover.GroupId != groupId || !IsEligible(mover) || !IsStalled(groupId, mover, now))
@@ -336,8 +336,8 @@ namespace Testudo
                 // floors.
                 int x = Grid(mover.Position.x);
                 int z = Grid(mover.Position.z);
-                for (int dz = -1; dz <= 1 && examined < 4 && collidersExamined < MaxCorpseCandidateColliders; dz++)
-                for (int dx = -1; dx <= 1 && examined < 4 && collidersExamined < MaxCorpseCandidateColliders; dx++)
+                for (int dz = -1; dz <= 1 && examined < 4 && blockersVisited < MaxCorpseCandidateColliders; dz++)
+                for (int dx = -1; dx <= 1 && examined < 4 && blockersVisited < MaxCorpseCandidateColliders; dx++)
                 {
                     long key = CellKey(x + dx, z + dz);
                     List<MemberSample> bucket;
@@ -348,10 +348,10 @@ namespace Testudo
                     int consumed = 0;
                     // Each cell has its own rotating start, so a crowded cell does not always
                     // offer the same first blockers.
-                    for (int index = 0; index < bucket.Count && examined < 4 && collidersExamined < MaxCorpseCandidateColliders; index++)
+                    for (int index = 0; index < bucket.Count && examined < 4 && blockersVisited < MaxCorpseCandidateColliders; index++)
                     {
                         MemberSample blocker = bucket[(bucketCursor + index) % bucket.Count];
-                        collidersExamined++;
+                        blockersVisited++;
                         consumed++;
                         // A blocker must be another member, within 1.35 flat units, and inside the
                         // mover's path corridor toward its slot.
@@ -878,10 +878,10 @@ namespace Testudo
             foreach (KeyValuePair<ColliderPair, Lease> pair in Leases)
             {
                 Lease lease = pair.Value;
-                // deadCorpseBlocker is true when a corpse lease's blocker is no longer confirmed
-                // dead.
-                bool deadCorpseBlocker = lease.CorpseBlocker && lease.Blocker != null && !ConfirmedDead(lease.Blocker);
-                bool invalid = !Live(lease.Mover) || (!lease.CorpseBlocker && !Live(lease.Blocker)) || deadCorpseBlocker
+                // reactivatedCorpseBlocker is true when a corpse lease's blocker is no longer
+                // confirmed dead.
+                bool reactivatedCorpseBlocker = lease.CorpseBlocker && lease.Blocker != null && !ConfirmedDead(lease.Blocker);
+                bool invalid = !Live(lease.Mover) || (!lease.CorpseBlocker && !Live(lease.Blocker)) || reactivatedCorpseBlocker
                     || lease.First == null || lease.Second == null;
                 // The bounds test is only reached for valid leases, which also keeps it away from
                 // null colliders.

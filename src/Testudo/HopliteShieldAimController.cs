@@ -32,8 +32,7 @@ namespace Testudo {
         private static HopliteShieldAimController _instance;
         /// <summary>
         /// Scan cadences in seconds of Time.time: projectiles every 0.1 s, membership and layout
-        /// every 0.4 s, guard decisions every 0.14 s. ProjectileScanInterval also serves below as
-        /// the 0.1 floor for wall pitch and spacing checks.
+        /// every 0.4 s, guard decisions every 0.14 s.
         /// </summary>
         private const float ProjectileScanInterval = 0.1f;
         private const float HopliteScanInterval = 0.4f;
@@ -96,6 +95,10 @@ namespace Testudo {
         /// formation spacing is found.
         /// </summary>
         private const float ShieldWallBodySpacing = 1.02f;
+        /// <summary>
+        /// Floor in metres for a wall pitch or formation spacing to count as set.
+        /// </summary>
+        private const float MinimumShieldWallPitch = 0.1f;
         private const float CohesionDepthSlack = 1.7f;
         /// <summary>
         /// Two units in a row become side neighbours only within 2.5 m laterally. Two rows link
@@ -458,16 +461,16 @@ namespace Testudo {
 
             // The depth axis is the facing flattened to the ground. A vertical or zero facing
             // falls back to world forward.
-            Vector3 right = Vector3.ProjectOnPlane(view.Facing, Vector3.up).normalized;
-            if (right.sqrMagnitude < 0.5f) {
-                right = Vector3.forward;
+            Vector3 forward = Vector3.ProjectOnPlane(view.Facing, Vector3.up).normalized;
+            if (forward.sqrMagnitude < 0.5f) {
+                forward = Vector3.forward;
             }
 
             float frontDepth = float.NegativeInfinity;
             for (int i = 0; i < members.Count; i++) {
-                frontDepth = Mathf.Max(frontDepth, Vector3.Dot(UnitPosition(members[i].Unit) - view.Anchor, right));
+                frontDepth = Mathf.Max(frontDepth, Vector3.Dot(UnitPosition(members[i].Unit) - view.Anchor, forward));
             }
-            float myDepth = Vector3.Dot(UnitPosition(unit) - view.Anchor, right);
+            float myDepth = Vector3.Dot(UnitPosition(unit) - view.Anchor, forward);
             return frontDepth - myDepth <= 1.65f;
         }
 
@@ -883,8 +886,8 @@ namespace Testudo {
             }
             _cohesionGroups.Clear();
 
-            for (int member = 0; member < _hoplites.Count; member++) {
-                HopliteMember hoplite = _hoplites[member];
+            for (int memberIndex = 0; memberIndex < _hoplites.Count; memberIndex++) {
+                HopliteMember hoplite = _hoplites[memberIndex];
                 int formationId = BattleOrders.FormationId(hoplite.Unit);
                 BattleFormationView view;
                 // An ineligible member loses every link and gets formation id -1, which also
@@ -939,8 +942,8 @@ namespace Testudo {
                 Vector3 right = Vector3.Cross(Vector3.up, heading).normalized;
 
                 List<HopliteMember> members = entry.Value;
-                for (int member = 0; member < members.Count; member++) {
-                    HopliteMember hoplite = members[member];
+                for (int memberIndex = 0; memberIndex < members.Count; memberIndex++) {
+                    HopliteMember hoplite = members[memberIndex];
                     hoplite.HasFormationNeighbor = false;
                     if (!IsCohesionPartner(hoplite, hoplite.LeftNeighbor, entry.Key)) {
                         hoplite.LeftNeighbor = null;
@@ -1132,7 +1135,7 @@ namespace Testudo {
                         view != null) {
                         // The formation spacing replaces the 1.02 default pitch, with a floor of
                         // 0.1.
-                        row[column].ShieldWallPitch = Mathf.Max(ProjectileScanInterval, view.Spacing);
+                        row[column].ShieldWallPitch = Mathf.Max(MinimumShieldWallPitch, view.Spacing);
                     }
                     row[column].HasShieldWallSlot = true;
                 }
@@ -1238,21 +1241,21 @@ namespace Testudo {
                     continue;
                 }
 
-                // Here the flattened facing is held in right, and heading = up × facing is the
+                // facing is the flattened formation facing, and right = up × facing is the
                 // formation's sideways axis. Only error along that axis is corrected.
-                Vector3 right = Vector3.ProjectOnPlane(view.Facing, Vector3.up).normalized;
-                if (right.sqrMagnitude < 0.5f) {
-                    right = Vector3.forward;
+                Vector3 facing = Vector3.ProjectOnPlane(view.Facing, Vector3.up).normalized;
+                if (facing.sqrMagnitude < 0.5f) {
+                    facing = Vector3.forward;
                 }
-                Vector3 heading = Vector3.Cross(Vector3.up, right).normalized;
+                Vector3 right = Vector3.Cross(Vector3.up, facing).normalized;
 
                 Vector3 targetPosition = Vector3.zero;
                 int neighborCount = 0;
                 // Example: a left neighbour at lateral 0 gives a target of 1.02 and a right
                 // neighbour at 2.2 gives 1.18. Their mean of 1.10, against a member at 1.5, is a
                 // lateral error of 0.4.
-                AddShieldNeighborTarget(hoplite, hoplite.LeftNeighbor, true, heading, ref targetPosition, ref neighborCount);
-                AddShieldNeighborTarget(hoplite, hoplite.RightNeighbor, false, heading, ref targetPosition, ref neighborCount);
+                AddShieldNeighborTarget(hoplite, hoplite.LeftNeighbor, true, right, ref targetPosition, ref neighborCount);
+                AddShieldNeighborTarget(hoplite, hoplite.RightNeighbor, false, right, ref targetPosition, ref neighborCount);
                 // Neighbours that fail the partner or one-handed check are not counted, so a
                 // member with one valid side follows that side alone.
                 if (neighborCount == 0) {
@@ -1261,18 +1264,18 @@ namespace Testudo {
 
                 targetPosition /= neighborCount;
                 Vector3 selfPosition = UnitPosition(hoplite.Unit);
-                Vector3 lossError = selfPosition - targetPosition;
+                Vector3 positionError = selfPosition - targetPosition;
                 Vector3 velocity = hoplite.HipBody.GetPointVelocity(selfPosition);
                 float acceleration = ShieldCohesionMath.LateralAcceleration(
-                    Vector3.Dot(lossError, heading),
-                    Vector3.Dot(velocity, heading),
+                    Vector3.Dot(positionError, right),
+                    Vector3.Dot(velocity, right),
                     CohesionSlack,
                     CohesionSpring,
                     CohesionDamping,
                     CohesionMaximumAcceleration);
                 // Applied as an acceleration on the hip, so body mass does not scale the pull;
                 // tiny results are skipped.
-                Vector3 force = heading * acceleration;
+                Vector3 force = right * acceleration;
                 if (force.sqrMagnitude > 0.0001f) {
                     hoplite.HipBody.AddForce(force, ForceMode.Acceleration);
                 }
@@ -1612,7 +1615,7 @@ namespace Testudo {
                         !(sincePoseCommand >= 0f && sincePoseCommand <= MeleeGuardRetentionSeconds)) {
                         TestudoController.SetGuardOverride(member.Unit, false);
                         member.ReactiveGuardActive = false;
-                        rig.TrySetHumanCarryPose(0.38f);
+                        rig.TrySetHumanCarryPose(RestoreBlend);
                         continue;
                     }
                     member.ReactiveGuardActive = true;
@@ -1637,13 +1640,13 @@ namespace Testudo {
                         }
                         // Pitch is the member's slot pitch when above 0.1, otherwise the formation
                         // spacing when above 0.1, otherwise 1.
-                        float wallPitch = member.ShieldWallPitch > ProjectileScanInterval
+                        float wallPitch = member.ShieldWallPitch > MinimumShieldWallPitch
                             ? member.ShieldWallPitch
                             : 1f;
                         BattleFormationView pitchView;
-                        if (member.ShieldWallPitch <= ProjectileScanInterval &&
+                        if (member.ShieldWallPitch <= MinimumShieldWallPitch &&
                             _cohesionFormations.TryGetValue(member.CohesionFormationId, out pitchView) &&
-                            pitchView.Spacing > ProjectileScanInterval) {
+                            pitchView.Spacing > MinimumShieldWallPitch) {
                             wallPitch = pitchView.Spacing;
                         }
                         Vector3 slotPosition = member.ShieldWallSlotPosition.sqrMagnitude > 0.0001f
@@ -1686,17 +1689,18 @@ namespace Testudo {
                 // Otherwise the unit carries its shield. If no carry pose can be set and reactive
                 // guard was active, the rig blends back to native.
                 TestudoController.SetGuardOverride(member.Unit, false);
-                if (!rig.TrySetHumanCarryPose(0.38f) && member.ReactiveGuardActive) {
-                    rig.SetDesiredPose(ShieldPose.Native, 0.38f);
+                if (!rig.TrySetHumanCarryPose(RestoreBlend) && member.ReactiveGuardActive) {
+                    rig.SetDesiredPose(ShieldPose.Native, RestoreBlend);
                 }
             }
         }
 
         /// <summary>
         /// With testudo mode off, finds in each formation with a live enemy target the front-row
-        /// hoplite nearest that target. lockedStage is the dot of the unit direction to the target
-        /// with that hoplite's wall heading. HopliteWallBraceRules.ShouldBraceApproach decides from
-        /// the distance, that dot and the front-row count, with 18 as its last argument.
+        /// hoplite nearest that target. lockedAlignment is the dot of the unit direction to the
+        /// target with that hoplite's wall heading. HopliteWallBraceRules.ShouldBraceApproach
+        /// decides from the distance, that dot and the front-row count, with 18 as its last
+        /// argument.
         /// </summary>
         private void AddApproachingWallStaggers() {
             if (ArcherVolley.ArcherConfig.HopliteTestudoEnabled) {
@@ -1711,7 +1715,7 @@ namespace Testudo {
                 }
 
                 float nearestDistance = float.PositiveInfinity;
-                float lockedStage = -1f;
+                float lockedAlignment = -1f;
                 Vector3 lockedHeading = Vector3.zero;
                 int lockedGroupId = -1;
                 int frontMembers = 0;
@@ -1729,7 +1733,7 @@ namespace Testudo {
                     float distance = toTarget.magnitude;
                     if (distance < nearestDistance) {
                         nearestDistance = distance;
-                        lockedStage = Vector3.Dot(toTarget.normalized, member.ShieldWallHeading);
+                        lockedAlignment = Vector3.Dot(toTarget.normalized, member.ShieldWallHeading);
                         lockedHeading = member.ShieldWallHeading;
                         lockedGroupId = member.TestudoWallGroupId;
                     }
@@ -1737,7 +1741,7 @@ namespace Testudo {
 
                 if (lockedGroupId < 0 || lockedHeading.sqrMagnitude < 0.5f ||
                     !HopliteWallBraceRules.ShouldBraceApproach(
-                        nearestDistance, lockedStage, frontMembers, 18f)) {
+                        nearestDistance, lockedAlignment, frontMembers, 18f)) {
                     continue;
                 }
 
@@ -1834,20 +1838,20 @@ namespace Testudo {
             }
 
             int formationId = BattleOrders.FormationId(unit);
-            float latestExpiry = float.PositiveInfinity;
+            float soonestExpiry = float.PositiveInfinity;
             int firstShooterId = int.MaxValue;
             for (int cueIndex = 0; cueIndex < _plannedVolleyCues.Count; cueIndex++) {
                 PlannedVolleyCoverCue candidate = _plannedVolleyCues[cueIndex];
                 if (candidate.ExpiresAt <= Time.time || candidate.ShooterTeam == (int)unit.Team ||
                     !((candidate.TargetFormationId >= 0 && formationId == candidate.TargetFormationId) ||
                       (candidate.TargetFormationId < 0 && candidate.TargetUnit == unit)) ||
-                    !candidate.HasActiveShot || candidate.ActiveShotExpiresAt > latestExpiry ||
-                    (candidate.ActiveShotExpiresAt == latestExpiry && candidate.ActiveShooterId >= firstShooterId)) {
+                    !candidate.HasActiveShot || candidate.ActiveShotExpiresAt > soonestExpiry ||
+                    (candidate.ActiveShotExpiresAt == soonestExpiry && candidate.ActiveShooterId >= firstShooterId)) {
                     continue;
                 }
                 towardSource = candidate.ActiveTowardSource;
                 descendingArrival = candidate.ActiveShotDescendingArrival;
-                latestExpiry = candidate.ActiveShotExpiresAt;
+                soonestExpiry = candidate.ActiveShotExpiresAt;
                 firstShooterId = candidate.ActiveShooterId;
             }
             return towardSource.sqrMagnitude > 0.001f;
@@ -2026,8 +2030,8 @@ namespace Testudo {
         /// &gt; 784 and is dropped, leaving the 27 offsets from −1 to 1.
         /// </summary>
         private static Cell[] BuildThreatCellOffsets() {
-            const float row = 0.875f;
-            int radiusCells = Mathf.CeilToInt(row) + 1;
+            const float rangeInCells = 0.875f;
+            int radiusCells = Mathf.CeilToInt(rangeInCells) + 1;
             List<Cell> offsets = new List<Cell>();
             for (int x = -radiusCells; x <= radiusCells; x++) {
                 for (int y = -radiusCells; y <= radiusCells; y++) {

@@ -526,8 +526,7 @@ namespace Testudo
                 // cached this Update, are paired.
                 if (other == null || ReferenceEquals(other, owner) || other.Team != owner.Team)
                     continue;
-                Unit otherUnit = other.Unit;
-                bool otherInFormation = FormationUnits.Contains(otherUnit);
+                bool otherInFormation = FormationUnits.Contains(other.Unit);
                 if (!otherInFormation)
                     continue;
                 SarissaContactReliefReason reasons = SarissaShaftContactRules.AddReason(ownerReason, other.Reason);

@@ -1037,14 +1037,13 @@ namespace Testudo
                 if (!state.Lifts.TryGetValue(helper, out activeLift))
                 {
                     ColliderPair cause = FindCause(state, helper, partner, now);
-                    Lift newLift = new Lift
+                    state.Lifts[helper] = new Lift
                     {
                         Helper = helper,
                         Partner = partner,
                         Cause = cause,
                         StartedAt = now,
                     };
-                    state.Lifts[helper] = newLift;
                 }
                 else
                 {
