@@ -188,7 +188,7 @@ namespace ArcherVolley
                 .ToDictionary(group => group.Key, group => group.Count());
             // Seeded with every command id so that aggregate ids never reuse one.
             var occupied = new HashSet<int>(sizes.Keys);
-            int aggregateSentinel = unchecked((int)0x40000000);
+            int nextAggregateId = 0x40000000;
             foreach (var group in Groups)
             {
                 // Keeps only live members, ordered by RuntimeIndex and then instance id so the
@@ -211,18 +211,18 @@ namespace ArcherVolley
                 if (!sole)
                 {
                     // A non-positive StableId, or one already taken by a command id or an earlier
-                    // snapshot, is replaced by the next free value. The scan climbs from the
-                    // sentinel and wraps to 1 after int.MaxValue.
+                    // snapshot, is replaced by the next free value. The scan climbs from
+                    // nextAggregateId and wraps to 1 after int.MaxValue.
                     if (stableId <= 0 || occupied.Contains(stableId))
                     {
-                        while (aggregateSentinel <= 0 || occupied.Contains(aggregateSentinel))
+                        while (nextAggregateId <= 0 || occupied.Contains(nextAggregateId))
                         {
-                            aggregateSentinel = aggregateSentinel == int.MaxValue
+                            nextAggregateId = nextAggregateId == int.MaxValue
                                 ? 1
-                                : aggregateSentinel + 1;
+                                : nextAggregateId + 1;
                         }
-                        stableId = aggregateSentinel;
-                        aggregateSentinel = stableId == int.MaxValue ? 1 : stableId + 1;
+                        stableId = nextAggregateId;
+                        nextAggregateId = stableId == int.MaxValue ? 1 : stableId + 1;
                     }
                 }
                 occupied.Add(stableId);
@@ -478,7 +478,7 @@ namespace ArcherVolley
                 .ThenBy(unit => unit.GetInstanceID())
                 .ToList();
             var fallbackMembers = new List<Unit>();
-            var fallbackComponents = new HashSet<Unit>();
+            var fallbackUnits = new HashSet<Unit>();
             var identified = new Dictionary<Unit, int>();
             // A unit goes to an order bucket when it has an order id and orders apply. Otherwise
             // it is clustered only outside battle or in unsupported battles, and in a supported
@@ -494,7 +494,7 @@ namespace ArcherVolley
                 else if (!_battleActive || !BattleOrders.IsSupportedBattle)
                 {
                     fallbackMembers.Add(unit);
-                    fallbackComponents.Add(unit);
+                    fallbackUnits.Add(unit);
                 }
             }
 
@@ -507,7 +507,7 @@ namespace ArcherVolley
                 {
                     key = new GroupKey(true, commandId, unit.Team, unit.unitBlueprint);
                 }
-                else if (fallbackComponents.Contains(unit))
+                else if (fallbackUnits.Contains(unit))
                 {
                     key = new GroupKey(false, fallbackComponentsByUnit[unit], unit.Team, unit.unitBlueprint);
                 }

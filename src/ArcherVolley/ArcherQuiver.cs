@@ -330,7 +330,7 @@ namespace ArcherVolley
             // oldest start 10.0, Time.time 31.0, difference 21 > 20, so all pending draws are
             // aborted.
             if (_ledger.ReservedCount > 0 &&
-                Time.time - GetOldestReservationAge() > 20f)
+                Time.time - GetOldestReservationStart() > 20f)
             {
                 AbortDraws(this);
             }
@@ -728,7 +728,7 @@ namespace ArcherVolley
             var parents = new int[faceCount];
             for (int i = 0; i < faceCount; i++) parents[i] = i;
 
-            var edges = new Dictionary<PositionKey, int>();
+            var faceByPosition = new Dictionary<PositionKey, int>();
             for (int face = 0; face < faceCount; face++)
             {
                 for (int corner = 0; corner < 3; corner++)
@@ -738,8 +738,8 @@ namespace ArcherVolley
                     int other;
                     // The first face seen at a position is stored; every later face touching that
                     // position is unioned with it, which links all faces around the point.
-                    if (edges.TryGetValue(key, out other)) Union(parents, face, other);
-                    else edges.Add(key, face);
+                    if (faceByPosition.TryGetValue(key, out other)) Union(parents, face, other);
+                    else faceByPosition.Add(key, face);
                 }
             }
 
@@ -849,31 +849,31 @@ namespace ArcherVolley
         /// </summary>
         private void ApplyRemainingArrows()
         {
-            int availableMask = 0;
+            int removedMask = 0;
             for (int i = 0; i < QuiverCapacity; i++)
             {
                 if (_ledger.IsArrowRemoved(i))
-                    availableMask |= 1 << i;
+                    removedMask |= 1 << i;
             }
 
             foreach (MeshPlan plan in _meshPlans)
             {
                 if (plan.Renderer == null || plan.Runtime == null || plan.Original == null)
                     continue;
-                if (plan.LastAppliedMask == availableMask) continue;
+                if (plan.LastAppliedMask == removedMask) continue;
                 // Triangles are set without bounds recalculation and the bounds are recalculated
                 // once after both submeshes are updated.
                 plan.Runtime.SetTriangles(GetMaskTriangles(plan.Topology,
-                    availableMask, false), plan.ShaftSubmesh, false);
+                    removedMask, false), plan.ShaftSubmesh, false);
                 // When feathers share the shaft submesh, the shaft list already had feather faces
                 // removed through the merged owners, so no second call is made.
                 if (plan.FeatherSubmesh >= 0 &&
                     plan.FeatherSubmesh != plan.ShaftSubmesh)
                 {
                     plan.Runtime.SetTriangles(GetMaskTriangles(
-                        plan.Topology, availableMask, true), plan.FeatherSubmesh, false);
+                        plan.Topology, removedMask, true), plan.FeatherSubmesh, false);
                 }
-                plan.LastAppliedMask = availableMask;
+                plan.LastAppliedMask = removedMask;
                 plan.Runtime.RecalculateBounds();
             }
 
@@ -932,7 +932,7 @@ namespace ArcherVolley
         /// Returns the ledger's start time of its oldest reservation; LateUpdate subtracts it from
         /// Time.time.
         /// </summary>
-        private float GetOldestReservationAge()
+        private float GetOldestReservationStart()
         {
             return _ledger.OldestReservationStartedAt;
         }

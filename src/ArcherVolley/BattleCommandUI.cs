@@ -167,9 +167,9 @@ namespace ArcherVolley {
         void HandleWorldInput() {
             Vector2 mouse = GuiMouse(); bool overHud = IsHudPointer(mouse);
             if (Input.GetMouseButtonDown(0) && !overHud) { _leftDown=true; _leftDrag=false; _leftStart=mouse; }
-            // 81 is 9 squared, so the press becomes a drag once the pointer has moved 9 pixels
+            // Compared squared, so the press becomes a drag once the pointer has moved DragPixels
             // from where it started.
-            if (_leftDown && Input.GetMouseButton(0) && (mouse-_leftStart).sqrMagnitude>=81f) _leftDrag=true;
+            if (_leftDown && Input.GetMouseButton(0) && (mouse-_leftStart).sqrMagnitude>=DragPixels*DragPixels) _leftDrag=true;
             // On release, a drag selects by rectangle and a click selects by picking; holding Ctrl
             // adds to the selection instead of replacing it.
             if (_leftDown && Input.GetMouseButtonUp(0)) { if(_leftDrag)SelectRectangle(_leftStart,mouse,ControlDown());else SelectWorld(mouse,ControlDown()); _leftDown=_leftDrag=false; }
@@ -180,7 +180,7 @@ namespace ArcherVolley {
             // Facing points from the start to the current ground point, and width is the drag
             // length divided by spacing; moves under 0.5 m are ignored. Example: 8.1 m at 1.35 m
             // spacing gives 6, clamped to 1–100.
-            if (_rightDown && Input.GetMouseButton(1) && (mouse-_rightStartScreen).sqrMagnitude>=81f) { _rightDrag=true; Vector3 p; if(_hasRightStart&&TryGround(mouse,out p)){ Vector3 d=Flat(p-_rightStartWorld); if(d.sqrMagnitude>.25f){ _previewFacing=d.normalized; _previewWidth=Mathf.Clamp(Mathf.RoundToInt(d.magnitude/SelectedSpacing()),1,100); } } }
+            if (_rightDown && Input.GetMouseButton(1) && (mouse-_rightStartScreen).sqrMagnitude>=DragPixels*DragPixels) { _rightDrag=true; Vector3 p; if(_hasRightStart&&TryGround(mouse,out p)){ Vector3 d=Flat(p-_rightStartWorld); if(d.sqrMagnitude>.25f){ _previewFacing=d.normalized; _previewWidth=Mathf.Clamp(Mathf.RoundToInt(d.magnitude/SelectedSpacing()),1,100); } } }
             if (_rightDown && Input.GetMouseButtonUp(1)) { if(!_rightDownOnHud)IssueRightClick(mouse); _rightDown=_rightDrag=false;_hasRightStart=false; }
         }
         /// <summary>
@@ -329,7 +329,7 @@ namespace ArcherVolley {
             // Before battle, a formation with deployment bounds is outlined by those bounds;
             // otherwise the size comes from width and alive count. Example: 10 alive, width 4,
             // spacing 1.35 gives halfSide 2.7 and 3 rows, so halfFront is 2.025.
-            if(ArcherConfig.ShowFormations!=null&&ArcherConfig.ShowFormations.Value)for(int i=0;i<_views.Count;i++){ BattleFormationView view=_views[i]; if(view==null||view.AliveCount<=0||view.Broken)continue; Vector3 facing=Flat(view.Facing).normalized; if(facing.sqrMagnitude<.1f)facing=Vector3.forward; float side=Mathf.Clamp(view.Spacing>0f?view.Spacing:SlotSpacing,.5f,5f); float front=Mathf.Clamp(view.UseDepthSpacing&&view.DepthSpacing>0f?view.DepthSpacing:side,.5f,5f); Vector3 center=view.Anchor; float halfSide,halfFront; if(!BattleOrders.Active&&view.HasDeploymentBounds){ center=view.DeploymentBoundsCenter; halfSide=Mathf.Max(.3f,(view.DeploymentMaxSide-view.DeploymentMinSide)*.5f+.3f); halfFront=Mathf.Max(.3f,(view.DeploymentMaxFront-view.DeploymentMinFront)*.5f+.3f); } else { int intendedWidth=Mathf.Clamp(view.Width,1,view.AliveCount); halfSide=Mathf.Max(side*.5f,intendedWidth*side*.5f); halfFront=Mathf.Max(front*.5f,Mathf.CeilToInt(view.AliveCount/(float)intendedWidth)*front*.5f); } GroundRibbonOverlay.AddRoundedRect(0,center,facing,halfSide,halfFront,Mathf.Min(side*RefreshSeconds,Mathf.Min(halfSide*.5f,halfFront*.5f)),TeamColor(view.Team,false)); }
+            if(ArcherConfig.ShowFormations!=null&&ArcherConfig.ShowFormations.Value)for(int i=0;i<_views.Count;i++){ BattleFormationView view=_views[i]; if(view==null||view.AliveCount<=0||view.Broken)continue; Vector3 facing=Flat(view.Facing).normalized; if(facing.sqrMagnitude<.1f)facing=Vector3.forward; float side=Mathf.Clamp(view.Spacing>0f?view.Spacing:SlotSpacing,.5f,5f); float front=Mathf.Clamp(view.UseDepthSpacing&&view.DepthSpacing>0f?view.DepthSpacing:side,.5f,5f); Vector3 center=view.Anchor; float halfSide,halfFront; if(!BattleOrders.Active&&view.HasDeploymentBounds){ center=view.DeploymentBoundsCenter; halfSide=Mathf.Max(.3f,(view.DeploymentMaxSide-view.DeploymentMinSide)*.5f+.3f); halfFront=Mathf.Max(.3f,(view.DeploymentMaxFront-view.DeploymentMinFront)*.5f+.3f); } else { int intendedWidth=Mathf.Clamp(view.Width,1,view.AliveCount); halfSide=Mathf.Max(side*.5f,intendedWidth*side*.5f); halfFront=Mathf.Max(front*.5f,Mathf.CeilToInt(view.AliveCount/(float)intendedWidth)*front*.5f); } GroundRibbonOverlay.AddRoundedRect(0,center,facing,halfSide,halfFront,Mathf.Min(side*.35f,Mathf.Min(halfSide*.5f,halfFront*.5f)),TeamColor(view.Team,false)); }
             GroundRibbonOverlay.Commit(0);
         }
         /// <summary>
@@ -350,7 +350,7 @@ namespace ArcherVolley {
             GroundRibbonOverlay.Begin(1);
             // The rectangle is sized for every alive unit in the selection, and the white line
             // shows the facing, reaching 2 m past the front edge.
-            if(count>0){ float halfSide=Mathf.Max(1f,_previewWidth*side*.5f),halfFront=Mathf.Max(1f,Mathf.CeilToInt(count/(float)_previewWidth)*front*.5f); GroundRibbonOverlay.AddRoundedRect(1,_rightStartWorld,baseFacing,halfSide,halfFront,Mathf.Min(side*RefreshSeconds,Mathf.Min(halfSide*.5f,halfFront*.5f)),TeamColor(BattleOrders.CommandTeam,true)); GroundRibbonOverlay.AddLine(1,_rightStartWorld,_rightStartWorld+baseFacing*(halfFront+2f),Color.white);} GroundRibbonOverlay.Commit(1);
+            if(count>0){ float halfSide=Mathf.Max(1f,_previewWidth*side*.5f),halfFront=Mathf.Max(1f,Mathf.CeilToInt(count/(float)_previewWidth)*front*.5f); GroundRibbonOverlay.AddRoundedRect(1,_rightStartWorld,baseFacing,halfSide,halfFront,Mathf.Min(side*.35f,Mathf.Min(halfSide*.5f,halfFront*.5f)),TeamColor(BattleOrders.CommandTeam,true)); GroundRibbonOverlay.AddLine(1,_rightStartWorld,_rightStartWorld+baseFacing*(halfFront+2f),Color.white);} GroundRibbonOverlay.Commit(1);
             _dragRibbonVisible=count>0; _nextDragRibbonAt=Time.unscaledTime+.033333335f; _dragRibbonCenter=_rightStartWorld; _dragRibbonFacing=baseFacing; _dragRibbonWidth=_previewWidth; _dragRibbonCount=count; _dragRibbonSpacing=side;
         }
         /// <summary>

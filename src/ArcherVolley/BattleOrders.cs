@@ -214,8 +214,7 @@ namespace ArcherVolley
         }
 
         /// <summary>
-        /// Passed to BuildComponents as the facing cosine, and also used as the fraction of layout
-        /// width that a squire front rank must fill.
+        /// Passed to BuildComponents as the facing cosine.
         /// </summary>
         private const float MembershipFacingCosine = 0.72f;
         private const float SlotSpacing = 1.35f;
@@ -223,10 +222,9 @@ namespace ArcherVolley
         private const float AutoCorrectionLimit = 0.85f;
         /// <summary>
         /// 0.1 is used throughout as the minimum squared length of a normalized flat direction, so
-        /// it only rejects a zero vector; ApplyMovementForce also uses it as a plain
-        /// force-magnitude threshold.
+        /// it only rejects a zero vector.
         /// </summary>
-        private const float SquireAutoSlotDeadZone = 0.100f;
+        private const float MinDirectionSqrMagnitude = 0.100f;
         private const float SquireAutoCorrectionLimit = 1.15f;
         private const float VacancyBodyClearance = 0.62f;
         private const float VacancyYieldDistance = 1.35f;
@@ -239,8 +237,7 @@ namespace ArcherVolley
         private const float VacancyPlanInterval = 0.15f;
         private const float VacancyUngroundedResumeSeconds = 0.25f;
         /// <summary>
-        /// A hip whose up vector has a dot product with world up below 0.45 counts as toppled;
-        /// ApplyMovementForce also uses 0.45 as the floor of its substitute force.
+        /// A hip whose up vector has a dot product with world up below 0.45 counts as toppled.
         /// </summary>
         private const float VacancyMinimumUpDot = 0.45f;
 
@@ -413,12 +410,11 @@ namespace ArcherVolley
             // Copy of the old formations, taken before Groups is replaced; it is the pool from
             // which IDs are reused.
             var previousGroups = Groups.ToList();
-            List<Unit> sourceUnits = CurrentDeploymentUnits;
             var rebuilt = new List<Formation>();
             var usedIds = new HashSet<int>();
             // Groups arrive largest first, so the biggest new group gets first claim on the old ID
             // it overlaps most.
-            foreach (List<Unit> roster in BuildConnectedGroups(sourceUnits))
+            foreach (List<Unit> roster in BuildConnectedGroups(CurrentDeploymentUnits))
             {
                 var group = new Formation { Blueprint = roster[0].unitBlueprint };
                 foreach (Unit unit in roster)
@@ -504,8 +500,8 @@ namespace ArcherVolley
                 Vector3 currentFacing = Flat(current.Facing).normalized;
                 // When either facing is a zero vector, the dot test would be meaningless, so exact
                 // equality is required instead.
-                if (oldFacing.sqrMagnitude < SquireAutoSlotDeadZone ||
-                    currentFacing.sqrMagnitude < SquireAutoSlotDeadZone)
+                if (oldFacing.sqrMagnitude < MinDirectionSqrMagnitude ||
+                    currentFacing.sqrMagnitude < MinDirectionSqrMagnitude)
                 {
                     if (oldFacing != currentFacing)
                         return true;
@@ -540,10 +536,10 @@ namespace ArcherVolley
             g.View.Anchor = Center(g.Roster);
             // Summed flat facings of all members. Example: two men facing +x and -x sum to zero,
             // the normalized result stays zero, and the formation falls back to world forward.
-            Vector3 roster = g.Roster.Aggregate(Vector3.zero, (a, u) => a + Flat(Facing(u))).normalized;
-            g.View.Facing = roster.sqrMagnitude < SquireAutoSlotDeadZone
+            Vector3 facing = g.Roster.Aggregate(Vector3.zero, (a, u) => a + Flat(Facing(u))).normalized;
+            g.View.Facing = facing.sqrMagnitude < MinDirectionSqrMagnitude
                 ? Vector3.forward
-                : roster;
+                : facing;
             g.View.Width = Math.Max(1, g.Roster.Count);
             g.View.Destination = g.View.Anchor;
         }
@@ -695,7 +691,7 @@ namespace ArcherVolley
             g.Bodies.Clear();
             var members = g.Roster.Where(IsAlive).ToList();
             Vector3 forward = Flat(g.View.Facing).normalized;
-            if (forward.sqrMagnitude < SquireAutoSlotDeadZone)
+            if (forward.sqrMagnitude < MinDirectionSqrMagnitude)
                 forward = Vector3.forward;
             Vector3 right = Vector3.Cross(Vector3.up, forward).normalized;
             var samples = new List<AutoFormationGridMath.Sample>(members.Count);
@@ -796,7 +792,7 @@ namespace ArcherVolley
             // A rank counts only when it holds a contiguous majority of the
             // layout's width.
             int minimumFrontCount = Mathf.Max(2,
-                Mathf.CeilToInt(layout.Width * MembershipFacingCosine));
+                Mathf.CeilToInt(layout.Width * 0.72f));
             // Cells are grouped into ranks by rounding their distance behind the front cell to
             // whole depth pitches.
             foreach (var rank in layout.Cells
@@ -926,8 +922,8 @@ namespace ArcherVolley
             Vector3 newFacing = Flat(facing).normalized;
             // If the old facings cancel out, or the new facing is zero, offsets are kept
             // unrotated.
-            Quaternion turn = oldFacing.sqrMagnitude > SquireAutoSlotDeadZone &&
-                newFacing.sqrMagnitude > SquireAutoSlotDeadZone ?
+            Quaternion turn = oldFacing.sqrMagnitude > MinDirectionSqrMagnitude &&
+                newFacing.sqrMagnitude > MinDirectionSqrMagnitude ?
                 Quaternion.FromToRotation(oldFacing, newFacing) : Quaternion.identity;
             foreach (Formation g in groups)
             {
@@ -1167,7 +1163,7 @@ namespace ArcherVolley
         private static void SetFacing(Formation g, Vector3 facing)
         {
             facing = Flat(facing).normalized;
-            if (facing.sqrMagnitude > SquireAutoSlotDeadZone)
+            if (facing.sqrMagnitude > MinDirectionSqrMagnitude)
             {
                 g.View.Facing = facing;
                 RebuildSlots(g);
@@ -1219,7 +1215,7 @@ namespace ArcherVolley
             if (unit != null && ByUnit.TryGetValue(unit, out group) && !group.View.Broken)
             {
                 facing = Flat(group.View.Facing).normalized;
-                return facing.sqrMagnitude > SquireAutoSlotDeadZone;
+                return facing.sqrMagnitude > MinDirectionSqrMagnitude;
             }
             facing = Vector3.zero;
             return false;
@@ -1309,18 +1305,17 @@ namespace ArcherVolley
                 {
                     // Squires keep their own facing and turn towards the
                     // threat; other formations follow their members' facing.
-                    bool squireConvergenceReady = SquireIdentity.IsStockSquire(g.Blueprint);
-                    bool adoptedAssemblyActive = !squireConvergenceReady && genericAssemblyEligible;
+                    bool squire = SquireIdentity.IsStockSquire(g.Blueprint);
+                    bool adoptedAssemblyActive = !squire && genericAssemblyEligible;
                     // Non-squires take the average facing of frame members; a zero average fails
                     // the length test below and leaves the facing unchanged.
-                    Vector3 squareFacing = squireConvergenceReady ? g.View.Facing : AverageFacing(g);
-                    if (squireConvergenceReady)
+                    Vector3 squareFacing = squire ? g.View.Facing : AverageFacing(g);
+                    if (squire)
                     {
                         Formation threatGroup; Vector3 threatDirection = Vector3.zero;
                         if (IsAlive(g.View.Target) && ByUnit.TryGetValue(g.View.Target, out threatGroup))
                         {
-                            Vector3 raw = Flat(CenterAlive(threatGroup.Roster) - g.View.Anchor);
-                            threatDirection = raw.normalized;
+                            threatDirection = Flat(CenterAlive(threatGroup.Roster) - g.View.Anchor).normalized;
                         }
                         // Turns at most 0.28 radians per second towards the threat group's living
                         // centre, and only while the target belongs to a formation.
@@ -1332,7 +1327,7 @@ namespace ArcherVolley
                             squareFacing = next.normalized;
                         }
                     }
-                    if (squareFacing.sqrMagnitude > SquireAutoSlotDeadZone &&
+                    if (squareFacing.sqrMagnitude > MinDirectionSqrMagnitude &&
                         Vector3.Dot(squareFacing, g.View.Facing) < .99999f)
                     {
                         g.View.Facing = squareFacing;
@@ -1344,7 +1339,7 @@ namespace ArcherVolley
                     // Squire anchors are advanced by the fixed step, and during assembly the
                     // anchor stays put so men converge on it; only other Auto formations drift
                     // with their men.
-                    if (g.HasAutoCenter && !squireConvergenceReady && !adoptedAssemblyActive)
+                    if (g.HasAutoCenter && !squire && !adoptedAssemblyActive)
                     {
                         Vector3 delta = averagePosition - g.LastAutoCenter;
                         delta.y = 0f;
@@ -1516,12 +1511,12 @@ namespace ArcherVolley
             // then world forward; right is recomputed from the chosen forward.
             Vector3 planeForward = Flat(g.SlotFacing);
             Vector3 forward = planeForward.normalized;
-            if (forward.sqrMagnitude < SquireAutoSlotDeadZone)
+            if (forward.sqrMagnitude < MinDirectionSqrMagnitude)
             {
                 planeForward = Flat(g.View.Facing);
                 forward = planeForward.normalized;
             }
-            if (forward.sqrMagnitude < SquireAutoSlotDeadZone)
+            if (forward.sqrMagnitude < MinDirectionSqrMagnitude)
                 forward = Vector3.forward;
             planeForward = Vector3.Cross(Vector3.up, forward);
             Vector3 right = planeForward.normalized;
@@ -1568,8 +1563,8 @@ namespace ArcherVolley
                 // reserved. A seat whose owner was confirmed dead, or that never had one, is free
                 // with owner key -1.
                 bool alive = knewSeat && IsAlive(unit);
-                bool confirmedReserved = !knewSeat || g.ConfirmedDeaths.Contains(unit);
-                int ownerKey = knewSeat && !confirmedReserved ? GetRefillKey(g, unit) : -1;
+                bool confirmedFree = !knewSeat || g.ConfirmedDeaths.Contains(unit);
+                int ownerKey = knewSeat && !confirmedFree ? GetRefillKey(g, unit) : -1;
                 // Only living owners are registered as possible movers, keyed by refill key.
                 if (alive)
                     owners[ownerKey] = unit;
@@ -1583,7 +1578,7 @@ namespace ArcherVolley
                         (unit.api == null || !unit.api.IsPossessed),
                     // Only a seat that existed and has not been confirmed
                     // dead is reserved. Never-built planned seats compact.
-                    Reserved = knewSeat && !alive && !confirmedReserved
+                    Reserved = knewSeat && !alive && !confirmedFree
                 });
             }
 
@@ -1854,14 +1849,14 @@ namespace ArcherVolley
                         if (g.View.Order == BattleOrderMode.Attack && IsAlive(g.View.Target) &&
                             g.View.Target.data != null && g.View.Target.data.mainRig != null)
                             opponentVelocity = g.View.Target.data.mainRig.velocity;
-                        Vector3 gridVelocity = hanger.GetPointVelocity(position);
+                        Vector3 bodyVelocity = hanger.GetPointVelocity(position);
                         Vector3 desiredVelocity;
                         if (Testudo.CasualtyRefillCatchup.TryGetDesiredVelocity(key, Time.time,
                             position, orderTarget, opponentVelocity,
-                            gridVelocity, maximumSpeed, true, out desiredVelocity))
+                            bodyVelocity, maximumSpeed, true, out desiredVelocity))
                         {
                             Vector3 acceleration = Testudo.CasualtyRefillCatchup.GetAcceleration(
-                                desiredVelocity, gridVelocity, opponentVelocity, maximumSpeed);
+                                desiredVelocity, bodyVelocity, opponentVelocity, maximumSpeed);
                             // The acceleration is divided by walkingGain (at least 1), so a
                             // multiplier applied by the caller does not amplify it.
                             acceleration /= Mathf.Max(1f, walkingGain);
@@ -1887,9 +1882,9 @@ namespace ArcherVolley
             // When the incoming force is nearly zero, a substitute of 0.35 times the move force is
             // used, clamped to 0.45 to 1.1 and scaled by walkingGain. Example: a move force of 2
             // gives 0.7; no move gives 0.45.
-            if (horizontal < SquireAutoSlotDeadZone)
+            if (horizontal < .1f)
             {
-                horizontal = Mathf.Clamp((currentMove == null ? 0f : currentMove.force) * .35f, VacancyMinimumUpDot, 1.1f);
+                horizontal = Mathf.Clamp((currentMove == null ? 0f : currentMove.force) * .35f, .45f, 1.1f);
                 groundedGain = walkingGain;
             }
 
@@ -1915,26 +1910,26 @@ namespace ArcherVolley
         /// </summary>
         internal static bool SuppressAutoCasualtyRefillPropulsion(ref Vector3 force, Unit unit)
         {
-            Formation hostileGroup;
-            Rigidbody hostileBody;
-            if (Active && unit != null && ByUnit.TryGetValue(unit, out hostileGroup) &&
-                !hostileGroup.View.Broken && hostileGroup.View.Order == BattleOrderMode.Auto &&
-                hostileGroup.Roster.Count > 1 && OwnsAutoMovement(unit))
+            Formation group;
+            Rigidbody body;
+            if (Active && unit != null && ByUnit.TryGetValue(unit, out group) &&
+                !group.View.Broken && group.View.Order == BattleOrderMode.Auto &&
+                group.Roster.Count > 1 && OwnsAutoMovement(unit))
             {
-                bool squire = SquireIdentity.IsStockSquire(hostileGroup.Blueprint);
+                bool squire = SquireIdentity.IsStockSquire(group.Blueprint);
                 bool hostile = HasLiveCombatTarget(unit);
                 // The first non-squire member in close combat ends the assembly phase for the
                 // whole formation and caches false for this fixed step.
                 if (!squire && hostile)
                 {
                     // Genuine contact ends the open-field assembly phase.
-                    hostileGroup.AutoAssemblyFinished = true;
-                    hostileGroup.AutoAssemblySettledSince = 0f;
-                    hostileGroup.AutoAssemblyCacheFixedTime = Time.fixedTime;
-                    hostileGroup.AutoAssemblyCacheValue = false;
+                    group.AutoAssemblyFinished = true;
+                    group.AutoAssemblySettledSince = 0f;
+                    group.AutoAssemblyCacheFixedTime = Time.fixedTime;
+                    group.AutoAssemblyCacheValue = false;
                 }
-                else if (!hostile && ((squire && !hostileGroup.SquireCombatReleased) ||
-                    (!squire && OwnsGenericAutoAssemblyMotor(hostileGroup))))
+                else if (!hostile && ((squire && !group.SquireCombatReleased) ||
+                    (!squire && OwnsGenericAutoAssemblyMotor(group))))
                 {
                     force = new Vector3(0f, force.y, 0f);
                     return true;
@@ -1948,13 +1943,13 @@ namespace ArcherVolley
             if (!Active || unit == null ||
                 (!Testudo.CasualtyRefillCatchup.IsActive(unit.GetInstanceID(), Time.time) &&
                     !ready) ||
-                !ByUnit.TryGetValue(unit, out hostileGroup) || hostileGroup.View.Broken ||
-                hostileGroup.View.Order != BattleOrderMode.Auto ||
-                !hostileGroup.Slots.ContainsKey(unit) || !OwnsAutoMovement(unit) ||
+                !ByUnit.TryGetValue(unit, out group) || group.View.Broken ||
+                group.View.Order != BattleOrderMode.Auto ||
+                !group.Slots.ContainsKey(unit) || !OwnsAutoMovement(unit) ||
                 !IsFrameMember(unit) || HasLiveCombatTarget(unit) ||
-                SquireIdentity.IsStockSquire(hostileGroup.Blueprint) &&
-                hostileGroup.SquireCombatReleased || !hostileGroup.Bodies.TryGetValue(unit, out hostileBody) ||
-                hostileBody == null || hostileBody.isKinematic)
+                SquireIdentity.IsStockSquire(group.Blueprint) &&
+                group.SquireCombatReleased || !group.Bodies.TryGetValue(unit, out body) ||
+                body == null || body.isKinematic)
                 return false;
 
             // A catching-up member is driven by the fixed-step correction
@@ -2256,7 +2251,9 @@ namespace ArcherVolley
                     // applied to every rig of the unit.
                     if (Testudo.FormationAssemblyMotor.TryGetAcceleration(
                         position, body.GetPointVelocity(position), target, velocity,
-                        .28f, 2.75f, 8f, 2.4f, 6.5f, out acceleration))
+                        Testudo.FormationAssemblyMotor.ArrivalRadius, Testudo.FormationAssemblyMotor.MaxVelocityCorrection,
+                        Testudo.FormationAssemblyMotor.MaxAcceleration, Testudo.FormationAssemblyMotor.PositionGain,
+                        Testudo.FormationAssemblyMotor.VelocityDamping, out acceleration))
                         ApplyAutoAssemblyAcceleration(unit, acceleration);
                 }
             }
