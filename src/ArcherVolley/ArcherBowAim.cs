@@ -34,7 +34,7 @@ namespace ArcherVolley
         {
             lowClear = highClear = lowLegal = highLegal = false;
             lowDirection = highDirection = Vector3.zero;
-            var archerUnit = weapon == null || weapon.connectedData == null ? null : (weapon as Weapon).connectedData.unit;
+            var archerUnit = weapon == null || weapon.connectedData == null ? null : weapon.connectedData.unit;
             if (ArcherIdentity.IsFireworkArcher(archerUnit))
             {
                 // Fireworks own their own high projectile; the ballistic solver never runs.
@@ -95,7 +95,7 @@ namespace ArcherVolley
             duration = 0f;
             Vector3 muzzle;
             if (weapon == null || target == null || !TryGetMuzzlePosition(weapon, out muzzle) || ProjectilePrefabField == null) return false;
-            var archerUnit = weapon.connectedData == null ? null : (weapon as Weapon).connectedData.unit;
+            var archerUnit = weapon.connectedData == null ? null : weapon.connectedData.unit;
             if (ArcherIdentity.IsFireworkArcher(archerUnit))
             {
                 // ArcherFireworkArrow takes over the projectile and aims it at the committed cloud
@@ -192,7 +192,7 @@ namespace ArcherVolley
             // HasAim is cleared first, so a skipped or failed solve leaves no aim and TryGetAim
             // returns false; the timestamp still moves, so the retry waits out the interval.
             state.LastSolvedAt = Time.time; state.LastSpeed = speed; state.HasAim = false;
-            var archerUnit = weapon.connectedData == null ? null : (weapon as Weapon).connectedData.unit;
+            var archerUnit = weapon.connectedData == null ? null : weapon.connectedData.unit;
             if (!ArcherIdentity.UsesManagedBowAim(archerUnit) || ShootPositionField == null || ProjectilePrefabField == null) return;
             var shootPosition = ShootPositionField.GetValue(weapon) as Transform;
             var prefab = ProjectilePrefabField.GetValue(weapon) as GameObject;

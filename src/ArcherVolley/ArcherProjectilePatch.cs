@@ -220,13 +220,12 @@ internal static class ArcherProjectilePatch
                 }
                 if (managedProjectile)
                 {
-                    ArcherQuiver.DrawReservation reservation = drawReservation;
                     QueueNativeFreeAim(
                         move,
                         shooter,
                         weapon,
                         projectile,
-                        reservation);
+                        drawReservation);
                     // The constructor is already inside the original native
                     // velocity initialiser. Do not wait for a later update that
                     // this object-pooled arrow may never receive.
@@ -248,13 +247,12 @@ internal static class ArcherProjectilePatch
                 }
                 if (managedProjectile)
                 {
-                    ArcherQuiver.DrawReservation reservation = drawReservation;
                     QueueNativeFreeAim(
                         move,
                         shooter,
                         weapon,
                         projectile,
-                        reservation);
+                        drawReservation);
                     if (IsVelocityInitialized(move)) CompleteNativeFreeAim(move);
                 }
                 return;
@@ -274,10 +272,10 @@ internal static class ArcherProjectilePatch
                 }
                 // A target whose unit died between planning and release cancels the shot instead
                 // of firing at a corpse.
-                Unit target_unit_live =
+                Unit targetUnit =
                     target.GetComponentInParent<Unit>();
-                if (target_unit_live != null && target_unit_live.data != null &&
-                    target_unit_live.data.Dead)
+                if (targetUnit != null && targetUnit.data != null &&
+                    targetUnit.data.Dead)
                 {
                     CancelProjectile(move);
                     launchContext.Finish();
@@ -720,10 +718,10 @@ internal static class ArcherProjectilePatch
             }
             if (!committed)
             {
-                Unit target_unit_live =
+                Unit targetUnit =
                     request.TargetRig.GetComponentInParent<Unit>();
-                if (target_unit_live != null && target_unit_live.data != null &&
-                    target_unit_live.data.Dead)
+                if (targetUnit != null && targetUnit.data != null &&
+                    targetUnit.data.Dead)
                 {
                     CancelProjectile(move);
                     FinishAborted(request);
@@ -743,7 +741,7 @@ internal static class ArcherProjectilePatch
                 launch = request.LaunchDirection.normalized *
                     Mathf.Clamp(request.LaunchSpeed, 10f, 150f);
                 solved = true;
-                Vector3 targetVelocity;
+                Vector3 interceptVelocity;
                 float elfSeconds;
                 if (exact_elf_roll && BallisticArcSolver.TryCalculateForRoot(
                         move,
@@ -754,7 +752,7 @@ internal static class ArcherProjectilePatch
                         request.Shooter,
                         request.Root,
                         request.LaunchSpeed,
-                        out targetVelocity,
+                        out interceptVelocity,
                         out elfSeconds))
                 {
                     // For a successful roll, the guidance rules choose between the planned launch
@@ -762,7 +760,7 @@ internal static class ArcherProjectilePatch
                     // guidance.
                     launch = ElfGuidanceRules.SelectReleaseVelocity(
                         launch,
-                        targetVelocity,
+                        interceptVelocity,
                         true);
                     intercept_seconds = elfSeconds;
                     can_report_intercept = true;

@@ -44,10 +44,17 @@ namespace ArcherVolley
         private static readonly RaycastHit[] CastHits = new RaycastHit[32];
         private const float MinimumRootDuration = 0.0001f;
         /// <summary>
-        /// Upper bound on scanned flight time; the same constant also caps the effective gravity
-        /// and serves as a fallback speed value.
+        /// Upper bound on scanned flight time.
         /// </summary>
         internal const float MaximumFlightSeconds = 35f;
+        /// <summary>
+        /// Upper bound on the effective gravity magnitude.
+        /// </summary>
+        private const float MaximumGravity = 35f;
+        /// <summary>
+        /// Drag, or a per-step drag loss, at or below this size is treated as no drag.
+        /// </summary>
+        private const float DragEpsilon = 0.0001f;
         /// <summary>
         /// Spacing of the coarse duration scan; it must match the spacing EnsureCoarseMotionGrid
         /// uses, or grid entries would belong to the wrong durations.
@@ -125,7 +132,7 @@ namespace ArcherVolley
             // Effective gravity is the projectile's gravity scaled by its velocity multiplier,
             // with the sign dropped, clamped to 0.1..35.
             float gravity = Mathf.Clamp(Mathf.Abs(projectile.gravity * velocityMultiplier), 0.1f,
-                MaximumFlightSeconds);
+                MaximumGravity);
             float drag = Mathf.Clamp(projectile.drag, 0f, 8f);
             bool useYDrag = (bool) UseYDragField.GetValue(projectile);
             // Mirrors the projectile's own stepping. Uncapped, the step is the frame time (at
@@ -183,7 +190,7 @@ namespace ArcherVolley
             }
 
             float gravity = Mathf.Clamp(Mathf.Abs(projectile.gravity * velocityMultiplier), 0.1f,
-                MaximumFlightSeconds);
+                MaximumGravity);
             float drag = Mathf.Clamp(projectile.drag, 0f, 8f);
             bool useYDrag = (bool) UseYDragField.GetValue(projectile);
             // Unlike the launch solvers, the step here is always clamped to 0.001..0.02, whether
@@ -255,7 +262,7 @@ namespace ArcherVolley
             float arrivalSeconds;
             // Speed comes from configuration when it exists, and is always clamped to 10..150.
             float launchSpeed = Mathf.Clamp(ArcherConfig.FixedSpeed == null
-                ? MaximumFlightSeconds
+                ? ArcherConfig.DefaultArrowSpeed
                 : ArcherConfig.FixedSpeed.Value, 10f, 150f);
             return TryCalculateForRoot(projectile, start, targetPosition, targetVelocity, targetRig,
                 shooter, root, launchSpeed, out launchVelocity, out arrivalSeconds);
@@ -286,7 +293,7 @@ namespace ArcherVolley
 
             speed = Mathf.Clamp(speed, 10f, 150f);
             float gravity = Mathf.Clamp(Mathf.Abs(projectile.gravity * velocityMultiplier), 0.1f,
-                MaximumFlightSeconds);
+                MaximumGravity);
             float drag = Mathf.Clamp(projectile.drag, 0f, 8f);
             bool useYDrag = (bool) UseYDragField.GetValue(projectile);
             float stepSeconds = Mathf.Max(0.001f, Time.deltaTime);
@@ -369,10 +376,10 @@ namespace ArcherVolley
             }
 
             float speed = Mathf.Clamp(ArcherConfig.FixedSpeed == null
-                ? MaximumFlightSeconds : ArcherConfig.FixedSpeed.Value,
+                ? ArcherConfig.DefaultArrowSpeed : ArcherConfig.FixedSpeed.Value,
                 10f, 150f);
             float gravity = Mathf.Clamp(Mathf.Abs(projectile.gravity * velocityMultiplier), 0.1f,
-                MaximumFlightSeconds);
+                MaximumGravity);
             float drag = Mathf.Clamp(projectile.drag, 0f, 8f);
             bool useYDrag = (bool) UseYDragField.GetValue(projectile);
             float stepSeconds = Mathf.Max(0.001f, Time.deltaTime);
@@ -434,7 +441,7 @@ namespace ArcherVolley
 
             float velocityMultiplier = GetVelocityMultiplier(projectile);
             float gravity = Mathf.Clamp(Mathf.Abs(projectile.gravity * velocityMultiplier), 0.1f,
-                MaximumFlightSeconds);
+                MaximumGravity);
             float drag = Mathf.Clamp(projectile.drag, 0f, 8f);
             bool useYDrag = (bool) UseYDragField.GetValue(projectile);
             // Horizontal speed decays as exp(-drag * t). Example: drag 0.5 over 2 s leaves e^-1,
@@ -504,7 +511,7 @@ namespace ArcherVolley
 
             float speed = Mathf.Clamp(ArcherConfig.FixedSpeed.Value, 10f, 150f);
             float gravity = Mathf.Clamp(Mathf.Abs(projectile.gravity * velocityMultiplier), 0.1f,
-                MaximumFlightSeconds);
+                MaximumGravity);
             float drag = Mathf.Clamp(projectile.drag, 0f, 8f);
             bool useYDrag = (bool) UseYDragField.GetValue(projectile);
             float stepSeconds = Mathf.Max(0.001f, Time.deltaTime);
@@ -640,7 +647,7 @@ namespace ArcherVolley
             lowDuration = 0f;
             highDuration = 0f;
             launchSpeed = Mathf.Clamp(launchSpeed, 10f, 150f);
-            gravity = Mathf.Clamp(Mathf.Abs(gravity), 0.1f, MaximumFlightSeconds);
+            gravity = Mathf.Clamp(Mathf.Abs(gravity), 0.1f, MaximumGravity);
             drag = Mathf.Clamp(drag, 0f, 8f);
             stepSeconds = Mathf.Clamp(stepSeconds, 0.001f, 1f);
             // Flights longer than about 2.1 * speed / gravity + 1 are not scanned. Example: speed
@@ -970,7 +977,7 @@ namespace ArcherVolley
             // gravity sum is the stepped triangle sum, not the continuous g*t^2/2. Example:
             // duration 0.05 and step 0.02 give 2 steps with remainder 0.01, so the offset is -g *
             // 0.02 * (0.06 + 0.03) = -0.0018 * g.
-            if (drag <= MinimumRootDuration)
+            if (drag <= DragEpsilon)
             {
                 xResponse = yResponse = zResponse = duration;
                 int vacuumSteps = Mathf.FloorToInt(duration / stepSeconds);
@@ -996,18 +1003,18 @@ namespace ArcherVolley
             float postDragRemainder = Mathf.Pow(dragFactor, steps);
             // When dragFactor is within 0.0001 of 1, the geometric sums would divide by almost
             // zero, so the drag-free triangle sums are used instead.
-            if (Mathf.Abs(1f - dragFactor) < MinimumRootDuration)
+            if (Mathf.Abs(1f - dragFactor) < DragEpsilon)
             {
                 gravityOffset = new Vector3(0f, -gravity * stepSeconds * stepSeconds * steps *
                     (steps + 1) * 0.5f - gravity * stepSeconds * (steps + 1) * remainder, 0f);
                 return;
             }
-            // resetTime is the geometric sum 1 + d + ... + d^(steps-1). velocityWeightedTime sums
-            // the gravity-only velocity over the whole steps: (steps - d * resetTime) / (1 - d)
+            // geometricSum is 1 + d + ... + d^(steps-1). velocityWeightedTime sums
+            // the gravity-only velocity over the whole steps: (steps - d * geometricSum) / (1 - d)
             // with Y drag, and the triangle number without it.
-            float resetTime = (1f - postDragRemainder) / (1f - dragFactor);
+            float geometricSum = (1f - postDragRemainder) / (1f - dragFactor);
             float velocityWeightedTime = useYDrag
-                ? steps / (1f - dragFactor) - dragFactor * resetTime / (1f - dragFactor)
+                ? steps / (1f - dragFactor) - dragFactor * geometricSum / (1f - dragFactor)
                 : steps * (steps + 1) * 0.5f;
             // The partial last step moves at the gravity velocity reached after steps + 1
             // additions, scaled by the fraction of a step that remains.
@@ -1026,7 +1033,7 @@ namespace ArcherVolley
         /// </summary>
         private static float GetAxisResponse(int steps, float dragFactor, float stepSeconds)
         {
-            if (Mathf.Abs(1f - dragFactor) < MinimumRootDuration)
+            if (Mathf.Abs(1f - dragFactor) < DragEpsilon)
             {
                 return steps * stepSeconds;
             }

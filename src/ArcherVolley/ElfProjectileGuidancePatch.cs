@@ -183,7 +183,7 @@ namespace ArcherVolley {
                 InitialTargetPosition=target.position,InitialTargetVelocity=target.velocity,
                 LaunchVelocity=launchDirection.normalized*Mathf.Max(0f,launchSpeed),
                 StartedAt=Time.time,
-                FlightSeconds=Mathf.Clamp(Vector3.Distance(move.transform.position,target.position)/Mathf.Max(10f,launchSpeed),.1f,35f),
+                FlightSeconds=Mathf.Clamp(Vector3.Distance(move.transform.position,target.position)/Mathf.Max(10f,launchSpeed),.1f,BallisticArcSolver.MaximumFlightSeconds),
                 Hits=hits,Sticks=sticks
             });
             PendingMoves.Add(move);
@@ -210,7 +210,7 @@ namespace ArcherVolley {
             PendingMoves.Remove(move);
             state.LaunchVelocity=worldVelocity;
             state.InitialTargetPosition=state.Target.position;state.InitialTargetVelocity=state.Target.velocity;
-            state.StartedAt=Time.time;state.FlightSeconds=Mathf.Clamp(flightSeconds,.05f,35f);
+            state.StartedAt=Time.time;state.FlightSeconds=Mathf.Clamp(flightSeconds,.05f,BallisticArcSolver.MaximumFlightSeconds);
             // Remove comes before Add because ConditionalWeakTable.Add throws if the move is still
             // present.
             Active.Remove(move);Active.Add(move,state);
@@ -271,10 +271,10 @@ namespace ArcherVolley {
             if(__instance==null||!accepted)return;
             MoveTransform move;MoveByHit.TryGetValue(__instance,out move);
             bool done=DoneField!=null&&(bool)DoneField.GetValue(__instance);
-            bool componentEnabled=__instance.gameObject.activeInHierarchy&&
+            bool active=__instance.gameObject.activeInHierarchy&&
                 (move==null||(move.enabled&&move.gameObject.activeInHierarchy));
             bool stuck=move!=null&&IsStuckForHit(move);
-            if(ElfGuidanceRules.ShouldEndAfterHit(completed,done,__instance.enabled,componentEnabled,stuck))ClearHit(__instance,move);
+            if(ElfGuidanceRules.ShouldEndAfterHit(completed,done,__instance.enabled,active,stuck))ClearHit(__instance,move);
         }
         /// <summary>
         /// Disabling, resetting or releasing a hit always forgets its roll and clears its arrow;

@@ -875,7 +875,7 @@ internal sealed class LaunchSpeedDebugUI : MonoBehaviour
                 var root = GetGroundPosition(unit);
                 center += root;
                 liveUnits++;
-                var markerVisible = DrawMemberMarker(
+                var offScreen = DrawMemberMarker(
                     camera,
                     root,
                     color,
@@ -883,7 +883,7 @@ internal sealed class LaunchSpeedDebugUI : MonoBehaviour
                 // DrawMemberMarker returns true for a member that is off screen or cannot be
                 // projected, so after the first one, later off-screen members draw nothing;
                 // on-screen members always draw.
-                drewEdgeOnlyMarker |= markerVisible;
+                drewEdgeOnlyMarker |= offScreen;
             }
 
             if (liveUnits == 0)

@@ -47,7 +47,7 @@ namespace ArcherVolley
             internal Unit Unit;
             internal WeaponHandler Handler;
             /// <summary>
-            /// Set at planning time and replaced in ReleaseVolley by the bow found at release,
+            /// Set at planning time and replaced in ReleaseShot by the bow found at release,
             /// because the unit's weapon may differ by then.
             /// </summary>
             internal RangeWeapon Weapon;
@@ -169,8 +169,7 @@ namespace ArcherVolley
         }
 
         /// <summary>
-        /// The reflection handles below are null when the named member is absent, and every use
-        /// checks them first.
+        /// The reflection handles below are null when the named member is absent.
         /// </summary>
         private static readonly FieldInfo HandlerUnitField = AccessTools.Field(typeof(WeaponHandler), "unit");
         private static readonly System.Random DispersionRandom = new System.Random();
@@ -402,7 +401,7 @@ namespace ArcherVolley
                     {
                         if (!shot.ReleaseStarted && now >= shot.ReleaseAt)
                         {
-                            ReleaseVolley(currentState, currentFormation, currentState.Current, shot);
+                            ReleaseShot(currentState, currentFormation, currentState.Current, shot);
                         }
                     }
 
@@ -675,7 +674,7 @@ namespace ArcherVolley
         /// Releases one planned shot. Every failure path refunds the draw and clears the pose, so
         /// no reservation outlives a shot that never fires.
         /// </summary>
-        private static void ReleaseVolley(FormationState state, ArcherFormation formation, PlannedVolley volley, VolleyShot shot)
+        private static void ReleaseShot(FormationState state, ArcherFormation formation, PlannedVolley volley, VolleyShot shot)
         {
             shot.ReleaseStarted = true;
             volley.ReleaseStartedUnits.Add(shot.Unit);
@@ -775,16 +774,15 @@ namespace ArcherVolley
                 // With no configured speed the launch uses 35. A configured value is clamped to
                 // [10, 150], so 200 becomes 150.
                 launchContext.LaunchSpeed = ArcherConfig.FixedSpeed == null
-                    ? 35f
+                    ? ArcherConfig.DefaultArrowSpeed
                     : Mathf.Clamp(ArcherConfig.FixedSpeed.Value, 10f, 150f);
                 // The context is active only inside this scope. Unity's StartCoroutine runs the
                 // routine up to its first yield immediately, so that part still runs inside the
                 // scope.
                 using (VolleyLaunchContext.Enter(launchContext))
                 {
-                    object enumerator = DelayShootMethod.Invoke(shot.Weapon,
-                        new object[] { muzzle, shot.Target, direction.normalized });
-                    IEnumerator routine = enumerator as IEnumerator;
+                    IEnumerator routine = DelayShootMethod.Invoke(shot.Weapon,
+                        new object[] { muzzle, shot.Target, direction.normalized }) as IEnumerator;
                     if (routine == null)
                     {
                         return false;
