@@ -55,13 +55,13 @@ namespace ArcherVolley
             // Bound after FixedSpeed so the migration can read it; a new config file also starts
             // at version 0 and passes through the migration once.
             var configVersion = config.Bind("Internal", "ConfigVersion", 0, "Internal configuration migration marker.");
-            if (configVersion.Value < 1)
+            if (configVersion.Value < CurrentConfigVersion)
             {
                 // The old default preserved vanilla flick/Iron on a 5× range.
                 if (FixedSpeed.Value == 80f) FixedSpeed.Value = DefaultArrowSpeed;
                 // The marker is raised to 1 and saved at once, so an 80 the user sets afterwards
                 // is not reset again on the next start.
-                configVersion.Value = 1; config.Save();
+                configVersion.Value = CurrentConfigVersion; config.Save();
             }
             ShowFormations = config.Bind("Debug", "ShowFormations", false, "Show current archer and Testudo formations with screen markers.");
             HopliteTestudo = config.Bind("Testudo", "HopliteTestudoEnabled", false, "Opt Hoplites and Viking Brawlers with a held one-handed shield into staggered testudo formations for both teams. Melee shield walls form automatically during close combat.");

@@ -100,20 +100,20 @@ namespace ArcherVolley
             // The lateral gap that opens a new lane is 0.6 of fallbackPitch clamped to 0.35..0.58,
             // so a pitch of 0.5 gives 0.35 and a pitch of 1.0 gives 0.58.
             float laneSpacingFloor = Math.Min(0.58f, Math.Max(0.35f, fallbackPitch * 0.6f));
-            float runLastLateral = 0f;
+            float laneMeanLateral = 0f;
             foreach (Sample sample in ordered)
                 {
-                if (laneSamples.Count == 0 || sample.Lateral - runLastLateral > laneSpacingFloor)
+                if (laneSamples.Count == 0 || sample.Lateral - laneMeanLateral > laneSpacingFloor)
                     {
                     laneSamples.Add(new List<Sample>());
-                    runLastLateral = sample.Lateral;
+                    laneMeanLateral = sample.Lateral;
                     }
                 List<Sample> lane = laneSamples[laneSamples.Count - 1];
                 lane.Add(sample);
-                // runLastLateral is kept as the running mean of the current lane (mean += (x -
+                // laneMeanLateral is kept as the running mean of the current lane (mean += (x -
                 // mean) / n), so a sample joins a lane when it is within the floor of the lane's
                 // mean, not just of its last member.
-                runLastLateral += (sample.Lateral - runLastLateral) / lane.Count;
+                laneMeanLateral += (sample.Lateral - laneMeanLateral) / lane.Count;
                 }
 
             List<float> laneLateral = laneSamples.Select(lane => lane.Average(sample => sample.Lateral)).ToList();
@@ -215,9 +215,9 @@ namespace ArcherVolley
             // Occupancy may be sparse.  Match rows against the full rank lines; a rank with no observed
             // row falls back to its rank center.
             var rankMatch = new List<Dictionary<int, List<Sample>>>();
-            // Despite its name, this collects the observed row depths for each rank from all
-            // lanes; an empty list means no lane filled that rank.
-            var absentRankDepths = Enumerable.Range(0, maxRows).Select(_ => new List<float>()).ToList();
+            // Collects the observed row depths for each rank from all lanes; an empty list means
+            // no lane filled that rank.
+            var rankRowDepths = Enumerable.Range(0, maxRows).Select(_ => new List<float>()).ToList();
             foreach (List<List<Sample>> rows in grid)
                 {
                 var match = new Dictionary<int, List<Sample>>();
@@ -240,13 +240,13 @@ namespace ArcherVolley
                         }
                     }
                 foreach (KeyValuePair<int, List<Sample>> entry in match)
-                    absentRankDepths[entry.Key].Add(entry.Value.Average(sample => sample.Depth));
+                    rankRowDepths[entry.Key].Add(entry.Value.Average(sample => sample.Depth));
                 rankMatch.Add(match);
                 }
             var observedDepths = new List<float>();
             for (int rank = 0; rank < maxRows; rank++)
                 {
-                List<float> values = absentRankDepths[rank];
+                List<float> values = rankRowDepths[rank];
                 // Each rank's depth is the median of its observed row depths, or its center when
                 // no lane filled it.
                 observedDepths.Add(values.Count == 0 ? rankCenters[rank] : Median(values, rankCenters[rank]));

@@ -46,9 +46,7 @@ namespace ArcherVolley
         const float CorpseFreezeSeconds = 3f;
         /// <summary>
         /// The squared thresholds in SampleSettling, .01 and .0225, are these two settle speeds
-        /// squared. LinearSettleSpeed is also the lower clamp for the settle time and the factor
-        /// that scales the impact threshold into an impulse floor. With 4.25 it gives 0.425, so the
-        /// floor of 0.5 applies.
+        /// squared.
         /// </summary>
         const float LinearSettleSpeed = 0.1f, AngularSettleSpeed = 0.15f, HeavyImpactSpeed = 4.25f, HeavyExplosionImpulse = 4f;
         /// <summary>
@@ -720,7 +718,7 @@ namespace ArcherVolley
             if (!still) { state.StillSince = -1f; return; }
             if (state.StillSince < 0f) state.StillSince = Time.time;
             // The configured value is clamped to between 0.1 and 15 seconds.
-            float minimumSettle = _settleSeconds == null ? SettleSeconds : Mathf.Clamp(_settleSeconds.Value, LinearSettleSpeed, 15f);
+            float minimumSettle = _settleSeconds == null ? SettleSeconds : Mathf.Clamp(_settleSeconds.Value, 0.1f, 15f);
             if (Time.time - state.StillSince < minimumSettle) return;
             Park(state);
         }
@@ -856,7 +854,7 @@ namespace ArcherVolley
                 collision.relativeVelocity.magnitude,
                 threshold,
                 impulse,
-                Mathf.Max(.5f, threshold * LinearSettleSpeed));
+                Mathf.Max(.5f, threshold * 0.1f));
             if (!qualifies || !state.Parked) return;
             // The woken corpse receives an impulse along the relative velocity, with the collision
             // impulse as its magnitude.

@@ -78,7 +78,7 @@ namespace ArcherVolley
             // its meaning because an affine map preserves positions along a segment.
             var localStart = local.InverseTransformPoint(sourceStart);
             var localSegment = local.InverseTransformPoint(sourceEnd) - localStart;
-            int metalIndex = -1; Vector3 hitNormal = Vector3.zero; float bestT = float.PositiveInfinity;
+            int hitSubmesh = -1; Vector3 hitNormal = Vector3.zero; float bestT = float.PositiveInfinity;
             for (var s = 0; s < surface.Submeshes.Length; s++)
             {
                 var triangles = surface.Submeshes[s];
@@ -91,13 +91,13 @@ namespace ArcherVolley
                     // Keeps the nearest crossing, its submesh and its unnormalised face normal.
                     if (!MetalArmorSurface.IntersectSegmentTriangle(localStart, localSegment, a, b, c, out t)
                         || t >= bestT) continue;
-                    bestT = t; metalIndex = s;
+                    bestT = t; hitSubmesh = s;
                     hitNormal = Vector3.Cross(b - a, c - a);
                 }
             }
             // The submesh index doubles as the material index.
-            if (metalIndex < 0 || metalIndex >= surface.Materials.Count
-                || !MetalArmorSurface.IsMetalMaterial(surface.Materials[metalIndex])) return false;
+            if (hitSubmesh < 0 || hitSubmesh >= surface.Materials.Count
+                || !MetalArmorSurface.IsMetalMaterial(surface.Materials[hitSubmesh])) return false;
             // Normals go to world space through the inverse-transpose of the local-to-world
             // matrix, which keeps them perpendicular to the surface under non-uniform scale.
             var normalMatrix = local.worldToLocalMatrix.transpose;

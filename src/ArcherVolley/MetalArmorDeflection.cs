@@ -157,12 +157,12 @@ namespace ArcherVolley
             // forward is used as the second reference.
             if (side.sqrMagnitude < 1e-3f)
                 side = Vector3.Cross(Vector3.forward, normal);
-            float side01To11 = Vector3.Dot(armorPoint - collider.bounds.center, side);
+            float sideOffset = Vector3.Dot(armorPoint - collider.bounds.center, side);
             // Example: if the armor point lies 0.2 units on the negative side of the collider
             // centre, the dot is -0.2 and the axis flips. Within 0.005 of the centre, an even
             // instance id flips it, so the choice stays fixed for each projectile.
-            if (side01To11 < -0.005f ||
-                (Mathf.Abs(side01To11) <= 0.005f &&
+            if (sideOffset < -0.005f ||
+                (Mathf.Abs(sideOffset) <= 0.005f &&
                  (__instance.GetInstanceID() & 1) == 0)) side = -side;
 
             Vector3 deflected = CalculateDeflectionVelocity(velocity, normal, side);
@@ -269,9 +269,9 @@ namespace ArcherVolley
             // tangent's half-space, and reaches it fully at 1.
             if (directness > 0.8f)
             {
-                Vector3 oppositeSide = side.normalized;
-                if (Vector3.Dot(sideAxis, oppositeSide) < 0f) oppositeSide = -oppositeSide;
-                sideAxis = Vector3.Lerp(sideAxis, oppositeSide,
+                Vector3 alignedSide = side.normalized;
+                if (Vector3.Dot(sideAxis, alignedSide) < 0f) alignedSide = -alignedSide;
+                sideAxis = Vector3.Lerp(sideAxis, alignedSide,
                     Mathf.InverseLerp(0.8f, 1f, directness)).normalized;
             }
             // Example: a head-on hit at speed 10 gives directness 1, direction normalize(side +
@@ -348,12 +348,12 @@ namespace ArcherVolley
             // The world rotation is read before End, because End snaps the shaft back to its
             // stored local rotation. Reading localRotation after End therefore gives the resting
             // rotation, not a mid-spin one.
-            Quaternion ratioBaseline = shaft.rotation;
+            Quaternion startWorldRotation = shaft.rotation;
             End();
             _projectile = projectile;
             _shaft = shaft;
             _standingRotation = shaft.localRotation;
-            _startRotation = ratioBaseline;
+            _startRotation = startWorldRotation;
             // A zero axis, which occurs when the old and new velocities are parallel, falls back
             // to the shaft's right axis.
             _axis = axis.sqrMagnitude > 1e-3f ? axis.normalized : shaft.right;

@@ -197,7 +197,7 @@ namespace ArcherVolley
             if (instruction.opcode == OpCodes.Ldc_I4 || instruction.opcode == OpCodes.Ldc_I4_S)
             {
                 object value = instruction.operand;
-                if (value is int) { int n = (int)value; return n == 0; }
+                if (value is int) return (int)value == 0;
             }
             return false;
         }

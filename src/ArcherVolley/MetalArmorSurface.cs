@@ -734,9 +734,9 @@ namespace ArcherVolley
             }
 
             Vector3 hitLocal = torso.InverseTransformPoint(point);
-            Bounds localBounds = bodyContact.bounds;
-            Vector3 center = torso.InverseTransformPoint(localBounds.center);
-            Vector3 extents = localBounds.extents;
+            Bounds worldBounds = bodyContact.bounds;
+            Vector3 center = torso.InverseTransformPoint(worldBounds.center);
+            Vector3 extents = worldBounds.extents;
             Vector3 right = torso.right;
             Vector3 upAxis = torso.up;
             Vector3 forwardAxis = torso.forward;
@@ -804,13 +804,13 @@ namespace ArcherVolley
             Vector3 segment = rayEnd - rayStart;
             // Segment length in world units; the triangle fraction is multiplied by it to compare
             // hits from different surfaces by distance.
-            float maxFraction = segment.magnitude;
+            float segmentLength = segment.magnitude;
             // Ray normalizes its direction, so the bounds entry below is a world distance
             // comparable with the segment length.
-            Ray bounds = new Ray(rayStart, segment);
+            Ray segmentRay = new Ray(rayStart, segment);
             bool regionHit = region != KnightPlateCoverage.Region.None;
-            // Holds the nearest hit distance found so far, not a fraction.
-            float bestFraction = float.MaxValue;
+            // Holds the nearest hit distance found so far.
+            float bestDistance = float.MaxValue;
             bool found = false;
 
             for (int s = 0; s < cache.Surfaces.Count; s++)
@@ -836,7 +836,7 @@ namespace ArcherVolley
                     rendererBounds.Expand(AdjacentContactBand);
                 }
                 float boundsEntry;
-                if (!rendererBounds.IntersectRay(bounds, out boundsEntry) || boundsEntry > maxFraction)
+                if (!rendererBounds.IntersectRay(segmentRay, out boundsEntry) || boundsEntry > segmentLength)
                 {
                     continue;
                 }
@@ -918,10 +918,10 @@ namespace ArcherVolley
                         // The world point is interpolated on the world segment with the fraction
                         // found in local space.
                         Vector3 worldPoint = Vector3.Lerp(rayStart, rayEnd, fraction);
-                        float distance = fraction * maxFraction;
+                        float distance = fraction * segmentLength;
                         // Equal distances keep the earlier triangle; only a strictly nearer hit
                         // replaces the best.
-                        if (distance >= bestFraction)
+                        if (distance >= bestDistance)
                         {
                             continue;
                         }
@@ -948,7 +948,7 @@ namespace ArcherVolley
                             normal = -normal;
                         }
 
-                        bestFraction = distance;
+                        bestDistance = distance;
                         armorPoint = worldPoint;
                         armorNormal = normal;
                         found = true;
@@ -970,14 +970,14 @@ namespace ArcherVolley
             hitMaterial = null;
             triangleFound = false;
             Vector3 segment = rayEnd - rayStart;
-            float maxFraction = segment.magnitude;
-            if (maxFraction < 0.0001f)
+            float segmentLength = segment.magnitude;
+            if (segmentLength < 0.0001f)
             {
                 return false;
             }
             Vector3 bestPoint = Vector3.zero;
             Vector3 bestNormal = Vector3.zero;
-            float bestFraction = float.MaxValue;
+            float bestDistance = float.MaxValue;
             bool found = false;
 
             for (int s = 0; s < cache.Surfaces.Count; s++)
@@ -993,10 +993,10 @@ namespace ArcherVolley
                 }
                 // Normalized direction for the bounds test, so the entry distance can be compared
                 // with the segment length.
-                Vector3 rayDirection = segment / maxFraction;
-                Ray bounds = new Ray(rayStart, rayDirection);
+                Vector3 rayDirection = segment / segmentLength;
+                Ray segmentRay = new Ray(rayStart, rayDirection);
                 float boundsEntry;
-                if (!renderer.bounds.IntersectRay(bounds, out boundsEntry) || boundsEntry > maxFraction)
+                if (!renderer.bounds.IntersectRay(segmentRay, out boundsEntry) || boundsEntry > segmentLength)
                 {
                     continue;
                 }
@@ -1070,12 +1070,12 @@ namespace ArcherVolley
                         {
                             continue;
                         }
-                        float distance = fraction * maxFraction;
+                        float distance = fraction * segmentLength;
                         // Example: best is cloth at 0.2000 and a metal triangle lies at 0.20005;
                         // the difference is within 0.0001 and the current material is not metal,
                         // so the metal triangle takes over. A cloth triangle at the same spot
                         // would be skipped.
-                        if (distance > bestFraction + 0.0001f || (found && Mathf.Abs(distance - bestFraction) <= 0.0001f && (IsMetalMaterial(hitMaterial) || !IsMetalMaterial(visibleMaterial))))
+                        if (distance > bestDistance + 0.0001f || (found && Mathf.Abs(distance - bestDistance) <= 0.0001f && (IsMetalMaterial(hitMaterial) || !IsMetalMaterial(visibleMaterial))))
                         {
                             continue;
                         }
@@ -1092,7 +1092,7 @@ namespace ArcherVolley
                             continue;
                         }
 
-                        bestFraction = distance;
+                        bestDistance = distance;
                         bestPoint = Vector3.Lerp(rayStart, rayEnd, fraction);
                         bestNormal = normal;
                         hitMaterial = visibleMaterial;

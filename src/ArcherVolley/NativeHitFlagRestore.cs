@@ -5,7 +5,7 @@ using Landfall.TABS;
 namespace ArcherVolley
 {
     /// <summary>
-    /// Holds a restore marker, a suppression flag and two team-hit flags for native melee hits.
+    /// Holds a restore marker, a suppression flag and two team-hit flags for native projectile hits.
     /// </summary>
     internal struct NativeHitFlagRestore
     {

@@ -252,12 +252,12 @@ namespace ArcherVolley
                     unit.m_AttackDistance = state.BaseAttackDistance;
                     unit.m_PreferedDistance = state.BasePreferredDistance;
                 }
-                object firework = GoEntityField == null ? null : GoEntityField.GetValue(unit.api);
-                if (firework != null) unit.api.UpdateECSValues();
+                object fireworkEntity = GoEntityField == null ? null : GoEntityField.GetValue(unit.api);
+                if (fireworkEntity != null) unit.api.UpdateECSValues();
                 if (IsRangedUnitField != null) IsRangedUnitField.SetValue(unit.api, true);
                 if (RaycastMaskField != null && state != null && state.HasBaseRaycastMask)
                     RaycastMaskField.SetValue(unit.api, state.BaseRaycastMask);
-                ArcherQuiver.SetRangedMovement(unit.api, firework);
+                ArcherQuiver.SetRangedMovement(unit.api, fireworkEntity);
                 return;
             }
 
@@ -588,9 +588,9 @@ namespace ArcherVolley
             Quaternion aimDelta, torsoDelta;
             if (!TryGetAimDelta(unit, state.LaunchDirection, out aimDelta)
                 || !TryGetTorsoRotationDelta(unit, out torsoDelta)) return;
-            Transform characterTransform = unit.data.torso;
+            Transform torso = unit.data.torso;
             Quaternion translationDelta = aimDelta * Quaternion.Inverse(torsoDelta);
-            __1 = characterTransform.position + (translationDelta * (__1 - characterTransform.position));
+            __1 = torso.position + (translationDelta * (__1 - torso.position));
         }
 
         /// <summary>
