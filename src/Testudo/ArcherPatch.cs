@@ -83,21 +83,21 @@ namespace Testudo
         internal static bool BlocksPath(float moverX, float moverZ, float homeX, float homeZ,
             float blockerX, float blockerZ, float maxAlong, float maxAcross)
         {
-            float effortX = homeX - moverX, effortZ = homeZ - moverZ;
-            float effortLength = (float)Math.Sqrt(effortX * effortX + effortZ * effortZ);
+            float pathX = homeX - moverX, pathZ = homeZ - moverZ;
+            float pathLength = (float)Math.Sqrt(pathX * pathX + pathZ * pathZ);
             // A mover already at home has no direction of travel, so nothing blocks it. This
             // return also keeps the next line from dividing by near zero.
-            if (effortLength < 0.001f) return false;
-            effortX /= effortLength; effortZ /= effortLength;
+            if (pathLength < 0.001f) return false;
+            pathX /= pathLength; pathZ /= pathLength;
             float toBlockerX = blockerX - moverX, toBlockerZ = blockerZ - moverZ;
             // along is the blocker's forward distance on the unit mover-to-home direction. across
             // is the perpendicular distance, taken from the 2D cross product.
-            float along = toBlockerX * effortX + toBlockerZ * effortZ;
-            float across = Math.Abs(toBlockerX * effortZ - toBlockerZ * effortX);
+            float along = toBlockerX * pathX + toBlockerZ * pathZ;
+            float across = Math.Abs(toBlockerX * pathZ - toBlockerZ * pathX);
             // A blocker up to 0.15 behind still counts, and it must not lie beyond home or
             // maxAlong. Example: mover (0,0), home (3,0), blocker (1,0.2), maxAlong 2, maxAcross
             // 0.5 gives along 1 and across 0.2, so the result is true.
-            return along >= -0.15f && along <= Math.Min(effortLength, maxAlong) && across <= maxAcross;
+            return along >= -0.15f && along <= Math.Min(pathLength, maxAlong) && across <= maxAcross;
         }
 
         internal static bool ShouldRestore(bool ownedByHelper, bool currentlyIgnored, bool stillTouching)
@@ -176,9 +176,9 @@ namespace Testudo
             float lateralPitch,
             float depthPitch)
         {
-            var adjusted = new System.Collections.Generic.List<Coordinate>();
+            var emptySeats = new System.Collections.Generic.List<Coordinate>();
             var cells = Build(depths, laterals, lateralPitch, depthPitch);
-            if (cells.Count == 0) return adjusted;
+            if (cells.Count == 0) return emptySeats;
             // Build always gives the greatest depth row 0, so every later row is a rear row.
             int frontRow = System.Linq.Enumerable.Min(cells, cell => cell.Row);
             // The grid width spans the smallest to the largest column over all rows. Empty seats
@@ -214,10 +214,10 @@ namespace Testudo
                     // lateral, even one that was rounded into another column or row.
                     bool used = System.Linq.Enumerable.Any(System.Linq.Enumerable.Range(0, depths.Count),
                         id => Math.Abs(depths[id] - depth) < 0.08f && Math.Abs(laterals[id] - lateral) < 0.08f);
-                    if (!used) adjusted.Add(new Coordinate { Depth = depth, Lateral = lateral });
+                    if (!used) emptySeats.Add(new Coordinate { Depth = depth, Lateral = lateral });
                 }
             }
-            return adjusted;
+            return emptySeats;
         }
     }
 }

@@ -51,7 +51,7 @@ namespace Testudo
         private const float ArrivalRadius = 0.075f;
         private const float SettledSpeed = 0.14f;
         private const float ApproachGain = 2.6f;
-        private const float BrakingDeceleration = 2.8f;
+        private const float VelocityGapCutoff = 2.8f;
         private const float MaximumAcceleration = 5.6f;
         private const float ExpiryFadeSeconds = 0.4f;
 
@@ -221,9 +221,9 @@ namespace Testudo
                 return false;
             }
 
-            // Despite its name, startedAt holds the window's expiry time, which ComputeBlend needs
-            // for the end-of-window fade.
-            float startedAt = expiresAt;
+            // windowExpiresAt holds the live window's expiry time, which ComputeBlend needs for the
+            // end-of-window fade.
+            float windowExpiresAt = expiresAt;
             Vector3 errorVector = Flat(movingSlotPosition - currentPosition);
             float distance = errorVector.magnitude;
             // On the first frame after readiness, an actor already within NearDistance drops the
@@ -235,7 +235,7 @@ namespace Testudo
                 {
                     ClearImpact(actorKey);
                     impactSprint = false;
-                    if (!ExpiresAt.TryGetValue(actorKey, out startedAt) || startedAt <= now) return false;
+                    if (!ExpiresAt.TryGetValue(actorKey, out windowExpiresAt) || windowExpiresAt <= now) return false;
                 }
                 else
                 {
@@ -252,13 +252,13 @@ namespace Testudo
                 return false;
             }
             float remaining = distance - ArrivalRadius;
-            float actorMaximum;
+            float impactExpiresAt;
             // While an impact window is live, the caller's refill maximum is ignored in favour of
             // MaximumMultiplier.
-            float configuredMaximum = ImpactExpiresAt.TryGetValue(actorKey, out actorMaximum) && actorMaximum > now ? MaximumMultiplier : refillMaximumMultiplier;
+            float configuredMaximum = ImpactExpiresAt.TryGetValue(actorKey, out impactExpiresAt) && impactExpiresAt > now ? MaximumMultiplier : refillMaximumMultiplier;
             // Sprint blends baseSpeed toward 3: base 1.5 with blend 0.5 gives 2.25. Refill scales
             // baseSpeed: base 2 with multiplier 1.65 at full blend gives 3.3.
-            float boostLimit = impactSprint ? Math.Max(0f, baseSpeed) + (ImpactSprintSpeed - Math.Max(0f, baseSpeed)) * ComputeBlend(now, startedAt, distance) : Math.Max(0f, baseSpeed) * ComputeRefillMultiplier(now, startedAt, distance, configuredMaximum);
+            float boostLimit = impactSprint ? Math.Max(0f, baseSpeed) + (ImpactSprintSpeed - Math.Max(0f, baseSpeed)) * ComputeBlend(now, windowExpiresAt, distance) : Math.Max(0f, baseSpeed) * ComputeRefillMultiplier(now, windowExpiresAt, distance, configuredMaximum);
             // With remaining 0.5, the braking limit is sqrt(2.8), about 1.67, and the approach
             // term is 1.3, so the desired speed is at most 1.3.
             float brakingLimit = (float)Math.Sqrt(MaximumAcceleration * remaining);
@@ -267,14 +267,14 @@ namespace Testudo
             // Add only the missing local-axis component. Preserve any useful separation/velocity-
             // avoidance component instead of replacing the entire vector with the slot promise.
             Vector3 axis = errorVector * (1f / distance);
-            float currentSpeed = desiredVelocity.magnitude;
+            float slotSpeed = desiredVelocity.magnitude;
             // Cap on total horizontal speed; it is never below the slot's own speed, so a
             // fast-moving slot is not slowed down.
-            float postureLimit = Math.Max(currentSpeed, impactSprint ? Math.Max(0f, baseSpeed) + (ImpactSprintSpeed - Math.Max(0f, baseSpeed)) * ComputeBlend(now, startedAt, distance) : Math.Max(0f, baseSpeed) * Math.Max(1f, configuredMaximum));
+            float postureLimit = Math.Max(slotSpeed, impactSprint ? Math.Max(0f, baseSpeed) + (ImpactSprintSpeed - Math.Max(0f, baseSpeed)) * ComputeBlend(now, windowExpiresAt, distance) : Math.Max(0f, baseSpeed) * Math.Max(1f, configuredMaximum));
             float axialComponent = desiredVelocity.x * axis.x + desiredVelocity.z * axis.z;
             // Solves |v + s·axis| = postureLimit for s, giving s = sqrt(L² − |v|² + a²) − a. For
             // example, v of 1 along the axis and L of 3 gives sqrt(9) − 1 = 2.
-            float admissibleAdditional = (float)Math.Sqrt(Math.Max(0f, postureLimit * postureLimit - currentSpeed * currentSpeed + axialComponent * axialComponent)) - axialComponent;
+            float admissibleAdditional = (float)Math.Sqrt(Math.Max(0f, postureLimit * postureLimit - slotSpeed * slotSpeed + axialComponent * axialComponent)) - axialComponent;
             // Clamping at zero means the push never subtracts speed along the axis.
             desiredVelocity += axis * Math.Min(desiredSpeed, Math.Max(0f, admissibleAdditional));
             return true;
@@ -285,7 +285,7 @@ namespace Testudo
             Vector3 actual = Flat(actualVelocity);
             // If the actor's velocity differs from the slot velocity by more than max(2.8, 2.5 ×
             // baseSpeed), for example 5 at base speed 2, no acceleration is applied.
-            if ((actual - Flat(slotVelocity)).magnitude > Math.Max(BrakingDeceleration, baseSpeed * 2.5f)) return Vector3.zero;
+            if ((actual - Flat(slotVelocity)).magnitude > Math.Max(VelocityGapCutoff, baseSpeed * 2.5f)) return Vector3.zero;
             // Gain of 7: a velocity gap of 1 gives 7, which is then scaled down to 5.6.
             Vector3 acceleration = (Flat(desiredVelocity) - actual) * 7f;
             float magnitude = acceleration.magnitude;

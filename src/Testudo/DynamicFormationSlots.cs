@@ -289,7 +289,7 @@ namespace Testudo
                     {
                         continue;
                     }
-                    float before = PreferredDistance(entrant);
+                    float before = PreferredSquareDistance(entrant);
                     float after = travel * travel;
                     bool hasPreferred = entrant.PreferredSlotId >= 0 && SlotById.ContainsKey(entrant.PreferredSlotId);
                     // With a preferred slot the vacancy must beat it by more than
@@ -345,15 +345,15 @@ namespace Testudo
 
                     // All four values are straight ground-plane distances; before and after square
                     // them.
-                    float firstBeforeSquared = Distance(first.Position, firstSlot.Position);
-                    float secondBeforeSquared = Distance(second.Position, secondSlot.Position);
+                    float firstBefore = Distance(first.Position, firstSlot.Position);
+                    float secondBefore = Distance(second.Position, secondSlot.Position);
                     float firstAfter = Distance(first.Position, secondSlot.Position);
                     float secondAfter = Distance(second.Position, firstSlot.Position);
-                    float before = firstBeforeSquared * firstBeforeSquared + secondBeforeSquared * secondBeforeSquared;
+                    float before = firstBefore * firstBefore + secondBefore * secondBefore;
                     float after = firstAfter * firstAfter + secondAfter * secondAfter;
                     float maximum = Mathf.Max(firstAfter, secondAfter);
-                    float firstSaving = firstBeforeSquared - firstAfter;
-                    float secondSaving = secondBeforeSquared - secondAfter;
+                    float firstSaving = firstBefore - firstAfter;
+                    float secondSaving = secondBefore - secondAfter;
                     // The move is scored by the smaller of the two savings, so both soldiers must
                     // gain.
                     float entrantSaving = Mathf.Min(firstSaving, secondSaving);
@@ -573,20 +573,20 @@ namespace Testudo
             candidate.SlotByActorKey[entrant.Key] = Path[0].Id;
             float beforeDistanceSquared = 0f;
             float afterDistanceSquared = 0f;
-            float entrantAfter = Distance(entrant.Position, Path[Path.Count - 1].Position);
-            float entrantBefore = Distance(entrant.Position, Path[0].Position);
-            // entrantAfter is the distance to source and entrantBefore the distance to Path[0];
+            float entrantBefore = Distance(entrant.Position, Path[Path.Count - 1].Position);
+            float entrantAfter = Distance(entrant.Position, Path[0].Position);
+            // entrantBefore is the distance to source and entrantAfter the distance to Path[0];
             // e.g. 3.0 and 1.0 give a saving of 2.0.
-            float entrantSaving = entrantAfter - entrantBefore;
-            if (entrantSaving < MinimumEntrantSavings || entrantBefore > _maxMemberTravel)
+            float entrantSaving = entrantBefore - entrantAfter;
+            if (entrantSaving < MinimumEntrantSavings || entrantAfter > _maxMemberTravel)
             {
                 return;
             }
-            candidate.MaxTravel = entrantBefore;
+            candidate.MaxTravel = entrantAfter;
             // The entrant's cost is its squared distance to source before the move and to Path[0]
             // after.
-            afterDistanceSquared += entrantBefore * entrantBefore;
-            beforeDistanceSquared += entrantAfter * entrantAfter;
+            afterDistanceSquared += entrantAfter * entrantAfter;
+            beforeDistanceSquared += entrantBefore * entrantBefore;
             for (int i = 0; i < Path.Count - 1; i++)
             {
                 Slot from = Path[i];
@@ -683,7 +683,7 @@ namespace Testudo
             Plan candidate = new Plan { Kind = PlanKind.VacancyChain };
             // before collects every mover's current squared cost, starting with the entrant's
             // squared distance to its preferred slot.
-            float before = PreferredDistance(entrant);
+            float before = PreferredSquareDistance(entrant);
             if (entrant.PreferredSlotId < 0 || !SlotById.ContainsKey(entrant.PreferredSlotId))
             {
                 // The new unit has no standing seat whose loss must be charged against its travel.
@@ -725,7 +725,7 @@ namespace Testudo
             candidate.CostAfter = after;
             // Savings follow TryVacantAssignments; in the example above 4 - 1 = 3.
             candidate.EntrantSavings = entrant.PreferredSlotId >= 0 && SlotById.ContainsKey(entrant.PreferredSlotId)
-                ? Mathf.Sqrt(PreferredDistance(entrant)) - firstTravel
+                ? Mathf.Sqrt(PreferredSquareDistance(entrant)) - firstTravel
                 : _maxMemberTravel;
             // 2-opt (swap) and Or-opt (chain) share a lexicographic objective but remain reported as distinct moves.
             if (entrant.PreferredSlotId >= 0 && after + ImprovementEpsilon >= before)
@@ -892,7 +892,7 @@ namespace Testudo
         /// Squared ground distance to the preferred slot, or positive infinity when there is none;
         /// callers that need a finite value use the travel limit squared instead.
         /// </summary>
-        private static float PreferredDistance(Actor actor)
+        private static float PreferredSquareDistance(Actor actor)
         {
             Slot preferred;
             if (actor.PreferredSlotId < 0 || !SlotById.TryGetValue(actor.PreferredSlotId, out preferred))

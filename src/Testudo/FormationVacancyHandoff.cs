@@ -244,11 +244,11 @@ namespace Testudo
             // A vacancy can be adjacent to a whole file, not only centred behind one
             // person. Group the contiguous downstream blockers instead of assuming a
             // single-cell corridor so a wide chain shifts as one measured pocket.
-            const int maxBlockersPerFrame = 3;
+            const int maxSeekerGroupsPerFrame = 3;
             // If validation already kept three groups, the scan does nothing and the cursor is
             // left as it was.
             for (int probe = 0; probe < count &&
-                 candidateSeekers < CandidateSeekerBudget && activeRecords < maxBlockersPerFrame;
+                 candidateSeekers < CandidateSeekerBudget && activeRecords < maxSeekerGroupsPerFrame;
                  probe++)
             {
                 int candidateIndex = (starting + probe) % count;
@@ -268,13 +268,13 @@ namespace Testudo
                 int blocker = FindCorridorBlocker(members, candidateIndex, bodyClearance,
                                                   enterDistance, ReservedKeys);
                 if (blocker < 0) continue;
-                int sign, arrearLength;
+                int sign, chainLength;
                 float pitch;
                 // Returns the side sign, how many row neighbours must move with the blocker, and
                 // the lateral spacing of the row.
                 if (!ChooseShiftFlank(members, blocker, candidateIndex, bodyClearance,
                                       yieldDistance, slotSpacing, enterDistance, ReservedKeys,
-                                      out sign, out arrearLength, out pitch))
+                                      out sign, out chainLength, out pitch))
                 {
                     continue;
                 }
@@ -285,7 +285,7 @@ namespace Testudo
                 // unbounded path work in one frame.
                 if (AddShiftChain(
                     members, blocker, candidateIndex, seeker.Key, sign, activeYields, yieldSince, yieldSides,
-                    offsets, side, yieldDistance, pitch, arrearLength, enterDistance, now, ReservedKeys) > 0)
+                    offsets, side, yieldDistance, pitch, chainLength, enterDistance, now, ReservedKeys) > 0)
                 {
                     // Only a seeker that actually shifted someone is reserved and counted; a
                     // failed attempt still used up one slot of the seeker budget.

@@ -45,7 +45,7 @@ namespace Testudo
         /// Passed as the allowed rise, in body scales, above the learned hip height before support
         /// is dropped.
         /// </summary>
-        private const float MaximumDropScale = 0.2f;
+        private const float MaximumRiseScale = 0.2f;
         /// <summary>
         /// Acquisition needs the hip within this fraction of the learned height, so ±10%.
         /// </summary>
@@ -223,9 +223,8 @@ namespace Testudo
                 float verticalVelocity = Vector3.Dot(member.Hip.velocity, member.GroundNormal);
                 float alignment = Vector3.Dot(member.Hip.transform.up, member.GroundNormal);
                 float torsoUp = Vector3.Dot(member.Torso.up, member.GroundNormal);
-                // Despite its name, this tests that the hip and torso are upright relative to the
-                // ground, not their height.
-                bool standingHeight = alignment >= 0.9f && torsoUp >= 0.82f;
+                // Tests that the hip and torso are upright relative to the ground.
+                bool upright = alignment >= 0.9f && torsoUp >= 0.82f;
                 // A crouching hoplite neither learns nor refines the standing height, so a crouch
                 // cannot lower it.
                 bool crouching = member.IsHoplite && HopliteCrouchPose.IsCrouchRequested(unit);
@@ -234,12 +233,12 @@ namespace Testudo
                 // scales, which is 0.375 to 3.3 for a body scale of 1.5.
                 if (!crouching && member.HealthyHipHeight <= 0f)
                 {
-                    if (data.isGrounded && standingHeight &&
+                    if (data.isGrounded && upright &&
                         Mathf.Abs(verticalVelocity) <= member.BodyScale * 0.75f &&
                         currentHeight >= member.BodyScale * 0.25f && currentHeight <= member.BodyScale * 2.2f)
                         member.HealthyHipHeight = currentHeight;
                 }
-                else if (!crouching && standingHeight && data.isGrounded &&
+                else if (!crouching && upright && data.isGrounded &&
                          Mathf.Abs(verticalVelocity) < member.BodyScale * 0.2f &&
                          currentHeight > member.HealthyHipHeight * 0.9f &&
                          currentHeight < member.HealthyHipHeight * 1.1f)
@@ -250,17 +249,16 @@ namespace Testudo
                 // While HealthyHipHeight is still 0, this test fails, so units without a learned
                 // height are released every step.
                 if (!GroundRelativeBalanceRules.IsWithinSupportedHeight(currentHeight,
-                        member.HealthyHipHeight, member.BodyScale, MaximumDropScale))
+                        member.HealthyHipHeight, member.BodyScale, MaximumRiseScale))
                 {
                     ReleaseJoint(member);
                     member.GroundValid = false;
                     continue;
                 }
-                // A joint is only created when none exists. Note the argument order:
-                // standingHeight is passed as upright and isGrounded as standingHeight. For a
-                // learned height of 1.0, the hip must be within 0.9 to 1.1.
+                // A joint is only created when none exists. isGrounded is passed as
+                // standingHeight. For a learned height of 1.0, the hip must be within 0.9 to 1.1.
                 if (member.Joint == null &&
-                    (!GroundRelativeBalanceRules.CanAcquire(standingHeight, data.isGrounded,
+                    (!GroundRelativeBalanceRules.CanAcquire(upright, data.isGrounded,
                          Mathf.Abs(currentHeight - member.HealthyHipHeight), member.HealthyHipHeight,
                          AcquireHeightBand, verticalVelocity, member.BodyScale, 0.75f) ||
                      !CreateJoint(member)))

@@ -133,8 +133,8 @@ namespace Testudo
             NativeFootSwitchCount++;
             // Current speed along the step; the push is 1 minus it, clamped to 0..0.5. Example:
             // 0.2 gives 0.5, 0.7 gives 0.3, and 1 or faster gives none.
-            float acceleration = Vector3.Dot(_startVelocity, _direction);
-            _appliedSpeedChange = Mathf.Clamp(MaximumStepSpeed - acceleration, 0f, MaximumStepSpeed * 0.5f);
+            float forwardSpeed = Vector3.Dot(_startVelocity, _direction);
+            _appliedSpeedChange = Mathf.Clamp(MaximumStepSpeed - forwardSpeed, 0f, MaximumStepSpeed * 0.5f);
             if (_appliedSpeedChange > 0.001f)
             {
                 hipBody.AddForce(_direction * _appliedSpeedChange, ForceMode.VelocityChange);
@@ -183,10 +183,10 @@ namespace Testudo
             if (_hipBody != null && !_hipBody.isKinematic && _appliedSpeedChange > 0.001f)
             {
                 Vector3 appliedVelocity = _hipBody.velocity - _startVelocity;
-                float appliedAcceleration = Mathf.Clamp(Vector3.Dot(appliedVelocity, _direction), 0f, _appliedSpeedChange);
-                if (appliedAcceleration > 0.001f)
+                float remainingSpeedChange = Mathf.Clamp(Vector3.Dot(appliedVelocity, _direction), 0f, _appliedSpeedChange);
+                if (remainingSpeedChange > 0.001f)
                 {
-                    _hipBody.AddForce(-_direction * appliedAcceleration, ForceMode.VelocityChange);
+                    _hipBody.AddForce(-_direction * remainingSpeedChange, ForceMode.VelocityChange);
                 }
             }
             _unit = null;

@@ -11,8 +11,8 @@ using UnityEngine;
 
 namespace Testudo
 {
-    // Axis rotation is the fundamental spatial operation used by formation upright support, so the
-    // first slice preserves forward and side angular momentum and corrects only the requested axis.
+    // Axis rotation is the fundamental spatial operation used by formation upright support, so this
+    // helper preserves forward and side angular momentum and corrects only the requested axis.
     internal static class SarissaAxisVelocityMath
     {
         internal static Vector3 CalculateStep(

@@ -130,17 +130,16 @@ namespace Testudo
                 complete = true;
                 return true;
             }
-            IList<Seat> assignedSeats = seats;
             // Targets are empty, unreserved desired seats, taken front row first and then by
             // column. The first target that finds a source produces the move, so later empty seats
             // wait for later calls.
-            foreach (Seat candidate in assignedSeats.Where(seat => desired.Contains(seat.Id) && seat.OwnerKey < 0 && !seat.Reserved)
+            foreach (Seat candidate in seats.Where(seat => desired.Contains(seat.Id) && seat.OwnerKey < 0 && !seat.Reserved)
                 .OrderBy(seat => seat.Row)
                 .ThenBy(seat => seat.Column)
                 .ThenBy(seat => seat.Id))
             {
                 // First choice: the nearest movable occupant directly behind, in the same column.
-                Seat source = assignedSeats.Where(seat => seat.Row > candidate.Row
+                Seat source = seats.Where(seat => seat.Row > candidate.Row
                         && seat.Column == candidate.Column
                         && seat.OwnerKey >= 0
                         && seat.OwnerMovable
@@ -155,7 +154,7 @@ namespace Testudo
                         && seat.Column == candidate.Column
                         && seat.OwnerKey >= 0))
                 {
-                    source = assignedSeats.Where(seat => seat.Row > frontRow
+                    source = seats.Where(seat => seat.Row > frontRow
                             && seat.OwnerKey >= 0
                             && seat.OwnerMovable
                             && !seat.Reserved)
@@ -187,7 +186,7 @@ namespace Testudo
                 // distance costs as much as two columns. One row back and one column over scores
                 // 3; two rows straight back scores 4.
                 if (source == null && candidate.Row == partialRow && candidate.Row > frontRow)
-                    source = assignedSeats.Where(seat => seat.Row > partialRow
+                    source = seats.Where(seat => seat.Row > partialRow
                             && seat.OwnerKey >= 0
                             && seat.OwnerMovable
                             && !seat.Reserved
@@ -200,7 +199,7 @@ namespace Testudo
                 // Otherwise, slide a partial-row occupant that sits outside the centred block
                 // sideways into it.
                 if (source == null && candidate.Row == partialRow && candidate.Row > frontRow)
-                    source = assignedSeats.Where(seat => seat.Row == partialRow
+                    source = seats.Where(seat => seat.Row == partialRow
                             && !desired.Contains(seat.Id)
                             && seat.OwnerKey >= 0
                             && seat.OwnerMovable
@@ -241,14 +240,14 @@ namespace Testudo
             HashSet<int> result = new HashSet<int>();
             if (count <= 0) return result;
             int bestStart = 0;
-            int bestMovable = -1;
+            int bestFixedOccupants = -1;
             int bestOccupied = -1;
             double bestCenterDistance = double.MaxValue;
             // Centre of the whole row's column span; columns 0 to 4 give 2.0.
             double targetCenter = (ordered[0].Column + ordered[ordered.Count - 1].Column) / 2.0;
             for (int start = 0; start <= ordered.Count - count; ++start)
             {
-                int movable = 0;
+                int fixedOccupants = 0;
                 int occupied = 0;
                 for (int i = 0; i < count; ++i)
                 {
@@ -256,7 +255,7 @@ namespace Testudo
                     if (seat.OwnerKey < 0) continue;
                     ++occupied;
                     // Counts occupied seats whose occupant is reserved or not movable.
-                    if (seat.Reserved || !seat.OwnerMovable) ++movable;
+                    if (seat.Reserved || !seat.OwnerMovable) ++fixedOccupants;
                 }
                 double blockCenter = (ordered[start].Column + ordered[start + count - 1].Column) / 2.0;
                 double centerDistance = Math.Abs(blockCenter - targetCenter);
@@ -264,15 +263,15 @@ namespace Testudo
                 // closest to the row centre, then the most occupied, then the earliest. With
                 // columns 0 to 4, count 3 and no fixed occupants, start 1 wins with distance 0. A
                 // reserved occupant in column 4 makes start 2 win instead.
-                if (movable > bestMovable
-                    || (movable == bestMovable
+                if (fixedOccupants > bestFixedOccupants
+                    || (fixedOccupants == bestFixedOccupants
                         && (centerDistance < bestCenterDistance
                             || (centerDistance == bestCenterDistance
                                 && (occupied > bestOccupied
                                     || (occupied == bestOccupied && start < bestStart))))))
                 {
                     bestStart = start;
-                    bestMovable = movable;
+                    bestFixedOccupants = fixedOccupants;
                     bestOccupied = occupied;
                     bestCenterDistance = centerDistance;
                 }

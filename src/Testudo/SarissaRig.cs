@@ -433,13 +433,13 @@ namespace Testudo
 			Vector3 angularVelocity = _body.angularVelocity;
 			// Every cooldown value is smaller, so the step pushes less while the game's attack
 			// recovers.
-			float goal = nativeAttackCooldown ? 4f : 12f;
-			float impulse = nativeAttackCooldown ? 2f : 2.4f;
-			float angle = nativeAttackCooldown ? 0.75f : 3f;
-			float angularImpulse = nativeAttackCooldown ? 18f : 80f;
+			float responseRate = nativeAttackCooldown ? 4f : 12f;
+			float damping = nativeAttackCooldown ? 2f : 2.4f;
+			float maximumSpeed = nativeAttackCooldown ? 0.75f : 3f;
+			float maximumAcceleration = nativeAttackCooldown ? 18f : 80f;
 			SarissaAxisVelocityMath.ApplyStep(
 				ref velocity, ref angularVelocity, ShaftAxis, targetAxis,
-				Time.fixedDeltaTime, goal, impulse, angle, angularImpulse);
+				Time.fixedDeltaTime, responseRate, damping, maximumSpeed, maximumAcceleration);
 			// Only the angular velocity is written back to the body.
 			_body.angularVelocity = angularVelocity;
 		}
@@ -522,11 +522,11 @@ namespace Testudo
 			// The conjugate of a unit quaternion is its inverse, so this rotates world vectors
 			// into the character's frame. The inputs are normalized first and then scaled to the
 			// given lengths.
-			Quaternion localToWorld = new Quaternion(
+			Quaternion worldToLocal = new Quaternion(
 				-characterRotation.x, -characterRotation.y,
 				-characterRotation.z, characterRotation.w);
-			localShaft = Rotate(localToWorld, worldShaft.normalized) * shaftMagnitude;
-			localUp = Rotate(localToWorld, worldUp.normalized) * upMagnitude;
+			localShaft = Rotate(worldToLocal, worldShaft.normalized) * shaftMagnitude;
+			localUp = Rotate(worldToLocal, worldUp.normalized) * upMagnitude;
 		}
 
 		private static Vector3 Rotate(Quaternion rotation, Vector3 value)

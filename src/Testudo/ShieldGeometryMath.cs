@@ -98,17 +98,17 @@ namespace Testudo
             tangentA.Normalize();
             tangentB.Normalize();
 
-            float supportTangentA = BoundsSupportRadius(supportA, tangentA);
+            float supportATangentA = BoundsSupportRadius(supportA, tangentA);
             float supportBTangentA = BoundsSupportRadius(supportB, tangentA);
-            float supportTangentB = BoundsSupportRadius(supportA, tangentB);
+            float supportATangentB = BoundsSupportRadius(supportA, tangentB);
             float supportBTangentB = BoundsSupportRadius(supportB, tangentB);
             Vector3 centerDelta = centerB - centerA;
             // Both axes must overlap. Example: centers 1.0 apart along tangentA, with radii 0.4
             // and 0.5 and padding 0.05, compare 1.0 with 0.95 and report no overlap.
             return Mathf.Abs(Vector3.Dot(centerDelta, tangentA)) <=
-                   supportTangentA + supportBTangentA + padding &&
+                   supportATangentA + supportBTangentA + padding &&
                    Mathf.Abs(Vector3.Dot(centerDelta, tangentB)) <=
-                   supportTangentB + supportBTangentB + padding;
+                   supportATangentB + supportBTangentB + padding;
         }
 
         /// <summary>

@@ -23,10 +23,10 @@ namespace Testudo
         {
             // Parity is taken with & 1. For example, row 3 and column 2 give a column bit of 0 and
             // a row bit of 1, so the variant is 2.
-            int trustAxis = column & 1;
-            int trustLift = row & 1;
+            int columnBit = column & 1;
+            int rowBit = row & 1;
 
-            return trustAxis | (trustLift << 1);
+            return columnBit | (rowBit << 1);
         }
 
         /// <summary>
@@ -47,7 +47,7 @@ namespace Testudo
             int variant = GetPoseVariant(row, column);
             // Even columns lean back by the overlap and odd columns lean forward, so neighbouring
             // columns interleave along the facing. Only odd columns take the alternating lift.
-            float axisTrust = (variant & 1) == 0 ? -foreAftOverlap : foreAftOverlap;
+            float foreAftLean = (variant & 1) == 0 ? -foreAftOverlap : foreAftOverlap;
             float columnLift = (variant & 1) == 0 ? 0.0f : alternatingLift;
             // Row 0 is the front rank and never gets rearRankLift. Example: row 1, column 1,
             // overlap 0.1, lift 0.05, rear 0.02 and pitch 0.6 give forward 0.1, up 0.07 and
@@ -65,7 +65,7 @@ namespace Testudo
             // by row parity.
             float lateralStep = row <= 0 ? 0.0f
                 : ((row & 1) == 0 ? -0.5f : 0.5f) * Mathf.Max(0.0f, pitch);
-            return forward * axisTrust
+            return forward * foreAftLean
                  + Vector3.up * fittedLift
                  + lateral * lateralStep;
         }

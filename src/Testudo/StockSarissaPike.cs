@@ -183,8 +183,8 @@ namespace Testudo
             // pike and is still alive. A null owner makes IsStockPike false, so the drop proceeds.
             bool freezeWeapon = StockSarissaPike.IsStockPike(unit)
                 && unit.WeaponHandler.rightWeapon == weapon;
-            bool steadyUpright = unit != null && unit.data != null && !unit.data.Dead;
-            return !(freezeWeapon && steadyUpright);
+            bool holderAlive = unit != null && unit.data != null && !unit.data.Dead;
+            return !(freezeWeapon && holderAlive);
         }
     }
 
