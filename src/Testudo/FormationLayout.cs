@@ -175,12 +175,7 @@ namespace Testudo
             var layout = new Layout();
             List<Member> seated = members == null ? new List<Member>()
                 : members.Where(member => member != null && member.Eligible && member.Alive).ToList();
-            Vector3 facingSum = Vector3.zero;
-            foreach (Member member in seated)
-            {
-                facingSum += Flat(member.Forward);
-            }
-            layout.Forward = Flat(facingSum);
+            layout.Forward = MeanFacing(seated);
 
             var groupOf = Enumerable.Repeat(-1, seated.Count).ToArray();
             int groupCount = 0;
@@ -254,13 +249,11 @@ namespace Testudo
             List<Slot> lastSeats = group.Where(slot => slot.Row == lastRow).ToList();
             // Example: columns 0 to 4 with a last row on 1, 2 and 3 give column 0 (nearest of 0
             // and 4, ties to the lower); a full last row gives column 2 of a new row.
-            List<int> free = Enumerable.Range(minColumn, maxColumn - minColumn + 1)
-                .Where(column => lastSeats.All(slot => slot.Column != column))
+            List<int> columns = Enumerable.Range(minColumn, maxColumn - minColumn + 1)
                 .OrderBy(column => Math.Abs(column - centre)).ThenBy(column => column).ToList();
+            List<int> free = columns.Where(column => lastSeats.All(slot => slot.Column != column)).ToList();
             int row = free.Count > 0 ? lastRow : lastRow + 1;
-            int seatColumn = free.Count > 0 ? free[0]
-                : Enumerable.Range(minColumn, maxColumn - minColumn + 1)
-                    .OrderBy(column => Math.Abs(column - centre)).ThenBy(column => column).First();
+            int seatColumn = free.Count > 0 ? free[0] : columns[0];
 
             // The seat keeps its file's lateral offset and its row's depth when they exist.
             Slot inFile = group.Where(slot => slot.Column == seatColumn)
@@ -378,7 +371,7 @@ namespace Testudo
             }
 
             List<Slot> vacant = layout.Slots.Where(slot => slot.MemberKey < 0).ToList();
-            var near = new List<KeyValuePair<float, KeyValuePair<Slot, Member>>>();
+            var near = new List<(float Distance, Slot Slot, Member Member)>();
             foreach (Member member in candidates)
             {
                 foreach (Slot slot in vacant)
@@ -386,21 +379,18 @@ namespace Testudo
                     float distance = FlatDistance(member.Position, SlotWorld(layout, slot));
                     if (Fits(slot, member) && distance <= reattachRadius)
                     {
-                        near.Add(new KeyValuePair<float, KeyValuePair<Slot, Member>>(
-                            distance, new KeyValuePair<Slot, Member>(slot, member)));
+                        near.Add((distance, slot, member));
                     }
                 }
             }
 
             foreach (var pair in near
-                .OrderBy(pair => pair.Value.Key.OriginalMemberKey == pair.Value.Value.Key ? 0 : 1)
-                .ThenBy(pair => pair.Key).ThenBy(pair => pair.Value.Key.Id).ThenBy(pair => pair.Value.Value.Key))
+                .OrderBy(pair => pair.Slot.OriginalMemberKey == pair.Member.Key ? 0 : 1)
+                .ThenBy(pair => pair.Distance).ThenBy(pair => pair.Slot.Id).ThenBy(pair => pair.Member.Key))
             {
-                Slot slot = pair.Value.Key;
-                Member member = pair.Value.Value;
-                if (slot.MemberKey < 0 && seated.Add(member.Key))
+                if (pair.Slot.MemberKey < 0 && seated.Add(pair.Member.Key))
                 {
-                    slot.MemberKey = member.Key;
+                    pair.Slot.MemberKey = pair.Member.Key;
                 }
             }
 
@@ -520,12 +510,7 @@ namespace Testudo
         private static void AddGroup(Layout layout, int groupId, List<Member> group, float columnSpacing,
             float frontPairSpacing, float rankSpacing, float groupingBand)
         {
-            Vector3 facingSum = Vector3.zero;
-            foreach (Member member in group)
-            {
-                facingSum += Flat(member.Forward);
-            }
-            Vector3 heading = Flat(facingSum);
+            Vector3 heading = MeanFacing(group);
             Vector3 right = Vector3.Cross(Vector3.up, heading);
 
             var ranks = new List<List<Member>>();
@@ -651,6 +636,19 @@ namespace Testudo
             return layout.GroupFrames.TryGetValue(slot.GroupId, out GroupFrame frame) && frame != null
                 ? GetSlotWorld(slot, frame.Anchor, frame.Heading)
                 : slot.DeployPosition;
+        }
+
+        /// <summary>
+        /// The flat mean of the members' facings, world forward when they cancel out.
+        /// </summary>
+        private static Vector3 MeanFacing(IEnumerable<Member> members)
+        {
+            Vector3 facingSum = Vector3.zero;
+            foreach (Member member in members)
+            {
+                facingSum += Flat(member.Forward);
+            }
+            return Flat(facingSum);
         }
 
         private static Vector3 Flat(Vector3 direction)
